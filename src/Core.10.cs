@@ -66,7 +66,7 @@ namespace FusionGuard
                 if (why != null && !TrustedSmall(pid.SmallID))
                 {
                     hits++;
-                    RaiseAlert("healthhack", pid.SmallID, "Modified health: " + why);
+                    RaiseAlert("healthhack", pid.SmallID, "Modified health: " + why, null, false);
                 }
             }
             godScanHits += hits;
@@ -655,7 +655,7 @@ namespace FusionGuard
                         v.SetValue("");
                         string n = GetName(pid, pid.SmallID);
                         AddLog(n + ": link / huge text removed from his profile");
-                        RaiseAlert("advert", pid.SmallID, "Link or huge text in profile (removed)");
+                        RaiseAlert("advert", pid.SmallID, "Link or huge text in profile (removed)", null, false);
                     }
                 }
                 catch { }

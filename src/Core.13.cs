@@ -497,6 +497,7 @@ namespace FusionGuard
             // for perms and texts.
             try { SampleAims(); } catch { }
             try { SampleAimLock(); } catch { }
+            try { UpdateGrabGuard(); } catch { }
             heldTimer -= dt;
             if (heldTimer <= 0f)
             {
@@ -599,7 +600,7 @@ namespace FusionGuard
             return p;
         }
         private static MenuItem Toggle(string label, Func<bool> get, Action<bool> set)
-        { return new MenuItem { Label = label, Kind = ItemKind.Toggle, GetBool = get, SetBool = set }; }
+        { return new MenuItem { Label = label, Kind = ItemKind.Toggle, GetBool = get, SetBool = set, Click = () => set(!get()) }; }
         private static MenuItem Slider(string label, Func<float> get, Action<float> set, float min, float max, float step, string suffix)
         { return new MenuItem { Label = label, Kind = ItemKind.Slider, GetFloat = get, SetFloat = set, Min = min, Max = max, Step = step, Suffix = suffix }; }
         private static MenuItem Cycle(string label, Func<string> get, Action click)

@@ -52,16 +52,16 @@ public partial class Core : MelonMod
         filterPage = NewPage("Spawns", homePage, "Spam limits, items");
         filterPage.Badge = () => (protection ? 1 : 0);
         filterPage.Items.Add(Info(() => "Protection: " + (protection ? "ON" : "OFF") + (ShieldActive ? " (auto shield ON)" : "")));
-        filterPage.Items.Add(Conn(Cycle("Preset", () => PresetNames[preset], NextPreset), "SpamFilter_Preset"));
+        filterPage.Items.Add(K(Cycle("Preset", () => PresetNames[preset], NextPreset), "SpamFilter_Preset"));
         // The slider passes a float and the cast truncates it. With step 1 over 3..100 it lands on
         // whole numbers, for example 12 gives a limit of 12.
-        filterPage.Items.Add(Conn(Slider("Spawn Limit", () => spawnLimit, v => SetLimit((int)v), 3f, 100f, 1f, ""), "SpamFilter_SpawnLimit"));
-        filterPage.Items.Add(Conn(Slider("Time Window", () => spawnWindow, v => SetWindow(v), 0.5f, 15f, 0.5f, "s"), "SpamFilter_TimeWindow"));
+        filterPage.Items.Add(K(Slider("Spawn Limit", () => GetThreshold(), v => SetThreshold((int)v), 3f, 100f, 1f, ""), "SpamFilter_SpawnLimit"));
+        filterPage.Items.Add(K(Slider("Time Window", () => GetWindow(), v => SetWindow(v), 0.5f, 15f, 0.5f, "s"), "SpamFilter_TimeWindow"));
         var explosivesPage = NewPage("Explosives & Items", filterPage);
         explosivesPage.Badge = () => (antiSpawn ? 1 : 0);
-        explosivesPage.Items.Add(Conn(Toggle("Ask Before Explosives", () => askExplosives, v => askExplosives = v), "SpamFilter_AskExplosives"));
-        explosivesPage.Items.Add(Conn(Toggle("Block Listed Items", () => blockItems, v => blockItems = v), "SpamFilter_BlockItems"));
-        explosivesPage.Items.Add(Conn(Toggle("No Exceptions (Trusted + Host)", () => noExplosiveException, v => noExplosiveException = v), "SpamFilter_NoExplosiveExceptions"));
+        explosivesPage.Items.Add(K(Toggle("Ask Before Explosives", () => askExplosives, v => askExplosives = v), "SpamFilter_AskExplosives"));
+        explosivesPage.Items.Add(K(Toggle("Block Listed Items", () => blockItems, v => blockItems = v), "SpamFilter_BlockItems"));
+        explosivesPage.Items.Add(K(Toggle("No Exceptions (Trusted + Host)", () => GetNoExplosiveExceptions(), v => SetNoExplosiveExceptions(v)), "SpamFilter_NoExplosiveExceptions"));
         explosivesPage.Items.Add(Info("ON: Trusted players and the host can't spawn forbidden items, and their explosives wait for your OK too"));
 
         itemsPage = NewPage("Blocked Items", explosivesPage);
@@ -73,202 +73,199 @@ public partial class Core : MelonMod
         RebuildItemsPage();
 
         explosivesPage.Items.Add(Header("Blacklist (laser)"));
-        explosivesPage.Items.Add(Toggle("Blacklist Laser", () => showLaser, v => SetLaser(v)));
+        explosivesPage.Items.Add(Toggle("Blacklist Laser", () => GetLaserOn(), v => SetLaser(v)));
         // Wraps around with modulo. With three axis names, index 2 goes to 0. It saves right away
         // because this cycle sets the field itself.
-        explosivesPage.Items.Add(Conn(Cycle("Laser Direction", () => axisNames[blacklistAxis], () => { blacklistAxis = (blacklistAxis + 1) % axisNames.Length; SaveToggles(); }), "Blacklist_LaserAxis"));
+        explosivesPage.Items.Add(K(Cycle("Laser Direction", () => GetLaserAxis(), () => { LaserCycleAxis(); QueueSave(); }), "Blacklist_LaserAxis"));
         blacklistPage = NewPage("Blacklisted Objects", explosivesPage);
         blacklistPage.NoSave = true;
         blacklistPage.Badge = () => blacklist.Count;
         RebuildBlacklistPage();
 
         explosivesPage.Items.Add(Header("Kick spammers (host / Operator)"));
-        explosivesPage.Items.Add(Conn(Toggle("Kick Nuke / Explosive Spam", () => kickNukes, v => kickNukes = v), "Security_KickNukeSpam"));
-        explosivesPage.Items.Add(Conn(Slider("Forbidden Items Before Kick", () => nukeKickAt, v => nukeKickAt = (int)v, 1f, 5f, 1f, ""), "Security_NukeKickAt"));
-        explosivesPage.Items.Add(Conn(Slider("Explosives / min Before Kick", () => explosionKickAt, v => explosionKickAt = (int)v, 3f, 15f, 1f, ""), "Security_ExplosiveKickAt"));
-        explosivesPage.Items.Add(Info(() => "Kicked " + kicksBlocked + "   Blocked: " + (projTotal + dismountTotal)));
+        explosivesPage.Items.Add(K(Toggle("Kick Nuke / Explosive Spam", () => GetNukeKick(), v => SetNukeKick(v)), "Security_KickNukeSpam"));
+        explosivesPage.Items.Add(K(Slider("Forbidden Items Before Kick", () => nukeKickAt, v => nukeKickAt = (int)v, 1f, 5f, 1f, ""), "Security_NukeKickAt"));
+        explosivesPage.Items.Add(K(Slider("Explosives / min Before Kick", () => GetExplosiveKickAt(), v => SetExplosiveKickAt((int)v), 3f, 15f, 1f, ""), "Security_ExplosiveKickAt"));
+        explosivesPage.Items.Add(Info(() => NukeStatusText()));
 
         var filterWhoPage = NewPage("Who Gets Filtered", filterPage);
         // Lit only when this client is host and the host filter is on. Turning the filter on as a
         // client does not light it.
         filterWhoPage.Badge = () => (LabFusion.Network.NetworkInfo.IsHost && hostFilter ? 1 : 0);
-        filterWhoPage.Items.Add(Conn(Toggle("Host Filter (whole server)", () => hostFilter, v => hostFilter = v), "SpamFilter_HostFilter"));
-        filterWhoPage.Items.Add(Conn(Toggle("Anti-Crash Other Servers", () => antiCrashOtherServers, v => antiCrashOtherServers = v), "SpamFilter_AntiCrashOtherServers"));
-        filterWhoPage.Items.Add(Conn(Toggle("Trust Host", () => hostTrust, v => hostTrust = v), "SpamFilter_TrustHost"));
-        filterWhoPage.Items.Add(Conn(Toggle("Anti-Spawn: Allow Perms", () => antiSpawnAllowPerms, v => antiSpawnAllowPerms = v), "SpamFilter_AntiSpawnAllowPerms"));
-        filterWhoPage.Items.Add(Conn(Toggle("New Player Quarantine", () => quarantine, v => quarantine = v), "Security_Quarantine"));
-        filterWhoPage.Items.Add(Conn(Slider("Quarantine Time", () => quarantineSecs, v => quarantineSecs = v, 15f, 180f, 15f, "s"), "Security_QuarantineSecs"));
+        filterWhoPage.Items.Add(K(Toggle("Host Filter (whole server)", () => hostFilter, v => hostFilter = v), "SpamFilter_HostFilter"));
+        filterWhoPage.Items.Add(K(Toggle("Anti-Crash Other Servers", () => GetClientFilter(), v => SetClientFilter(v)), "SpamFilter_AntiCrashOtherServers"));
+        filterWhoPage.Items.Add(K(Toggle("Trust Host", () => GetTrustHost(), v => SetTrustHost(v)), "SpamFilter_TrustHost"));
+        filterWhoPage.Items.Add(K(Toggle("Anti-Spawn: Allow Perms", () => GetAllowPerms(), v => SetAllowPerms(v)), "SpamFilter_AntiSpawnAllowPerms"));
+        filterWhoPage.Items.Add(K(Toggle("New Player Quarantine", () => GetQuarantine(), v => SetQuarantine(v)), "Security_Quarantine"));
+        filterWhoPage.Items.Add(K(Slider("Quarantine Time", () => quarantineSecs, v => quarantineSecs = v, 15f, 180f, 15f, "s"), "Security_QuarantineSecs"));
         filterWhoPage.Items.Add(Info("Trusted players are never filtered"));
 
         var filterLoadingPage = NewPage("Loading & Warnings", filterPage);
         filterLoadingPage.Badge = () => (loadSpeed > 10 ? 1 : 0);
-        filterLoadingPage.Items.Add(Conn(Slider("Load Speed", () => loadSpeed, v => loadSpeed = (int)v, 1f, 30f, 1f, "/f"), "SpamFilter_LoadSpeed"));
-        filterLoadingPage.Items.Add(Conn(Slider("Max Kept", () => loadMax, v => loadMax = (int)v, 100f, 5000f, 100f, ""), "SpamFilter_MaxKept"));
-        filterLoadingPage.Items.Add(Conn(Toggle("Auto Open Menu", () => autoOpenMenu, v => autoOpenMenu = v), "Settings_AutoOpen"));
-        filterLoadingPage.Items.Add(Conn(Toggle("Auto Close Menu", () => autoCloseMenu, v => autoCloseMenu = v), "Settings_AutoClose"));
-        filterLoadingPage.Items.Add(Conn(Toggle("Mass Spawn Warning", () => spawnWarnings, v => spawnWarnings = v), "SpamFilter_MassSpawnWarning"));
-        filterLoadingPage.Items.Add(Conn(Toggle("Blocked Player Warning", () => blockedWarnings, v => blockedWarnings = v), "SpamFilter_BlockedWarning"));
-        filterLoadingPage.Items.Add(Conn(Toggle("Log All Spawns", () => logAllSpawns, v => logAllSpawns = v), "SpamFilter_LogAllSpawns"));
+        filterLoadingPage.Items.Add(K(Slider("Load Speed", () => loadSpeed, v => loadSpeed = (int)v, 1f, 30f, 1f, "/f"), "SpamFilter_LoadSpeed"));
+        filterLoadingPage.Items.Add(K(Slider("Max Kept", () => GetMaxQueue(), v => SetMaxQueue((int)v), 100f, 5000f, 100f, ""), "SpamFilter_MaxKept"));
+        filterLoadingPage.Items.Add(K(Toggle("Auto Open Menu", () => GetAutoOpen(), v => SetAutoOpen(v)), "Settings_AutoOpen"));
+        filterLoadingPage.Items.Add(K(Toggle("Auto Close Menu", () => GetAutoClose(), v => SetAutoClose(v)), "Settings_AutoClose"));
+        filterLoadingPage.Items.Add(K(Toggle("Mass Spawn Warning", () => GetWarnHold(), v => SetWarnHold(v)), "SpamFilter_MassSpawnWarning"));
+        filterLoadingPage.Items.Add(K(Toggle("Blocked Player Warning", () => GetWarnBlocked(), v => SetWarnBlocked(v)), "SpamFilter_BlockedWarning"));
+        filterLoadingPage.Items.Add(K(Toggle("Log All Spawns", () => GetLogAll(), v => SetLogAll(v)), "SpamFilter_LogAllSpawns"));
         fxPage = NewPage("Particles", homePage, "Limit + clear FX");
         fxPage.Badge = () => (blockAllFx || activeFx.Count > 0 ? 1 : 0);
         fxPage.Items.Add(Info(() => (blockAllFx ? "ALL BLOCKED" : activeFx.Count + " active particle systems")));
-        fxPage.Items.Add(Button("Clear Particles (Local)", TTrust, ClearFxLocal));
-        fxPage.Items.Add(Button("Clear Particles (Server)", TRefuse, ClearFxServer));
-        fxPage.Items.Add(Conn(Toggle("Block All Particles", () => blockAllFx, v => blockAllFx = v), "Particles_BlockAll"));
-        fxPage.Items.Add(Conn(Toggle("Particle Filter", () => antiCheatFx, v => antiCheatFx = v), "Particles_Filter"));
-        fxPage.Items.Add(Conn(Slider("Particle Limit", () => fxLimit, v => fxLimit = (int)v, 3f, 100f, 1f, ""), "Particles_Limit"));
-        fxPage.Items.Add(Conn(Slider("Particle Window", () => fxWindow, v => fxWindow = v, 0.5f, 15f, 0.5f, "s"), "Particles_Window"));
-        fxPage.Items.Add(Conn(Slider("Max Active", () => fxMaxActive, v => fxMaxActive = (int)v, 5f, 300f, 5f, ""), "Particles_MaxActive"));
-        fxPage.Items.Add(Conn(Toggle("Limit Spawn FX", () => fxAntiSpawnEffects, v => fxAntiSpawnEffects = v), "Particles_LimitSpawnFx"));
-        fxPage.Items.Add(Conn(Slider("Spawn FX / sec", () => fxSpawnFxPerSec, v => fxSpawnFxPerSec = (int)v, 1f, 60f, 1f, ""), "Particles_SpawnFxPerSec"));
+        fxPage.Items.Add(Button("Clear Particles (Local)", TTrust, ClearNow));
+        fxPage.Items.Add(Button("Clear Particles (Server)", TRefuse, ClearForced));
+        fxPage.Items.Add(K(Toggle("Block All Particles", () => GetBlockAllFx(), v => SetBlockAllFx(v)), "Particles_BlockAll"));
+        fxPage.Items.Add(K(Toggle("Particle Filter", () => GetFxFilter(), v => SetFxFilter(v)), "Particles_Filter"));
+        fxPage.Items.Add(K(Slider("Particle Limit", () => GetFxThreshold(), v => SetFxThreshold((int)v), 3f, 100f, 1f, ""), "Particles_Limit"));
+        fxPage.Items.Add(K(Slider("Particle Window", () => fxWindow, v => fxWindow = v, 0.5f, 15f, 0.5f, "s"), "Particles_Window"));
+        fxPage.Items.Add(K(Slider("Max Active", () => GetMaxActiveFx(), v => SetMaxActiveFx((int)v), 5f, 300f, 5f, ""), "Particles_MaxActive"));
+        fxPage.Items.Add(K(Toggle("Limit Spawn FX", () => GetLimitSpawnFx(), v => SetLimitSpawnFx(v)), "Particles_LimitSpawnFx"));
+        fxPage.Items.Add(K(Slider("Spawn FX / sec", () => GetSpawnFxPerSec(), v => SetSpawnFxPerSec((int)v), 1f, 60f, 1f, ""), "Particles_SpawnFxPerSec"));
 
         securityPage = NewPage("Anti-Cheat", homePage, "Aimbot, god mode, damage");
         securityPage.Badge = () => (combatBlocked + godAlerts + aimAlerts + aimLockAlerts + multAlerts > 0 ? 1 : 0);
         securityPage.Items.Add(Info(() => antiCheatDamage
             ? "Blocked " + combatBlocked + "   God alerts " + godAlerts + "   Aim alerts " + (aimAlerts + aimLockAlerts) + "   Mults " + multAlerts
             : "Off"));
-        securityPage.Items.Add(Conn(Toggle("Block Cheat Damage (master)", () => antiCheatDamage, v => antiCheatDamage = v), "Security_BlockCheatDamage"));
+        securityPage.Items.Add(K(Toggle("Block Cheat Damage (master)", () => antiCheatDamage, v => antiCheatDamage = v), "Security_BlockCheatDamage"));
 
         var securityDmgPage = NewPage("Damage Checks", securityPage);
-        securityDmgPage.Badge = () => (blockNoShot || blockWallbang || blockKillAir ? 1 : 0);
-        securityDmgPage.Items.Add(Conn(Toggle("Block Bullets w/o Shooting", () => blockNoShot, v => blockNoShot = v), "Security_BlockNoShotV2"));
-        securityDmgPage.Items.Add(Conn(Toggle("Block Wallbang", () => blockWallbang, v => blockWallbang = v), "Security_BlockWallbangV2"));
-        securityDmgPage.Items.Add(Conn(Toggle("Block Kill Air (empty hands)", () => blockKillAir, v => blockKillAir = v), "Security_BlockKillAir"));
-        securityDmgPage.Items.Add(Conn(Slider("Kill Air: Min Hit", () => killAirMinPct, v => killAirMinPct = (int)v, 20f, 100f, 10f, "%"), "Security_KillAirPct"));
-        securityDmgPage.Items.Add(Conn(Slider("Melee Range", () => meleeMaxRange, v => meleeMaxRange = v, 1.5f, 8f, 0.5f, "m"), "Security_MeleeRange"));
+        securityDmgPage.Badge = () => (antiNoShotDamage || antiWallbang || antiKillAir ? 1 : 0);
+        securityDmgPage.Items.Add(K(Toggle("Block Bullets w/o Shooting", () => GetAntiNoShotDamage(), v => SetAntiNoShotDamage(v)), "Security_BlockNoShotV2"));
+        securityDmgPage.Items.Add(K(Toggle("Block Wallbang", () => GetAntiWallbang(), v => SetAntiWallbang(v)), "Security_BlockWallbangV2"));
+        securityDmgPage.Items.Add(K(Toggle("Block Kill Air (empty hands)", () => GetAntiKillAir(), v => SetAntiKillAir(v)), "Security_BlockKillAir"));
+        securityDmgPage.Items.Add(K(Slider("Kill Air: Min Hit", () => GetKillAirPct(), v => SetKillAirPct((int)v), 20f, 100f, 10f, "%"), "Security_KillAirPct"));
+        securityDmgPage.Items.Add(K(Slider("Melee Range", () => GetMeleeRange(), v => SetMeleeRange(v), 1.5f, 8f, 0.5f, "m"), "Security_MeleeRange"));
         securityDmgPage.Items.Add(Info("Always blocked: invalid value, x50 one-shot, > 60 hits / s"));
-        securityDmgPage.Items.Add(Info(() => legitShots + " shots passed as legit, " + (dmgChecked > 0 ? dmgChecked + " damages checked" : "no damage received yet")));
-        // Clears the counters and the last-real-bullet state together, so later shots are judged
-        // without the old "real" window.
-        securityDmgPage.Items.Add(Confirm("Reset 'False Alarm' List", "resetallow", TRefuse, () => { legitShots = 0; dmgChecked = 0; lastBulletWasReal = false; lastRealUntil = 0f; Notify("False alarm list reset"); }));
+        securityDmgPage.Items.Add(Info(() => DamageAllowText()));
+        // Empties the False Alarm list, so everyone's damage is checked again.
+        securityDmgPage.Items.Add(Confirm("Reset 'False Alarm' List", "resetallow", TRefuse, ClearDamageAllow));
 
         var securityWeaponsPage = NewPage("Weapons", securityPage);
-        securityWeaponsPage.Badge = () => (antiGodGuns || antiInfAmmo || remoteFire ? 1 : 0);
-        securityWeaponsPage.Items.Add(Conn(Toggle("Warn: Modded Fire Rate", () => antiGodGuns, v => antiGodGuns = v), "Security_AntiGodGuns"));
-        securityWeaponsPage.Items.Add(Conn(Slider("Fire Rate Margin", () => godMargin, v => godMargin = v, 25f, 150f, 25f, "%"), "Security_FireRateMargin"));
-        securityWeaponsPage.Items.Add(Conn(Toggle("Warn: Infinite Ammo", () => antiInfAmmo, v => antiInfAmmo = v), "Security_AntiInfAmmo"));
-        // Enabling the check zeroes both baselines so they are measured again from fresh damage.
-        // Disabling it keeps the old baseline.
-        securityWeaponsPage.Items.Add(Conn(Toggle("Damage Multiplier Check", () => detectMultiplier, v => { detectMultiplier = v; if (v) { dmgRefW = 0f; dmgRefM = 0f; } }), "Security_DmgMult"));
-        securityWeaponsPage.Items.Add(Info(() => weaponUsage.Count + " weapons counted, " + gunEvents.Count + " shots seen"));
-        securityWeaponsPage.Items.Add(Info(() => "Multiplier alerts: " + multAlerts + "  |  baseline W " + dmgRefW.ToString("0.0") + " / M " + dmgRefM.ToString("0.0")));
+        securityWeaponsPage.Badge = () => (antiGodGuns || antiInfiniteAmmo || antiRemoteFire ? 1 : 0);
+        securityWeaponsPage.Items.Add(K(Toggle("Warn: Modded Fire Rate", () => antiGodGuns, v => antiGodGuns = v), "Security_AntiGodGuns"));
+        securityWeaponsPage.Items.Add(K(Slider("Fire Rate Margin", () => GetFireRateMargin(), v => SetFireRateMargin(v), 25f, 150f, 25f, "%"), "Security_FireRateMargin"));
+        securityWeaponsPage.Items.Add(K(Toggle("Warn: Infinite Ammo", () => GetAntiInfiniteAmmo(), v => SetAntiInfiniteAmmo(v)), "Security_AntiInfAmmo"));
+        securityWeaponsPage.Items.Add(K(Toggle("Damage Multiplier Check", () => GetDetectDmgMult(), v => SetDetectDmgMult(v)), "Security_DmgMult"));
+        securityWeaponsPage.Items.Add(Info(() => AmmoStatusText()));
+        securityWeaponsPage.Items.Add(Info(() => MultiplierText() + "  |  " + MultiplierInfo()));
         securityWeaponsPage.Items.Add(Confirm("Reset Damage Reference", "resetdmgref", TRefuse, ResetDmgRef));
-        securityWeaponsPage.Items.Add(Conn(Toggle("Block Remote Gun Fire", () => remoteFire, v => remoteFire = v), "Security_RemoteFire"));
-        securityWeaponsPage.Items.Add(Conn(Toggle("Block Forced Slow-Mo", () => antiSlowMoLock, v => antiSlowMoLock = v), "Security_SlowMo"));
-        securityWeaponsPage.Items.Add(Info(() => remoteFirePages.Count + " slow pages blocked, " + slowMoBlocked + " slow-mo blocked"));
+        securityWeaponsPage.Items.Add(K(Toggle("Block Remote Gun Fire", () => GetAntiRemoteFire(), v => SetAntiRemoteFire(v)), "Security_RemoteFire"));
+        securityWeaponsPage.Items.Add(K(Toggle("Block Forced Slow-Mo", () => GetAntiSlowMo(), v => SetAntiSlowMo(v)), "Security_SlowMo"));
+        securityWeaponsPage.Items.Add(Info(() => remoteFireBlocked + " remote shot(s) blocked"));
 
         var securityAimPage = NewPage("Aim", securityPage);
         // The two flags are summed, so this badge can read 0, 1 or 2.
-        securityAimPage.Badge = () => (aimChecks ? 1 : 0) + (silentAim ? 1 : 0);
-        securityAimPage.Items.Add(Conn(Toggle("Detect Aimbot (snap + headshots)", () => aimChecks, v => aimChecks = v), "Security_AimLock"));
-        securityAimPage.Items.Add(Conn(Slider("Aimbot: Headshots Needed", () => aimHeadshots, v => aimHeadshots = (int)v, 3f, 10f, 1f, ""), "Security_AimHeadshots"));
-        securityAimPage.Items.Add(Conn(Slider("Aimbot: Min Distance", () => aimMinDist, v => aimMinDist = v, 10f, 40f, 5f, "m"), "Security_AimDistance"));
-        securityAimPage.Items.Add(Info(() => "Snap " + aimAlerts + "   Locked-on " + aimLockAlerts + "   Headshots <10m " + aimHeadHits + "   <20m " + aimMidHits));
-        securityAimPage.Items.Add(Conn(Toggle("Warn: Silent Aim", () => silentAim, v => silentAim = v), "Security_SilentAimV2"));
-        securityAimPage.Items.Add(Conn(Slider("Silent Aim: Shots Needed", () => silentShotsNeeded, v => silentShotsNeeded = (int)v, 3f, 10f, 1f, ""), "Security_SilentShots"));
-        securityAimPage.Items.Add(Info(() => silentBulletsSeen + " hits, " + silentHeadHits + " head from close, " + silentAimAlerts + " alerts"));
+        securityAimPage.Badge = () => (detectAimLock ? 1 : 0) + (antiSilentAim ? 1 : 0);
+        securityAimPage.Items.Add(K(Toggle("Detect Aimbot (snap + headshots)", () => GetDetectAimLock(), v => SetDetectAimLock(v)), "Security_AimLock"));
+        securityAimPage.Items.Add(K(Slider("Aimbot: Headshots Needed", () => aimHeadshots, v => aimHeadshots = (int)v, 3f, 10f, 1f, ""), "Security_AimHeadshots"));
+        securityAimPage.Items.Add(K(Slider("Aimbot: Min Distance", () => GetAimDistance(), v => SetAimDistance(v), 10f, 40f, 5f, "m"), "Security_AimDistance"));
+        securityAimPage.Items.Add(Info(() => AimlockStatusText()));
+        securityAimPage.Items.Add(K(Toggle("Warn: Silent Aim", () => GetAntiSilentAim(), v => SetAntiSilentAim(v)), "Security_SilentAimV2"));
+        securityAimPage.Items.Add(K(Slider("Silent Aim: Shots Needed", () => GetSilentShots(), v => SetSilentShots((int)v), 3f, 10f, 1f, ""), "Security_SilentShots"));
+        securityAimPage.Items.Add(Info(() => SilentAimStatusText()));
 
         var securityHealthPage = NewPage("God Mode & Health", securityPage);
-        securityHealthPage.Badge = () => (antiGodMode || antiHealthHack ? 1 : 0);
-        securityHealthPage.Items.Add(Conn(Toggle("God Mode Detector", () => antiGodMode, v => antiGodMode = v), "Security_GodDetect4"));
-        securityHealthPage.Items.Add(Conn(Slider("God Mode: Hits / 12 s", () => godHitsNeeded, v => godHitsNeeded = (int)v, 5f, 30f, 1f, ""), "Security_GodHits"));
-        securityHealthPage.Items.Add(Conn(Toggle("Health Hack Detector", () => antiHealthHack, v => antiHealthHack = v), "Security_HealthHack"));
+        securityHealthPage.Badge = () => (godDetect || antiHealthHack ? 1 : 0);
+        securityHealthPage.Items.Add(K(Toggle("God Mode Detector", () => GetGodDetect(), v => SetGodDetect(v)), "Security_GodDetect4"));
+        securityHealthPage.Items.Add(K(Slider("God Mode: Hits / 12 s", () => GetGodHits(), v => SetGodHits((int)v), 5f, 30f, 1f, ""), "Security_GodHits"));
+        securityHealthPage.Items.Add(K(Toggle("Health Hack Detector", () => antiHealthHack, v => antiHealthHack = v), "Security_HealthHack"));
         securityHealthPage.Items.Add(Button("Scan God Mode Now", TTrust, ScanGodNow));
         securityHealthPage.Items.Add(Info("Off when Knockout is on or Mortality is off"));
         securityPage.Items.Add(Info("Combat cheats: never auto kick / ban. Hit blocked, gun removed (host)"));
 
         netPage = NewPage("Network", homePage, "Anti-kick, crash, flood");
-        netPage.Badge = () => (losKicksBlocked + crashKicksBlocked + exploitKicksBlocked + spamKicksBlocked > 0 ? 1 : 0);
+        netPage.Badge = () => (kicksBlocked > 0 ? 1 : 0);
         netPage.Items.Add(Info(() => "Blocked: " + (kicksBlocked + netBlocked + floodDropped + badPoses + spoofBlocked) + "   Bad poses " + badPoses + "   Flood " + floodDropped));
-        netPage.Items.Add(Info(() => SessionRiskText()));
-        netPage.Items.Add(Conn(Toggle("Share FG Info in Lobby List (Host)", () => lobbyFgInfo, v => lobbyFgInfo = v), "Network_ShareLobbyFg"));
+        netPage.Items.Add(Info(() => ServerOpsText()));
+        netPage.Items.Add(K(Toggle("Share FG Info in Lobby List (Host)", () => GetShareLobbyFg(), v => SetShareLobbyFg(v)), "Network_ShareLobbyFg"));
 
         var kickPage = NewPage("Anti-Kick", netPage);
-        kickPage.Badge = () => (losKicksBlocked + exploitKicksBlocked > 0 ? 1 : 0);
-        kickPage.Items.Add(Conn(Toggle("Kick Needs Perms (Host)", () => antiKickServer, v => antiKickServer = v), "Security_AntiKickServer"));
-        kickPage.Items.Add(Conn(Toggle("Confirm Operator Kicks", () => confirmOpKicks, v => confirmOpKicks = v), "Security_ConfirmOpKicks"));
-        kickPage.Items.Add(Conn(Toggle("Block Fake Kicks", () => antiFakeKick, v => antiFakeKick = v), "Security_AntiFakeKick"));
-        kickPage.Items.Add(Conn(Toggle("Fix Epic Network Exploits", () => antiSpoof, v => antiSpoof = v), "Security_AntiSpoof"));
-        kickPage.Items.Add(Conn(Toggle("Block Fake Ranks (Host)", () => antiFakePerms, v => antiFakePerms = v), "Security_AntiFakePerms"));
-        kickPage.Items.Add(Conn(Toggle("Kick Notifications", () => kickNotifs, v => kickNotifs = v), "Security_KickNotifs"));
-        kickPage.Items.Add(Info(() => "Exploits blocked: " + exploitKicksBlocked));
+        kickPage.Badge = () => (kicksBlocked > 0 ? 1 : 0);
+        kickPage.Items.Add(K(Toggle("Kick Needs Perms (Host)", () => antiKickServer, v => antiKickServer = v), "Security_AntiKickServer"));
+        kickPage.Items.Add(K(Toggle("Confirm Operator Kicks", () => confirmOpKicks, v => confirmOpKicks = v), "Security_ConfirmOpKicks"));
+        kickPage.Items.Add(K(Toggle("Block Fake Kicks", () => antiFakeKick, v => antiFakeKick = v), "Security_AntiFakeKick"));
+        kickPage.Items.Add(K(Toggle("Fix Epic Network Exploits", () => antiSpoof, v => antiSpoof = v), "Security_AntiSpoof"));
+        kickPage.Items.Add(K(Toggle("Block Fake Ranks (Host)", () => antiFakePerms, v => antiFakePerms = v), "Security_AntiFakePerms"));
+        kickPage.Items.Add(K(Toggle("Kick Notifications", () => kickNotifs, v => kickNotifs = v), "Security_KickNotifs"));
+        kickPage.Items.Add(Info(() => KickStatusText()));
 
         var opPage = NewPage("Operator & Sanctions", netPage);
-        opPage.Badge = () => (crashKicksBlocked + spamKicksBlocked > 0 ? 1 : 0);
-        opPage.Items.Add(Info(() => SessionRiskText()));
-        opPage.Items.Add(Conn(Toggle("Operator Mode (kick / ban with perms)", () => opMode, v => opMode = v), "Security_OperatorMode"));
-        opPage.Items.Add(Conn(Toggle("Auto Kick Crash Spam (Operator)", () => autoBanCrash, v => autoBanCrash = v), "Security_AutoBanCrash"));
-        opPage.Items.Add(Conn(Toggle("Host: Despawn Crasher's Stuff", () => hostDespawnCrash, v => hostDespawnCrash = v), "Security_HostCrashDespawn"));
-        opPage.Items.Add(Conn(Slider("Crash Spam: Secs in 20 s", () => crashSpamSecs, v => crashSpamSecs = v, 3f, 10f, 1f, ""), "Security_CrashSpamSecs"));
+        opPage.Badge = () => (autoBans > 0 ? 1 : 0);
+        opPage.Items.Add(Info(() => ServerOpsText()));
+        opPage.Items.Add(K(Toggle("Operator Mode (kick / ban with perms)", () => GetOperatorMode(), v => SetOperatorMode(v)), "Security_OperatorMode"));
+        opPage.Items.Add(K(Toggle("Auto Kick Crash Spam (Operator)", () => GetAutoBanCrashSpam(), v => SetAutoBanCrashSpam(v)), "Security_AutoBanCrash"));
+        opPage.Items.Add(K(Toggle("Host: Despawn Crasher's Stuff", () => GetHostCrashDespawn(), v => SetHostCrashDespawn(v)), "Security_HostCrashDespawn"));
+        opPage.Items.Add(K(Slider("Crash Spam: Secs in 20 s", () => crashSpamSecs, v => crashSpamSecs = v, 3f, 10f, 1f, ""), "Security_CrashSpamSecs"));
         opPage.Items.Add(Header("SUS score (real proof only)"));
-        opPage.Items.Add(Conn(Toggle("Auto Sanctions (SUS score)", () => autoSanctions, v => autoSanctions = v), "Security_AutoSanctions"));
+        opPage.Items.Add(K(Toggle("Auto Sanctions (SUS score)", () => autoSanctions, v => autoSanctions = v), "Security_AutoSanctions"));
         // Each sanction slider starts at 0, and 0 disables that step, as the info line below says.
         // Ban goes up to 15 so it can sit above block and kick.
-        opPage.Items.Add(Conn(Slider("Auto Block at SUS", () => blockScore, v => blockScore = v, 0f, 10f, 1f, ""), "Security_SanctionBlock"));
-        opPage.Items.Add(Conn(Slider("Auto Kick at SUS (Host)", () => kickScore, v => kickScore = v, 0f, 10f, 1f, ""), "Security_SanctionKick"));
-        opPage.Items.Add(Conn(Slider("Auto Ban at SUS (Host)", () => banScore, v => banScore = v, 0f, 15f, 1f, ""), "Security_SanctionBan"));
+        opPage.Items.Add(K(Slider("Auto Block at SUS", () => GetSanctionBlockAt(), v => SetSanctionBlockAt(v), 0f, 10f, 1f, ""), "Security_SanctionBlock"));
+        opPage.Items.Add(K(Slider("Auto Kick at SUS (Host)", () => GetSanctionKickAt(), v => SetSanctionKickAt(v), 0f, 10f, 1f, ""), "Security_SanctionKick"));
+        opPage.Items.Add(K(Slider("Auto Ban at SUS (Host)", () => GetSanctionBanAt(), v => SetSanctionBanAt(v), 0f, 15f, 1f, ""), "Security_SanctionBan"));
         opPage.Items.Add(Info("0 = disabled. Operators / Trusted are never sanctioned"));
-        opPage.Items.Add(Conn(Toggle("Anti Rejoin Loop (Host)", () => antiRejoinLoop, v => antiRejoinLoop = v), "Security_AntiRejoin"));
-        opPage.Items.Add(Conn(Toggle("Epic: Kick Weird Accounts", () => epicMatureCheck, v => epicMatureCheck = v), "Security_EpicAccounts"));
+        opPage.Items.Add(K(Toggle("Anti Rejoin Loop (Host)", () => GetAntiRejoin(), v => SetAntiRejoin(v)), "Security_AntiRejoin"));
+        opPage.Items.Add(K(Toggle("Epic: Kick Weird Accounts", () => GetEpicAccountCheck(), v => SetEpicAccountCheck(v)), "Security_EpicAccounts"));
 
         var attackPage = NewPage("Network Attacks", netPage);
         attackPage.Badge = () => (netBlocked + badPoses + floodDropped + spoofBlocked > 0 ? 1 : 0);
-        attackPage.Items.Add(Conn(Toggle("Block Corrupted Positions", () => antiBadPos, v => antiBadPos = v), "Security_BadPose"));
-        attackPage.Items.Add(Conn(Toggle("Anti-Flood (Host)", () => antiFlood, v => antiFlood = v), "Security_AntiFlood"));
-        attackPage.Items.Add(Conn(Slider("Flood: Msgs / s", () => floodMsgLimit, v => floodMsgLimit = (int)v, 1000f, 10000f, 500f, ""), "Security_FloodLimit"));
-        attackPage.Items.Add(Conn(Slider("Flood: KB / s", () => floodByteLimit, v => floodByteLimit = (int)v, 128f, 2048f, 64f, ""), "Security_FloodKB"));
-        attackPage.Items.Add(Conn(Toggle("Block Fake Gamemode Events", () => antiGamemodeTrigger, v => antiGamemodeTrigger = v), "Security_GamemodeTriggers"));
-        attackPage.Items.Add(Conn(Toggle("Limit Teleport Spam (Host)", () => limitTeleports, v => limitTeleports = v), "Security_LimitTeleports"));
-        attackPage.Items.Add(Conn(Toggle("Block Fake Teleports", () => antiFakeTp, v => antiFakeTp = v), "Security_AntiFakeTp"));
-        attackPage.Items.Add(Conn(Toggle("Block Control Hijack (Host)", () => antiHijack, v => antiHijack = v), "Security_AntiHijack"));
-        attackPage.Items.Add(Conn(Toggle("Block Foreign Despawns (Host)", () => antiForeignDespawn, v => antiForeignDespawn = v), "Security_AntiForeignDespawn"));
-        attackPage.Items.Add(Conn(Toggle("Limit Avatar Spam", () => antiAvatarSpam, v => antiAvatarSpam = v), "Security_LimitAvatarSpam"));
-        attackPage.Items.Add(Conn(Slider("Avatar Swaps / 10 s", () => avatarSpamMax, v => avatarSpamMax = (int)v, 3f, 20f, 1f, ""), "Security_AvatarMax"));
-        attackPage.Items.Add(Conn(Toggle("Block Links & Huge Names (Host)", () => antiLinks, v => antiLinks = v), "Security_AntiLinks"));
+        attackPage.Items.Add(K(Toggle("Block Corrupted Positions", () => GetAntiBadPose(), v => SetAntiBadPose(v)), "Security_BadPose"));
+        attackPage.Items.Add(K(Toggle("Anti-Flood (Host)", () => antiFlood, v => antiFlood = v), "Security_AntiFlood"));
+        attackPage.Items.Add(K(Slider("Flood: Msgs / s", () => GetFloodLimit(), v => SetFloodLimit((int)v), 1000f, 10000f, 500f, ""), "Security_FloodLimit"));
+        attackPage.Items.Add(K(Slider("Flood: KB / s", () => GetFloodKB(), v => SetFloodKB((int)v), 128f, 2048f, 64f, ""), "Security_FloodKB"));
+        attackPage.Items.Add(K(Toggle("Block Fake Gamemode Events", () => GetAntiGamemodeTriggers(), v => SetAntiGamemodeTriggers(v)), "Security_GamemodeTriggers"));
+        attackPage.Items.Add(K(Toggle("Limit Teleport Spam (Host)", () => limitTeleports, v => limitTeleports = v), "Security_LimitTeleports"));
+        attackPage.Items.Add(K(Toggle("Block Fake Teleports", () => antiFakeTp, v => antiFakeTp = v), "Security_AntiFakeTp"));
+        attackPage.Items.Add(K(Toggle("Block Control Hijack (Host)", () => antiHijack, v => antiHijack = v), "Security_AntiHijack"));
+        attackPage.Items.Add(K(Toggle("Block Foreign Despawns (Host)", () => antiForeignDespawn, v => antiForeignDespawn = v), "Security_AntiForeignDespawn"));
+        attackPage.Items.Add(K(Toggle("Limit Avatar Spam", () => GetLimitAvatarSpam(), v => lm(v)), "Security_LimitAvatarSpam"));
+        attackPage.Items.Add(K(Slider("Avatar Swaps / 10 s", () => ln(), v => lo((int)v), 3f, 20f, 1f, ""), "Security_AvatarMax"));
+        attackPage.Items.Add(K(Toggle("Block Links & Huge Names (Host)", () => antiLinks, v => antiLinks = v), "Security_AntiLinks"));
 
         var shieldPage = NewPage("Shield Mode", netPage);
         shieldPage.Badge = () => (shieldMode || ShieldActive ? 1 : 0);
         // Setting the flag alone is not enough: ShieldOn/ShieldOff run at once so the shield state
         // follows the toggle.
-        shieldPage.Items.Add(Conn(Toggle("Shield Mode (client)", () => shieldMode, v => { shieldMode = v; if (v) ShieldOn(); else ShieldOff(); }), "Security_ShieldMode"));
+        shieldPage.Items.Add(K(Toggle("Shield Mode (client)", () => shieldMode, v => { shieldMode = v; if (v) ShieldOn(); else ShieldOff(); }), "Security_ShieldMode"));
         shieldPage.Items.Add(Confirm("PANIC: Hide Others' Last 30 s", "panic", TBlock, PanicClear));
         shieldPage.Items.Add(Info(() => ShieldActive ? "Shield is ACTIVE (manual or 3 crashes in a row)" : "Off"));
         shieldPage.Items.Add(Info("Others' explosives + particles refused, spam = ignored for 20 s"));
         shieldPage.Items.Add(Info("Protects YOU only: what is blocked only disappears for you"));
 
         settingsPage = NewPage("Settings", homePage, "Menu, alerts, watchlist");
-        settingsPage.Badge = () => (watchlist.Length > 0 ? 1 : 0);
+        settingsPage.Badge = () => (WatchTerms().Count > 0 ? 1 : 0);
 
         var menuPage = NewPage("Hand Menu", settingsPage);
-        menuPage.Badge = () => (PcOverlay.Active ? 1 : 0);
+        menuPage.Badge = () => (overlayOpen ? 1 : 0);
         // Flips between 0 and 1. This assumes menuHand only ever holds 0 or 1, because any other
         // value would flip to a value the label reads as Right.
-        menuPage.Items.Add(Conn(Cycle("Menu Hand", () => menuHand == 0 ? "Left" : "Right", () => { menuHand = 1 - menuHand; SaveToggles(); ApplyPageAccent(); }), "Settings_MenuHand"));
-        menuPage.Items.Add(Conn(Cycle("Open Bind", BindName, CycleBind), "Settings_OpenBind"));
-        menuPage.Items.Add(Conn(Slider("Menu Size", () => menuScale, v => { menuScale = v; SaveToggles(); ApplyPageAccent(); }, 0.6f, 1.6f, 0.1f, "x"), "Settings_MenuSize"));
-        menuPage.Items.Add(Conn(Slider("Text Size", () => textScale, v => { textScale = v; SaveToggles(); ApplyPageAccent(); }, 0.6f, 1.6f, 0.1f, "x"), "Settings_TextSize"));
-        menuPage.Items.Add(Conn(Cycle("Color", () => AccentNames[accentIndex], () => { accentIndex = (accentIndex + 1) % AccentNames.Length; SaveToggles(); ApplyPageAccent(); }), "Settings_Accent"));
-        // Cycles 0 Off, 1 Normal, 2 Strict, then back to 0.
-        menuPage.Items.Add(Conn(Cycle("Touch Safety", () => touchSafety == 2 ? "Strict" : (touchSafety == 1 ? "Normal" : "Off"), () => { touchSafety = (touchSafety + 1) % 3; SaveToggles(); }), "Settings_TouchSafety"));
+        menuPage.Items.Add(K(Cycle("Menu Hand", () => lv(), () => { lw(); RefreshMenuIfOpen(); }), "Settings_MenuHand"));
+        menuPage.Items.Add(K(Cycle("Open Bind", BindName, lx), "Settings_OpenBind"));
+        menuPage.Items.Add(K(Slider("Menu Size", () => ly(), v => { lz(v); RefreshMenuIfOpen(); }, 0.6f, 1.6f, 0.1f, "x"), "Settings_MenuSize"));
+        menuPage.Items.Add(K(Slider("Text Size", () => ma(), v => { mb(v); RefreshMenuIfOpen(); }, 0.6f, 1.6f, 0.1f, "x"), "Settings_TextSize"));
+        menuPage.Items.Add(K(Cycle("Color", () => mc(), () => { me(); RefreshMenuIfOpen(); }), "Settings_Accent"));
+        // Cycles the two TouchNames states: 0 Normal, 1 Strict, then back to 0.
+        menuPage.Items.Add(K(Cycle("Touch Safety", () => mf(), () => { mg(); QueueSave(); }), "Settings_TouchSafety"));
         menuPage.Items.Add(Info("Strict: hold your finger a bit longer on a button to press it"));
-        menuPage.Items.Add(Conn(Toggle("Haptics", () => hapticsOn, v => hapticsOn = v), "Settings_Haptics"));
-        menuPage.Items.Add(Button("Show the \"How to Open\" Hint Again", TTrust, ResetWelcome));
+        menuPage.Items.Add(K(Toggle("Haptics", () => mh(), v => mi(v)), "Settings_Haptics"));
+        menuPage.Items.Add(Button("Show the \"How to Open\" Hint Again", TTrust, mj));
 
         updPage = NewPage("Updates", settingsPage);
-        // The badge stays dark while the latest version reads "?", even if updateAvailable is set.
-        updPage.Badge = () => (updateAvailable && updateLatest != "?" ? 1 : 0);
+        // The badge stays dark while the latest version reads "?", even if updAvailable is set.
+        updPage.Badge = () => (updAvailable && updLatest != "?" ? 1 : 0);
         // On Quest there is no toggle or Check Now button, only the version text and manual steps.
         if (IsQuest)
         {
-            updPage.Items.Add(Info(() => VerText()));
+            updPage.Items.Add(Info(() => ml()));
             updPage.Items.Add(Info("Quest: no automatic check. Look for new versions on Thunderstore (ObriBex-" + TsPackage + ")"));
             updPage.Items.Add(Info("To update: download it and replace FusionGuard.dll in your Mods folder"));
         }
         else
         {
-            updPage.Items.Add(Info(() => VerText()));
-            updPage.Items.Add(Conn(Toggle("Check for Updates at Start", () => checkUpdates, v => checkUpdates = v), "Settings_CheckUpdates"));
-            updPage.Items.Add(Button("Check Now", TTrust, StartUpdateCheck));
+            updPage.Items.Add(Info(() => mm()));
+            updPage.Items.Add(K(Toggle("Check for Updates at Start", () => checkUpdates, v => checkUpdates = v), "Settings_CheckUpdates"));
+            updPage.Items.Add(Button("Check Now", TTrust, mp));
             updPage.Items.Add(Info("Only checks the version on thunderstore.io (ObriBex-" + TsPackage + "). It never downloads anything"));
             updPage.Items.Add(Info("To update: use r2modman / Thunderstore Mod Manager (or download it from Thunderstore)"));
         }
@@ -276,42 +273,41 @@ public partial class Core : MelonMod
         if (!IsQuest)
         {
             var pcPage = NewPage("PC Overlay", settingsPage);
-            pcPage.Badge = () => (PcOverlay.Active ? 1 : 0);
-            // The getter also takes the modulo, so a saved key index beyond the current list still
-            // maps to a valid name instead of going out of range.
-            pcPage.Items.Add(Conn(Cycle("Overlay Key", () => PcOverlay.KeyNames[pcOverlayKey % PcOverlay.KeyNames.Length], () => { pcOverlayKey = (pcOverlayKey + 1) % PcOverlay.KeyNames.Length; SaveToggles(); }), "PcOverlay_Key"));
-            pcPage.Items.Add(Conn(Slider("Overlay Size", () => pcOverlayScale, v => { pcOverlayScale = v; SaveToggles(); }, 0.7f, 1.6f, 0.1f, "x"), "PcOverlay_Scale"));
-            pcPage.Items.Add(Button("Open / Close Overlay Now", TTrust, () => PcOverlay.TogglePin()));
+            pcPage.Badge = () => (overlayOpen ? 1 : 0);
+            // The getter clamps, so a saved key index beyond the current list still maps to a
+            // valid name instead of going out of range.
+            pcPage.Items.Add(K(Cycle("Overlay Key", () => mq(), () => { mr(); QueueSave(); }), "PcOverlay_Key"));
+            pcPage.Items.Add(K(Slider("Overlay Size", () => ms(), v => { mt(v); QueueSave(); }, 0.7f, 1.6f, 0.1f, "x"), "PcOverlay_Scale"));
+            pcPage.Items.Add(Button("Open / Close Overlay Now", TTrust, () => mu()));
             pcPage.Items.Add(Info(() => "Opens a floating window next to your screen (box on the right edge). Works on PC and Linux. Look:  Mods\\FusionGuard\\FusionGuard-PC.exe"));
         }
 
         var notifyPage = NewPage("Notifications & Alerts", settingsPage);
-        notifyPage.Badge = () => (security ? 1 : 0);
-        notifyPage.Items.Add(Conn(Toggle("Notifications", () => notifs, v => notifs = v), "Settings_Notifications"));
-        notifyPage.Items.Add(Conn(Toggle("Alert Popup (opens the menu)", () => securityPopup, v => securityPopup = v), "Security_Popup"));
-        notifyPage.Items.Add(Conn(Toggle("Strong Vibration", () => alertHaptics, v => alertHaptics = v), "Security_StrongHaptics"));
-        notifyPage.Items.Add(Conn(Toggle("Warn Banned Join Attempts", () => bannedJoinAlert, v => bannedJoinAlert = v), "Security_WarnBannedJoin"));
+        notifyPage.Badge = () => (secPopup ? 1 : 0);
+        notifyPage.Items.Add(K(Toggle("Notifications", () => mw(), v => mx(v)), "Settings_Notifications"));
+        notifyPage.Items.Add(K(Toggle("Alert Popup (opens the menu)", () => my(), v => mz(v)), "Security_Popup"));
+        notifyPage.Items.Add(K(Toggle("Strong Vibration", () => na(), v => nb(v)), "Security_StrongHaptics"));
+        notifyPage.Items.Add(K(Toggle("Warn Banned Join Attempts", () => nc(), v => nd(v)), "Security_WarnBannedJoin"));
         notifyPage.Items.Add(Info("Popups never switch pages while the menu is already open"));
 
         watchPage = NewPage("Watchlist", settingsPage);
-        // Item1 of the tuple is just watchlist.Length, so the badge shows how many names are on
-        // the list.
-        watchPage.Badge = () => (watchlist.Length, 0).Item1;
-        watchPage.Items.Add(Info(() => (watchlist.Length == 0 ? "Watchlist is EMPTY - add banned / suspicious names:" : watchlist.Length + " name(s) on the watchlist")));
-        watchPage.Items.Add(Conn(Toggle("Also Scan Lobby List", () => watchLobbies, v => watchLobbies = v), "Security_WatchLobbies"));
+        // The badge shows how many names are on the list.
+        watchPage.Badge = () => WatchTerms().Count;
+        watchPage.Items.Add(Info(() => (WatchTerms().Count == 0 ? "Watchlist is EMPTY - add banned / suspicious names:" : WatchTerms().Count + " name(s) on the watchlist")));
+        watchPage.Items.Add(K(Toggle("Also Scan Lobby List", () => nf(), v => ng(v)), "Security_WatchLobbies"));
         watchPage.Items.Add(Info("Add names: BoneMenu > Fusion Guard > Settings > Watchlist"));
-        watchPage.Items.Add(Confirm("Reset Watchlist (default)", "resetwatch", TRefuse, ResetWatchlist));
+        watchPage.Items.Add(Confirm("Reset Watchlist (default)", "resetwatch", TRefuse, nh));
 
         var logPage = NewPage("Logs", settingsPage);
-        logPage.Badge = () => (logFile ? 1 : 0);
-        logPage.Items.Add(Conn(Toggle("Security Log File", () => logFile, v => logFile = v), "Security_LogFile"));
+        logPage.Badge = () => (securityLogFile ? 1 : 0);
+        logPage.Items.Add(K(Toggle("Security Log File", () => ni(), v => nj(v)), "Security_LogFile"));
         logPage.Items.Add(Info("File: UserData/FusionGuard/security.log"));
-        logPage.Items.Add(Conn(Toggle("Network Log (MelonLoader)", () => networkDebug, v => networkDebug = v), "Security_NetDebug"));
-        logPage.Items.Add(Conn(Slider("Net Summary Every", () => netDebugCycle, v => netDebugCycle = v, 5f, 60f, 5f, "s"), "Security_NetSummarySecs"));
+        logPage.Items.Add(K(Toggle("Network Log (MelonLoader)", () => nk(), v => nl(v)), "Security_NetDebug"));
+        logPage.Items.Add(K(Slider("Net Summary Every", () => nm(), v => nn(v), 5f, 60f, 5f, "s"), "Security_NetSummarySecs"));
         logPage.Items.Add(Info("[NET] lines in the console = traffic. Blocks are in [Log]"));
 
-        homePage.Items.Add(Conn(Toggle("Protection", () => protection, SetProtection), "Protection"));
-        homePage.Items.Add(Conn(Toggle("Anti-Spawn", () => antiSpawn, SetAntiSpawn), "AntiSpawn"));
+        homePage.Items.Add(K(Toggle("Protection", () => protection, SetProtection), "Protection"));
+        homePage.Items.Add(K(Toggle("Anti-Spawn", () => antiSpawn, SetAntiSpawn), "AntiSpawn"));
 
         // These fill pendingPage, playersPage and toolsPage, so they must run after every page
         // above exists.

@@ -15,6 +15,7 @@ using LabFusion.Utilities;
 using LabFusion.Representation;
 
 using LabFusion.Preferences;
+using LabFusion.Preferences.Server;
 
 using MelonLoader;
 
@@ -240,6 +241,21 @@ public partial class Core : MelonMod {
             try { int i = Array.IndexOf(values, pref().Value); pref().Value = values[(i + 1) % values.Length]; }
             catch (Exception e) { LoggerInstance.Warning("[Server] " + label + " : " + e.Message); }
         });
+    }
+
+    /// <summary>
+    /// LabFusion's own server settings, the ones the guard reads back (LobbyInfo, SlowMoMode).
+    /// Built once with no parent; BuildToolsPage hangs it under Server.
+    /// </summary>
+    private void BuildServerPage() {
+        serverPage = new MenuPage { Title = "Fusion Server Settings", NoSave = true };
+        serverPage.Items.Add(PrefToggle("Friendly Fire", () => SavedServerSettings.FriendlyFire));
+        serverPage.Items.Add(PrefToggle("Mortality", () => SavedServerSettings.Mortality));
+        serverPage.Items.Add(PrefToggle("Knockout", () => SavedServerSettings.Knockout));
+        serverPage.Items.Add(PrefPerm("Dev Tools", () => SavedServerSettings.DevTools));
+        serverPage.Items.Add(PrefEnum("Slow-Mo", () => SavedServerSettings.SlowMoMode, (TimeScaleMode[])Enum.GetValues(typeof(TimeScaleMode)), Enum.GetNames(typeof(TimeScaleMode))));
+        serverPage.Items.Add(PrefPerm("Kicking", () => SavedServerSettings.Kicking));
+        serverPage.Items.Add(PrefPerm("Banning", () => SavedServerSettings.Banning));
     }
 
     private void BuildPlayersPage() {

@@ -376,6 +376,10 @@ namespace FusionGuard
         /// </summary>
         private static float Snap(float v, float step) { return step > 0f ? Mathf.Round(v / step) * step : v; }
         /// <summary>
+        /// One slider step (dir -1 or +1) from the value read now, snapped, then clamped to Min..Max.
+        /// </summary>
+        private static void SliderStep(MenuItem it, float dir) { it.SetFloat(Mathf.Clamp(Snap(it.GetFloat() + dir * it.Step, it.Step), it.Min, it.Max)); }
+        /// <summary>
         /// Values within 0.001 of a whole number print as an integer, so 2.9996 shows "3". Other
         /// values show up to two decimals, so 2.5 shows "2.5".
         /// </summary>

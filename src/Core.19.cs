@@ -292,6 +292,8 @@ namespace FusionGuard {
         readonly Dictionary<byte, float> cullSeen = new Dictionary<byte, float>();
         readonly Dictionary<byte, float> disarmAt = new Dictionary<byte, float>();
         readonly HashSet<byte> guardSeen = new HashSet<byte>();
+        // players already reported for a cheat-menu tag in their metadata
+        readonly HashSet<byte> nyroSeen = new HashSet<byte>();
 
         // other guard users, from their advertised marker
         readonly HashSet<byte> zendelixSeen = new HashSet<byte>();

@@ -113,6 +113,17 @@ namespace FusionGuard
                 LoggerInstance.Msg("[Security] hijack / despawn / avatar spam guard OK");
             }
             catch (Exception ex) { LoggerInstance.Warning("[Security] entity patch failed: " + ex.Message); }
+
+            // REMOTE GRAB (Black Hole / Drag): a grab by a hand far from its own body is dropped.
+            try
+            {
+                HarmonyInstance.Patch(typeof(PlayerRepGrabMessage).GetMethod(
+                        "OnHandleMessage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic),
+                    new HarmonyMethod(typeof(Core).GetMethod("GrabPrefix",
+                        BindingFlags.Static | BindingFlags.NonPublic)));
+                LoggerInstance.Msg("[Security] remote grab guard OK");
+            }
+            catch (Exception ex) { LoggerInstance.Warning("[Security] grab patch failed: " + ex.Message); }
             // These calls sit outside any try in this method, so an exception thrown out of one
             // ends PatchSecurity before the patches after it are applied.
             PatchEos();
@@ -449,6 +460,12 @@ namespace FusionGuard
                 && sender != PlayerIDManager.LocalSmallID)
             {
                 self.OnFakeTeleport(sender);
+                __result = false;
+                return false;
+            }
+            // Teleport spam: more than the limit within 20 s is not relayed.
+            if (__instance is PlayerRepTeleportMessage && self.limitTeleports && self.TeleportSpam(sender))
+            {
                 __result = false;
                 return false;
             }

@@ -51,6 +51,7 @@ namespace FusionGuard
         /// </summary>
         private class GunTrack { public readonly Queue<float> Times = new Queue<float>(); public float LastShot; public int NoDrop; public readonly List<KeyValuePair<float, Vector3>> Aim = new List<KeyValuePair<float, Vector3>>(); public Gun Gun; public float GunAt; public int LastAmmo = -1; }
         private class LastShotInfo { public float Time; public ushort GunId; public Gun Gun; }
+        private class RecentSpawn { public ushort Id; public byte Owner; public float Time; }
         private class RecentShot { public float Time; public Vector3 Muzzle; public Vector3 Forward; public float Spread; public float TurnSpeed; }
         /// <summary>
         /// BadSince starts at -1 before it is first set.
@@ -166,6 +167,7 @@ namespace FusionGuard
         private bool nz() => protection;
         private bool oa() => antiSpawn;
 
+        private enum ItemKind { Page, Toggle, Slider, Cycle, Action, Info, Header }
         private class MenuItem
         {
             /// <summary>

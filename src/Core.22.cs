@@ -270,9 +270,9 @@ namespace FusionGuard
                         float bw = 40f * s;
                         // The value is re-read at click time, stepped, snapped, then clamped to
                         // Min..Max, so repeated clicks stop at the bounds.
-                        Btn(c, new Rect(r.x, r.y, bw, r.height), CRow, () => it.SetFloat(Mathf.Clamp(Snap(it.GetFloat() - it.Step, it.Step), it.Min, it.Max)));
+                        Btn(c, new Rect(r.x, r.y, bw, r.height), CRow, () => SliderStep(it, -1f));
                         Text(new Rect(r.x, r.y, bw, r.height), "-", sLabelC, acc);
-                        Btn(c, new Rect(r.xMax - bw, r.y, bw, r.height), CRow, () => it.SetFloat(Mathf.Clamp(Snap(it.GetFloat() + it.Step, it.Step), it.Min, it.Max)));
+                        Btn(c, new Rect(r.xMax - bw, r.y, bw, r.height), CRow, () => SliderStep(it, 1f));
                         Text(new Rect(r.xMax - bw, r.y, bw, r.height), "+", sLabelC, acc);
                         Rect mid = new Rect(r.x + bw + 8f * s, r.y, r.width - 2f * bw - 16f * s, r.height);
                         Text(mid, it.Label, sLabel, CTextDim);

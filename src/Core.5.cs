@@ -440,6 +440,23 @@ namespace FusionGuard
         private bool ViewingLobbies()
             => currentPage != null && (menuOpen || overlayOpen) && lobbyPage != null && (currentPage == lobbyPage || currentPage.Parent == lobbyPage);
 
+        // Asks the matchmaker for the lobby list; QueueLobbyList hands the answer to OnLobbyList.
+        // A request still unanswered after less than 10 s is not repeated unless forced.
+        private void RequestLobbyList(bool force)
+        {
+            if (lobbyBusy && !force && Time.realtimeSinceStartup - lobbyReqAt < 10f) return;
+            try
+            {
+                IMatchmaker mm = NetworkLayerManager.Layer?.Matchmaker;
+                if (mm == null) { lobbyStatus = "No lobby list on this network"; return; }
+                lobbyBusy = true;
+                lobbyReqAt = Time.realtimeSinceStartup;
+                mm.RequestLobbies(QueueLobbyList);
+            }
+            catch (Exception e) { lobbyBusy = false; LoggerInstance.Warning("[Lobbies] request: " + e.Message); }
+            RebuildLobbyPage();
+        }
+
         private void OnLobbyList(IMatchmaker.MatchmakerCallbackInfo info)
         {
             lobbyBusy = false;
@@ -612,6 +629,53 @@ namespace FusionGuard
         // WATCHLIST + ADMIN
         // -------------------------------------------------------------------
         private string WatchSeenPath => Path.Combine(GuardDir(), "watch_seen.txt");
+
+        // One sighting per account, keyed like InMyLobby: the platform id, else "u:" + username
+        // (trimmed, lowercase). A new sighting of the same account updates it.
+        private void RecordSighting(string name, string user, string id, string term, string lobby, string host, string code,
+                                    string map, int players, int max, Action join, bool mine)
+        {
+            string key = FusionCompat.Has(id) ? id.Trim().ToLowerInvariant() : "u:" + NoTags(user).Trim().ToLowerInvariant();
+            DateTime now = DateTime.UtcNow;
+            if (!watchSightings.TryGetValue(key, out WatchSighting s)) { s = new WatchSighting { Key = key, First = now }; watchSightings[key] = s; }
+            s.Name = name; s.User = user; s.Id = id; s.Term = term; s.Lobby = lobby; s.Host = host; s.Code = code; s.Map = map;
+            s.Players = players; s.Max = max; s.Join = join; s.Mine = mine; s.Last = now; s.Seen++;
+            watchFileDirty = true;
+        }
+
+        private void SaveSightings()
+        {
+            // Cleared before writing, so a failed write is not retried until the next change.
+            watchFileDirty = false;
+            try
+            {
+                var lines = new List<string> { "# FusionGuard watchlist sightings: key, nick, user, id, term, lobby, host, code, map, players/max, first, last (UTC), times seen" };
+                foreach (WatchSighting s in watchSightings.Values.OrderByDescending(x => x.Last))
+                    lines.Add(string.Join("\t", s.Key, s.Name, s.User, s.Id, s.Term, s.Lobby, s.Host, s.Code, s.Map, s.Players + "/" + s.Max,
+                        s.First.ToString("o"), s.Last.ToString("o"), s.Seen));
+                File.WriteAllLines(WatchSeenPath, lines);
+            }
+            catch (Exception e) { LoggerInstance.Warning("[Watch] write: " + e.Message); }
+        }
+
+        // Appends "time | TAG | line" to admin.log. Past AdminLogMax it is rotated like
+        // security.log: the old file becomes admin.log.old.
+        private void AdminFile(string tag, string line)
+        {
+            try
+            {
+                string p = Path.Combine(GuardDir(), "admin.log");
+                var fi = new FileInfo(p);
+                if (fi.Exists && fi.Length > AdminLogMax)
+                {
+                    string old = p + ".old";
+                    if (File.Exists(old)) File.Delete(old);
+                    File.Move(p, old);
+                }
+                File.AppendAllText(p, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " | " + tag + " | " + line + Environment.NewLine);
+            }
+            catch { }
+        }
 
         private static string AdminDur(float secs)
         {

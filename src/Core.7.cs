@@ -151,7 +151,7 @@ namespace FusionGuard
 			// Outside a server the counters and seen sets are cleared, so the next server
 			// re-announces and re-reports everyone.
 			if (!NetworkInfo.HasServer) { guardTries = 0; guardSeen.Clear(); nyroSeen.Clear(); return; }
-			string want = "FG|" + Info.Version + "|" + (IsQuest ? "QUEST" : "PC");
+			string want = "FG|" + CurrentVersion() + "|" + (IsQuest ? "QUEST" : "PC");
 			PlayerID local = PlayerIDManager.GetPlayerID(PlayerIDManager.LocalSmallID);
 			if (local != null)
 			{
@@ -226,6 +226,22 @@ namespace FusionGuard
 			}
 			catch (Exception) { }
 			return LevelOf(me);
+		}
+
+		// The real Fusion level of a player, fetched by platform id. No player (or no id) gives DEFAULT.
+		private static PermissionLevel LevelOf(PlayerID pid) { return pid == null ? PermissionLevel.DEFAULT : FusionCompat.FetchPermission(FusionCompat.Plat(pid)); }
+
+		// The levels this server's settings require to kick and to ban. Unreadable settings give OWNER.
+		private static void Required(out PermissionLevel kick, out PermissionLevel ban)
+		{
+			try { LobbyInfo info = LobbyInfoManager.LobbyInfo; kick = info.Kicking; ban = info.Banning; }
+			catch (Exception) { kick = ban = PermissionLevel.OWNER; }
+		}
+
+		// The present player with this platform id, or null.
+		private static PlayerID PlayerByPlat(string plat)
+		{
+			return PlayerIDManager.PlayerIDs.ToList().FirstOrDefault(p => p != null && FusionCompat.Plat(p) == plat);
 		}
 
 		private bool CanModerate()
@@ -374,6 +390,9 @@ namespace FusionGuard
 
 		// ==================== SHIELD + PANIC ====================
 		private bool ShieldActive { get { return shieldMode && NetworkInfo.HasServer && !NetworkInfo.IsHost; } }
+		// shieldMode is set by the toggle; the shield starts and ends with nobody ignored (shieldDrop).
+		private void ShieldOn() { shieldDrop.Clear(); }
+		private void ShieldOff() { shieldDrop.Clear(); }
 
 		/// <summary>Panic button (>> CLEAN): hide the props from others that arrived in the last 30 s.
 		/// Local only: nothing is despawned on the server.</summary>

@@ -11,6 +11,8 @@ using LabFusion.Network;
 using BoneLib;
 using BoneLib.BoneMenu;
 
+[assembly: MelonInfo(typeof(FusionGuard.Core), "FusionGuard", "8.6.9", "ObriBex")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
 
 namespace FusionGuard
 {
@@ -29,7 +31,6 @@ namespace FusionGuard
         int shieldDropped = 0;
         int autoBans = 0;
         int combatBlocked = 0;
-        int grabsBlocked = 0;
         int flingsStopped = 0;
         int ammoAlerts = 0;
         int multAlerts = 0;
@@ -227,6 +228,10 @@ namespace FusionGuard
         [ThreadStatic] static bool _freezeTp;
         int aimAlerts = 0;
         int aimLockAlerts = 0;
+        // Aim test (RecordAimShot): points nearer the muzzle than CloseRange (m) give no usable
+        // angle; HeadBaseHeight (m) is the base of the head (neck) relative to the head point.
+        const float CloseRange = 2f;
+        const float HeadBaseHeight = -0.16f;
 
         static bool vfxBroken;
 

@@ -14,11 +14,7 @@ namespace Il2CppSystem
 
 namespace Il2CppSystem.Collections.Generic
 {
-    public class List<T> : global::System.Collections.Generic.List<T>
-    {
-        public List() { }
-        public List(IEnumerable<T> items) : base(items) { }
-    }
+    public class List<T> : global::System.Collections.Generic.List<T> { }
 }
 
 namespace Il2CppInterop.Runtime

@@ -1,4 +1,5 @@
 // Stand-in for LabFusion (Epic build; not the real library): the data each message carries, and how it is serialized.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Combat;
@@ -101,7 +102,7 @@ namespace LabFusion.Network
         public PlayerDamageReceiver.BodyPart Part = PlayerDamageReceiver.BodyPart.Chest;
         public SerializedAttack Attack = new SerializedAttack();
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Serialize(INetSerializer serializer) => Fields(serializer);
 
         // The fields alone: what another player's own game serializes.

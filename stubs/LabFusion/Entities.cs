@@ -133,20 +133,25 @@ namespace LabFusion.Entities
 
     public class NetworkPlayer : EntityExtender
     {
+        private readonly RigManager rig;
+        private RigRefs refs;
+        private RigVoiceSource voice;
+
         internal NetworkPlayer(PlayerID id, RigManager rig)
         {
             PlayerID = id;
+            this.rig = rig;
             Grabber = new PlayerGrabber(this);
-            if (rig != null) { RigRefs = new RigRefs(rig); Voice = new RigVoiceSource(this); }
         }
 
         public PlayerID PlayerID { get; }
-        public RigRefs RigRefs { get; }
+        // The local player's rig is whatever the game has at the time.
+        public RigRefs RigRefs => refs ?? ((rig ?? (PlayerID.IsMe ? FusionHost.LocalRig : null)) is RigManager r ? refs = new RigRefs(r) : null);
         public bool HasRig => RigRefs != null && RigRefs.RigManager != null;
         public RigPose RigPose { get; internal set; }
         public AvatarSetter AvatarSetter { get; } = new AvatarSetter();
         public PlayerGrabber Grabber { get; }
-        internal RigVoiceSource Voice { get; }
+        internal RigVoiceSource Voice => voice ?? (HasRig ? voice = new RigVoiceSource(this) : null);
 
         public float DistanceSqr
         {
@@ -172,10 +177,13 @@ namespace LabFusion.Entities
 
     public class NetworkProp : EntityExtender
     {
+        internal EntityPose Pose { get; private set; }
+
         // Moves the prop to its first body's pose.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnReceivePose(EntityPose pose)
         {
+            Pose = pose;
             Poolee poolee = NetworkEntity?.GetExtender<PooleeExtender>()?.Component;
             BodyPose body = pose?.Bodies?.FirstOrDefault();
             if (poolee == null || body == null) return;

@@ -83,17 +83,23 @@ namespace LabFusion.Network
             }
         }
 
-        public static void Disconnect() => NetworkHelper.Disconnect("Left the server");
+        public static void Disconnect()
+        {
+            if (!NetworkInfo.HasServer) Log("disconnect: not in a server");
+            NetworkHelper.Disconnect("Left the server");
+        }
 
         // As host the player asks to connect (EOS, then ConnectionRequestMessage) and may be refused; as a client the host has let it in.
         public static bool AddPlayer(byte id, string name, string platformID = null, PermissionLevel? permission = null,
             string account = null, IDictionary<string, string> metadata = null)
         {
             string plat = platformID ?? PlatformFor(name);
+            ExternalAccountType type = ExternalAccountType.Steam;
             string why = !NetworkInfo.HasServer ? "not in a server" : PlayerIDManager.GetPlayerID(id) != null ? "#" + id + " is taken"
-                : PlayerIDManager.PlayerIDs.Any(p => p.PlatformID == plat) ? "[" + plat + "] is here already" : null;
+                : PlayerIDManager.PlayerIDs.Any(p => p.PlatformID == plat) ? "[" + plat + "] is here already"
+                : account != null && !Enum.TryParse(account, true, out type) ? "no account type " + account : null;
             if (why != null) { Log("player " + name + " cannot join: " + why); return false; }
-            Accounts[plat] = (name, account == null ? ExternalAccountType.Steam : (ExternalAccountType)Enum.Parse(typeof(ExternalAccountType), account, true));
+            Accounts[plat] = (name, type);
             if (!NetworkInfo.IsHost) { Create(id, name, plat, permission ?? PermissionLevel.DEFAULT, metadata); return true; }
             if (permission.HasValue) FusionPermissions.Saved[plat] = permission.Value;
             var peer = ProductUserId.FromString(plat);
@@ -301,6 +307,7 @@ namespace LabFusion.Network
             Current.LobbyCode = string.Concat(PlatformFor(lobbyName).Take(6)).ToUpperInvariant();
             Current.LobbyID = PlatformFor("lobby " + lobbyName).Substring(0, 16);
             NetworkMetadata meta = LocalPlayer.Metadata.Metadata;
+            meta.Owner = LocalName + " #" + localID + " (you)";
             meta.LocalDictionary["Username"] = meta.LocalDictionary["Nickname"] = LocalName;
             FusionPermissions.Saved.TryGetValue(LocalPlatformID, out PermissionLevel level);
             meta.LocalDictionary["PermissionLevel"] = (host ? PermissionLevel.OWNER : level).ToString();
@@ -353,16 +360,16 @@ namespace LabFusion.Network
             foreach (NetworkEntity e in entities.EntityIDLookup.Keys.Where(e => e.OwnerID == player)) e.OwnerID = null;
             if (NetworkInfo.IsHost) Layer.Runtime.P2P.CloseConnection(ProductUserId.FromString(player.PlatformID));
             Log(who + " left (" + reason + ")");
-            if (NetworkInfo.IsHost) LobbyMetadataSerializer.WriteInfo(Layer.Lobby);
+            if (NetworkInfo.IsHost && Layer.Lobby != null) LobbyMetadataSerializer.WriteInfo(Layer.Lobby);
         }
 
         internal static void Shutdown(string reason)
         {
+            Layer.Lobby = null;
             foreach (PlayerID p in PlayerIDManager.PlayerIDs.Where(p => !p.IsMe).ToList()) Remove(p, "server closed");
             foreach (NetworkEntity e in NetworkEntityManager.IDManager.RegisteredEntities.EntityIDLookup.Keys.ToList()) NetworkEntityManager.Unregister(e);
             PlayerIDManager.PlayerIDs.Clear();
             Layer.Runtime.P2P.Reset();
-            Layer.Lobby = null;
             NetworkInfo.HasServer = NetworkInfo.IsHost = false;
             Log("disconnected: " + reason);
         }

@@ -315,9 +315,9 @@ namespace LabFusion.Network
         protected override void OnHandleMessage(ReceivedMessage received)
         {
             var data = received.ReadData<PlayerPoseUpdateData>();
-            bool found = NetworkPlayerManager.TryGetPlayer(data.PlayerID, out NetworkPlayer np);
-            Handled(received, found ? "pose of " + Who(data.PlayerID) + ", pelvis " + data.Pose?.PelvisPose?.Position : "no player " + Who(data.PlayerID));
-            if (found) np.OnReceivePose(data.Pose);
+            if (!NetworkPlayerManager.TryGetPlayer(data.PlayerID, out NetworkPlayer np)) { Handled(received, "no player " + Who(data.PlayerID)); return; }
+            np.OnReceivePose(data.Pose);
+            Handled(received, "pose of " + Who(data.PlayerID) + ", pelvis " + data.Pose?.PelvisPose?.Position + (np.RigPose == data.Pose ? "" : ": not applied"));
         }
     }
 
@@ -330,8 +330,9 @@ namespace LabFusion.Network
         {
             var data = received.ReadData<EntityPoseUpdateData>();
             NetworkProp prop = data.Entity.TryGetEntity(out NetworkEntity entity) ? entity.GetExtender<NetworkProp>() : null;
-            Handled(received, prop != null ? "pose of #" + entity.ID + ", " + (data.Pose?.Bodies?.Length ?? 0) + " body(ies)" : "no prop #" + data.Entity.ID);
-            prop?.OnReceivePose(data.Pose);
+            if (prop == null) { Handled(received, "no prop #" + data.Entity.ID); return; }
+            prop.OnReceivePose(data.Pose);
+            Handled(received, "pose of #" + entity.ID + ", " + (data.Pose?.Bodies?.Length ?? 0) + " body(ies)" + (prop.Pose == data.Pose ? "" : ": not applied"));
         }
     }
 

@@ -139,13 +139,18 @@ namespace LabFusion.Network
     public static class FusionPermissions
     {
         internal static readonly Dictionary<string, PermissionLevel> Saved = new Dictionary<string, PermissionLevel>();
+        private static readonly Dictionary<string, PermissionLevel> told = new Dictionary<string, PermissionLevel>();
 
+        // The host is OWNER; everyone else has the saved level or DEFAULT. Each new answer for an id is printed once.
         public static void FetchPermissionLevel(string platformID, out PermissionLevel level, out Color color)
         {
             PlayerID host = PlayerIDManager.GetPlayerID(PlayerIDManager.HostSmallID);
             if (NetworkInfo.HasServer && host != null && host.PlatformID == platformID) level = PermissionLevel.OWNER;
             else if (platformID == null || !Saved.TryGetValue(platformID, out level)) level = PermissionLevel.DEFAULT;
             color = level == PermissionLevel.OWNER ? Color.red : level == PermissionLevel.OPERATOR ? Color.yellow : Color.white;
+            if (platformID == null || told.TryGetValue(platformID, out PermissionLevel last) && last == level) return;
+            told[platformID] = level;
+            FusionHost.Log("permission of [" + platformID + "] fetched: " + level);
         }
 
         public static bool TrySetPermission(string platformID, string username, PermissionLevel level)

@@ -162,6 +162,96 @@ namespace FusionGuard
             catch { }
         }
 
+        // Epic: the kicked peer is blocked for `seconds`: its packets are dropped, its connection closed (once the kick
+        // message is out, see EosProcessPrefix) and its reconnect refused; the block is released when it runs out.
+        private void BlockPeer(string plat, float seconds)
+        {
+            if (!FusionCompat.Has(plat)) return;
+            float now = UnityEngine.Time.realtimeSinceStartup;
+            blockedPeers[plat] = now + seconds;
+            peerCloseAt[plat] = now + 1f;
+            SecLog("PEER BLOCKED [" + plat + "] for " + seconds + " s (kicked)");
+        }
+
+        // True while the peer's block runs; an expired block is released here.
+        private bool PeerBlocked(string plat)
+        {
+            float until;
+            if (!FusionCompat.Has(plat) || !blockedPeers.TryGetValue(plat, out until)) return false;
+            if (UnityEngine.Time.realtimeSinceStartup < until) return true;
+            blockedPeers.Remove(plat);
+            peerCloseAt.Remove(plat);
+            SecLog("PEER RELEASED [" + plat + "]");
+            return false;
+        }
+
+        // Client: a disconnect counts only when the active host sends it (anyone can send one, see PatchSecurity).
+        private static bool DisconnectPrefix(ReceivedMessage received)
+        {
+            if (!GuardOn) return true;
+            Core c = Instance;
+            if (c == null || !c.antiFakeKick || NetworkInfo.IsHost) return true;
+            try
+            {
+                PlayerID from = received.Sender.HasValue ? PlayerIDManager.GetPlayerID(received.Sender.Value) : null;
+                if (from != null && from.IsHost) return true;
+                c.kicksBlocked++;
+                string name = received.Sender.HasValue ? GetName(from, received.Sender.Value) : "someone (no sender)";
+                c.SecLog("FAKE KICK blocked, sent by " + (received.Sender.HasValue ? Who(from, received.Sender.Value) : "(no sender)"));
+                if (!received.Sender.HasValue) return false;
+                SecAlert a = c.RaiseAlert("fakekick", received.Sender.Value, "Sent you a disconnect (only the host can)", null, false, true);
+                if (a.Count == 1) c.AddLog(name + " tried to kick you (fake disconnect): blocked");
+                if (c.kickNotifs) c.SecNotify("fakekick" + received.Sender.Value, "/!\\ " + name + " tried to kick you: blocked");
+                return false;
+            }
+            catch (Exception ex) { c.LoggerInstance.Warning("[Security] DisconnectPrefix : " + ex.Message); return true; }
+        }
+
+        // Host: a client's KICK / BAN command. Never against the host; with antiKickServer, refused below the server's
+        // required level; with confirmOpKicks, a permitted one waits in Alerts for "Allow" (AlertAllowCommand).
+        private static bool PermCommandPrefix(ReceivedMessage received)
+        {
+            if (!GuardOn) return true;
+            Core c = Instance;
+            if (c == null || !NetworkInfo.IsHost || !received.Sender.HasValue) return true;
+            try
+            {
+                byte sender = received.Sender.Value;
+                if (sender == PlayerIDManager.LocalSmallID) return true;
+                PermissionCommandRequestData data = received.ReadData<PermissionCommandRequestData>();
+                if (data == null || (data.Type != PermissionCommandType.KICK && data.Type != PermissionCommandType.BAN)) return true;
+                bool ban = data.Type == PermissionCommandType.BAN;
+                string verb = ban ? "ban" : "kick";
+                PlayerID from = PlayerIDManager.GetPlayerID(sender);
+                PlayerID target = data.OtherPlayer.HasValue ? PlayerIDManager.GetPlayerID(data.OtherPlayer.Value) : null;
+                string name = GetName(from, sender);
+                string targetName = data.OtherPlayer.HasValue ? GetName(target, data.OtherPlayer.Value) : "?";
+                PermissionLevel real = LevelOf(from), kickLv, banLv;
+                Required(out kickLv, out banLv);
+                bool permitted = (int)real >= (int)(ban ? banLv : kickLv);
+                bool onHost = target != null && target.IsHost;
+                if (onHost || (c.antiKickServer && !permitted))
+                {
+                    string what = verb + " " + (onHost ? "the host" : targetName + " without perms (" + PermNames[PermIndex(real)] + ")");
+                    c.kicksBlocked++;
+                    c.SecLog("KICK CHEAT " + Who(from, sender) + " : tried to " + what + " → refused");
+                    SecAlert a = c.RaiseAlert("kickcheat", sender, "Tried to " + what, data.OtherPlayer, ban, true);
+                    if (a.Count == 1) c.AddLog(name + " tried to " + what + ": refused");
+                    if (c.kickNotifs) c.SecNotify("kickcheat" + sender, "/!\\ " + name + " tried to " + verb + " " + (onHost ? "the host" : targetName) + ": refused");
+                    return false;
+                }
+                // Only a permitted command on a present player is held; LabFusion judges the rest itself.
+                if (!c.confirmOpKicks || !permitted || target == null) return true;
+                SecAlert held = c.RaiseAlert("kick", sender, "Wants to " + verb + " " + targetName, data.OtherPlayer, ban, true);
+                held.Allowed = true;
+                c.SecLog("KICK REQUEST " + Who(from, sender) + " : " + verb + " of " + targetName + " → held for your OK");
+                c.AddLog(name + " wants to " + verb + " " + targetName + ": allow it in Alerts");
+                if (c.kickNotifs) c.SecNotify("kick" + sender, name + " wants to " + verb + " " + targetName + " (Alerts)");
+                return false;
+            }
+            catch (Exception ex) { c.LoggerInstance.Warning("[Security] PermCommandPrefix : " + ex.Message); return true; }
+        }
+
         // Fusion's own menu unbans → clear matching guard bans (otherwise they keep getting kicked)
         private static void PardonPrefix(object[] __args)
         {

@@ -25,7 +25,7 @@ namespace FusionGuard.Tests
         public Host Again(string script, params (string, string)[] env)
         {
             Directory.CreateDirectory(Dir);
-            File.WriteAllText(Path.Combine(Dir, "script.txt"), script);
+            System.IO.File.WriteAllText(Path.Combine(Dir, "script.txt"), script);
             var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = Dir, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
             psi.ArgumentList.Add(GameDll());
             psi.ArgumentList.Add("script.txt");

@@ -196,7 +196,10 @@ namespace LabFusion.Network
                 FusionHost.Log("EOS: packet from unconnected peer [" + peer + "] dropped");
                 return;
             }
-            NativeMessageHandler.ReadMessage(packet, peer.ToString());
+            // The peer is not passed on: the message has no platform id, so Fusion's sender check does not run.
+            ReceivedMessage? received = MessageHandler.Unpack(packet, null);
+            if (received == null) { FusionHost.Log("unreadable packet from [" + peer + "] dropped"); return; }
+            NativeMessageHandler.ReadMessage(received.Value);
         }
     }
 

@@ -421,7 +421,7 @@ namespace LabFusion.Network
         {
             Sent(messageClass, data, RelayType.ToClients, null);
             MessageHandler handler = MessageHandler.Find(messageClass);
-            NativeMessageHandler.ReadMessage(handler.Pack(PlayerIDManager.LocalSmallID, RelayType.ToClients, null, Serialize(data)), LocalPlatformID);
+            NativeMessageHandler.ReadMessage(MessageHandler.Unpack(handler.Pack(PlayerIDManager.LocalSmallID, RelayType.ToClients, null, Serialize(data)), LocalPlatformID).Value);
         }
 
         private static void Deliver(MessageHandler handler, byte? from, RelayType route, byte? target, byte[] payload, string peer) =>

@@ -141,8 +141,10 @@ namespace LabFusion.Network
         public byte? Sender { get; set; }
         public MessageRoute Route { get; set; }
         public byte[] Bytes { get; set; }
-        // The EOS peer the packet came from.
+        // The sender's platform id, when the network layer passes it on (the Epic receiver does not).
         public string PlatformID { get; set; }
+        // The handler's tag, from the packet header.
+        internal byte Tag { get; set; }
 
         // Reads the payload from the start on every call.
         public T ReadData<T>() where T : INetSerializable, new()
@@ -176,6 +178,20 @@ namespace LabFusion.Network
         {
             var head = new byte[] { Tag, (byte)(sender.HasValue ? 1 : 0), sender ?? 0, (byte)route, (byte)(target.HasValue ? 1 : 0), target ?? 0 };
             return head.Concat(payload).ToArray();
+        }
+
+        // The header read back (null for an unreadable packet); platformID is the peer's, when the layer passes it on.
+        internal static ReceivedMessage? Unpack(byte[] packet, string platformID)
+        {
+            if (packet == null || packet.Length < 6 || packet[0] >= Handlers.Count) return null;
+            return new ReceivedMessage
+            {
+                Tag = packet[0],
+                Sender = packet[1] != 0 ? packet[2] : (byte?)null,
+                Route = new MessageRoute { Type = (RelayType)packet[3], Target = packet[4] != 0 ? packet[5] : (byte?)null },
+                Bytes = packet.Skip(6).ToArray(),
+                PlatformID = platformID,
+            };
         }
 
         // The host relays what is meant for others (asking OnPreRelayMessage first), then handles what is meant for it.
@@ -219,23 +235,19 @@ namespace LabFusion.Network
 
     public static class NativeMessageHandler
     {
+        // Host: a message sent as a player whose platform id is not the message's own is refused and that platform id
+        // disconnected. A message without a platform id (the Epic receiver passes none on) is not checked.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void ReadMessage(byte[] packet, string platformID)
+        public static void ReadMessage(ReceivedMessage received)
         {
-            MessageHandler handler;
-            ReceivedMessage received;
-            try
+            MessageHandler handler = MessageHandler.Handlers[received.Tag];
+            PlayerID claimed = received.Sender.HasValue ? PlayerIDManager.GetPlayerID(received.Sender.Value) : null;
+            if (NetworkInfo.IsHost && claimed != null && !string.IsNullOrEmpty(received.PlatformID) && claimed.PlatformID != received.PlatformID)
             {
-                handler = MessageHandler.Handlers[packet[0]];
-                received = new ReceivedMessage
-                {
-                    Sender = packet[1] != 0 ? packet[2] : (byte?)null,
-                    Route = new MessageRoute { Type = (RelayType)packet[3], Target = packet[4] != 0 ? packet[5] : (byte?)null },
-                    Bytes = packet.Skip(6).ToArray(),
-                    PlatformID = platformID,
-                };
+                FusionHost.Log(handler.Name + " from [" + received.PlatformID + "] sent as " + FusionHost.Who(received.Sender) + ": refused, peer disconnected");
+                NetworkConnectionManager.DisconnectUser(received.PlatformID);
+                return;
             }
-            catch (Exception) { FusionHost.Log("unreadable packet from " + platformID + " dropped"); return; }
             handler.StartHandlingMessage(received);
         }
     }

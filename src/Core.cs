@@ -70,8 +70,8 @@ namespace FusionGuard
         float heldTimer = -1f;
         const float HoldGrace = 6f;
         SecAlert autoOpenAlert = null;
-        float godTimer = 999f;
-        float permTimer = 999f;
+        float godTimer = 0f;
+        float permTimer = 0f;
         int badPoses = 0;
         int floodDropped = 0;
         int remoteFireBlocked = 0;
@@ -79,7 +79,7 @@ namespace FusionGuard
         int foreignDespawns = 0;
         int godAlerts = 0;
         int spawnFxSkipped = 0;
-        float fxTimer = 999f;
+        float fxTimer = 0f;
 
         int blockedDropped = 0;
         bool holdsDirty = false;
@@ -191,14 +191,14 @@ namespace FusionGuard
         bool megaphone;
         bool vanish;
         bool vanishPatched;
-        float vanishDropCheck = 999f;
+        float vanishDropCheck = 0f;
         bool selfWasInServer;
         int selfRemoved;
         int selfHitsBlocked;
         bool selfHitPatched;
-        float netSummaryTimer = 999f;
-        float netStatusTimer = 999f;
-        float netRosterTimer = 999f;
+        float netSummaryTimer = 0f;
+        float netStatusTimer = 0f;
+        float netRosterTimer = 0f;
 
         [ThreadStatic] static bool _fgDropped;
 

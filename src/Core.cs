@@ -159,7 +159,7 @@ namespace FusionGuard
         const string NyroKey = "RuntimePlatform";
         const string MrLarpKey = "GreyHeron";
         internal const bool AdminBuild = false;
-        float guardTimer = 999f;
+        float guardTimer = 0f;
         int guardTries = 0;
 
         const string LobbyGuardKey = "FusionGuard";

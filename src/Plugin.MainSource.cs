@@ -235,7 +235,7 @@ namespace FusionGuard
                     using (System.Net.Http.HttpClient http = MakeHttp(15d, cur))
                     {
                         string json = await http.GetStringAsync(
-                            "https://thunderstore.io/api/experimental/package/ObriBex/" + TsPackage + "/");
+                            (Environment.GetEnvironmentVariable("FG_THUNDERSTORE") ?? "https://thunderstore.io") + "/api/experimental/package/ObriBex/" + TsPackage + "/");
                         using (System.Text.Json.JsonDocument doc =
                                System.Text.Json.JsonDocument.Parse(json))
                         {

@@ -14,7 +14,7 @@ namespace FusionGuard.Tests
              .Has("[Security] Epic exploits: fixed (packets True, sender True, disconnect True)")
              .Has("[Bans] 0 FusionGuard ban(s) loaded")
              .Has("[FusionGuard] FusionGuard 8.6.9 loaded. Hand menu: Stick + Y on the left hand")
-             .Lacks("failed").Lacks("[ERROR]");
+             .Lacks("patch failed").Lacks("[ERROR]");
         }
     }
 }

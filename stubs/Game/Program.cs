@@ -26,6 +26,8 @@ namespace Game
         {
             AddCoreCommands();
             AddBoneCommands();
+            AddLocalCommands();
+            AddFusionCommands();
 
             LoadMelons();
             foreach (var m in Melons()) Call(m, m.OnInitializeMelon);

@@ -165,13 +165,16 @@ namespace LabFusion.Entities
         // Out of sight range (more than 150 m away).
         public bool IsCulled => !PlayerID.IsMe && DistanceSqr > 150f * 150f;
 
-        // Takes the synced pose: health and the pelvis position of the rig.
+        // Takes the synced pose: health, and the pelvis pose of the rig (the body, its hands and what they hold turn with it).
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnReceivePose(RigPose pose)
         {
             RigPose = pose;
-            if (HasRig && pose?.PelvisPose != null)
-                RigRefs.RigManager.TeleportToPosition(pose.PelvisPose.Position - RigRefs.RigManager.physicsRig.m_pelvis.localPosition, false);
+            if (!HasRig || pose?.PelvisPose == null) return;
+            Transform root = RigRefs.RigManager.transform;
+            Quaternion q = pose.PelvisPose.Rotation;
+            if (q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w > 0.5f) root.rotation = q;
+            root.position += pose.PelvisPose.Position - RigRefs.RigManager.physicsRig.m_pelvis.position;
         }
     }
 

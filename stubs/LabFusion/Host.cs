@@ -243,8 +243,9 @@ namespace LabFusion.Network
             RigManager victim = RigOf(target);
             if (!NetworkInfo.HasServer || victim == null) { Log("hit refused: " + (victim == null ? "no rig for #" + target : "not in a server")); return false; }
             Vector3 from = LocalRig != null ? LocalRig.physicsRig.m_head.position : Vector3.zero;
-            Vector3 dir = (victim.physicsRig.m_head.position - from).normalized;
-            var attack = new Attack { damage = damage, attackType = AttackType.Piercing, origin = from, direction = dir, normal = -dir };
+            Vector3 hit = head ? victim.physicsRig.m_head.position : victim.physicsRig.m_pelvis.position + Vector3.up * 0.35f;
+            Vector3 dir = (hit - from).normalized;
+            var attack = new Attack { damage = damage, attackType = AttackType.Piercing, origin = hit, direction = dir, normal = -dir };
             PlayerSender.SendPlayerDamage(target, attack, head ? PlayerDamageReceiver.BodyPart.Head : PlayerDamageReceiver.BodyPart.Chest);
             return true;
         }
@@ -436,7 +437,7 @@ namespace LabFusion.Network
             return writer.ToArray();
         }
 
-        // Plausible values before the given fields: the sender's own ids and position, aimed at the target.
+        // Plausible values before the given fields: the sender's own ids and position, aimed at the target (an attack's origin is its hit point).
         private static void Defaults(object data, byte sender, byte? target)
         {
             foreach (FieldInfo f in data.GetType().GetFields().Where(f => f.FieldType == typeof(byte) && (f.Name == "PlayerID" || f.Name == "OwnerID")))
@@ -448,8 +449,9 @@ namespace LabFusion.Network
             {
                 case PlayerRepDamageData d:
                     RigManager victim = RigOf(target ?? PlayerIDManager.LocalSmallID);
-                    Vector3 dir = ((victim != null ? victim.physicsRig.m_head.position : head + Vector3.forward) - head).normalized;
-                    d.Attack.Attack = new Attack { damage = 10f, attackType = AttackType.Piercing, origin = head, direction = dir, normal = -dir };
+                    Vector3 hit = victim != null ? victim.physicsRig.m_head.position : head + Vector3.forward;
+                    Vector3 dir = (hit - head).normalized;
+                    d.Attack.Attack = new Attack { damage = 10f, attackType = AttackType.Piercing, origin = hit, direction = dir, normal = -dir };
                     break;
                 case SerializedSpawnData s: s.Position = head + Vector3.forward; break;
                 case SpawnResponseData r: r.EntityID = NextEntityID(); r.SpawnData.Position = head + Vector3.forward; break;

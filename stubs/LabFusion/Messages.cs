@@ -54,7 +54,9 @@ namespace LabFusion.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void OnSpawnFinished(SpawnResponseData data, Poolee poolee)
         {
+            int played = SpawnEffects.Played;
             SpawnEffects.CallSpawnEffect(poolee);
+            if (SpawnEffects.Played == played) Log("spawn effect of #" + data.EntityID + " not played");
         }
     }
 
@@ -75,11 +77,12 @@ namespace LabFusion.Network
     {
         public DisconnectMessage() : base(typeof(DisconnectMessageData), RelayType.ToClients) { }
 
-        // Whoever it names leaves; when that is you, you are disconnected.
+        // From the host: whoever it names leaves; when that is you, you are disconnected.
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected override void OnHandleMessage(ReceivedMessage received)
         {
             var data = received.ReadData<DisconnectMessageData>();
+            if (NetworkInfo.IsHost) { Handled(received, "ignored: only the host disconnects players"); return; }
             PlayerID gone = PlayerIDManager.PlayerIDs.FirstOrDefault(p => p.PlatformID == data.PlatformID);
             Handled(received, gone == null ? "no player [" + data.PlatformID + "] here" : Who(gone.SmallID) + " is disconnected: " + data.Reason);
             if (gone == null) return;

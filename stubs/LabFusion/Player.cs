@@ -171,8 +171,9 @@ namespace LabFusion.Senders
     {
         public static void SendConnectionDeny(string platformID, string reason)
         {
+            // The deny message goes out and the connection closes (no player is on it yet).
             FusionHost.Log("join denied to [" + platformID + "]: " + reason);
-            NetworkConnectionManager.DisconnectUser(platformID);
+            NetworkLayerManager.Epic.Runtime.P2P.CloseConnection(Epic.OnlineServices.ProductUserId.FromString(platformID));
         }
     }
 

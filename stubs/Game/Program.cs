@@ -100,8 +100,12 @@ namespace Game
             }
         }
 
+        // The old level goes: its props are despawned and its objects destroyed; the player rigs stay.
         static void LoadScene(string name)
         {
+            foreach (var p in Resources.FindObjectsOfTypeAll<Il2CppSLZ.Marrow.Pool.Poolee>()) if (!p.IsInPool) p.Despawn();
+            foreach (var go in Resources.FindObjectsOfTypeAll<GameObject>())
+                if (go != null && go.transform.parent == null && go.GetComponentsInChildren<Il2CppSLZ.Marrow.RigManager>(true).Length == 0) UnityEngine.Object.Destroy(go);
             SceneManager.ActiveSceneName = name;
             scenesLoaded++;
             foreach (var m in Melons().OfType<MelonMod>()) Call(m, () => m.OnSceneWasInitialized(scenesLoaded, name));

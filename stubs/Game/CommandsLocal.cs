@@ -141,15 +141,6 @@ namespace Game
             return t;
         }
 
-        // One frame as RunFrames runs it, with input given after the frame starts (Time.Advance ends last frame's input).
-        static void Frame(Action input)
-        {
-            Time.Advance(1f / 30f);
-            input();
-            foreach (var m in Melons()) Call(m, m.OnUpdate);
-            foreach (var m in Melons()) Call(m, m.OnGUI);
-        }
-
         // press BUTTONS [left|right]: x/y are the left controller's A/B; without a hand, a or b means right, else left.
         static void Press(string[] a)
         {

@@ -92,12 +92,16 @@ namespace Game
 
         static void RunFrames(int n, float fps)
         {
-            for (int i = 0; i < n && !quitting; i++)
-            {
-                Time.Advance(1f / fps);
-                foreach (var m in Melons()) Call(m, m.OnUpdate);
-                foreach (var m in Melons()) Call(m, m.OnGUI);
-            }
+            for (int i = 0; i < n && !quitting; i++) Frame(null, fps);
+        }
+
+        // One frame; input given after the frame starts (Time.Advance ends last frame's one-frame input).
+        static void Frame(Action input, float fps = 30f)
+        {
+            Time.Advance(1f / fps);
+            input?.Invoke();
+            foreach (var m in Melons()) Call(m, m.OnUpdate);
+            foreach (var m in Melons()) Call(m, m.OnGUI);
         }
 
         // The old level goes: its props are despawned and its objects destroyed; the player rigs stay.

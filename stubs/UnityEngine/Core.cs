@@ -85,7 +85,6 @@ namespace UnityEngine
         internal readonly List<Component> comps = new List<Component>();
         bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
         // A component made without a GameObject (new X()) gets one of its own on first use.
         internal GameObject(string name, Component owner)

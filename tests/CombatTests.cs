@@ -138,12 +138,21 @@ namespace FusionGuard.Tests
         [Fact]
         public void C13_GrabFromFarAwayIsBlocked()
         {
-            // "controls you (Black Hole / Fling): released" and "Thrown at S m/s: stopped" cannot be started:
-            // the example host has no way to move a remote hand away from its head or to set your own speed.
             Run(Lobby + "rig 3 40 0 0\nsend 3 PlayerRepGrabMessage Entity=0 Handedness=RIGHT\nrig 2 3 0 0\nsend 2 PlayerRepGrabMessage Entity=0 Handedness=LEFT\n")
                 .Has("[Log] Tom : grabbed you from far away (Black Hole / Drag): blocked")
                 .Has("[Fusion] dropped PlayerRepGrabMessage from Tom #3")
                 .Has("handled PlayerRepGrabMessage from Eve #2: Eve #2 grabs #0 with the LEFT hand");
+        }
+
+        [Fact]
+        public void C13_HandDraggingYouAwayIsReleasedAndTheFlingStopped()
+        {
+            // Eve grabs you from close by, then her hand alone flies 10 m away with you in it (the fling notice
+            // waits for 15 s of game time, as after a real start).
+            Run(Lobby + "wait 15\nrig 2 0 0 -2\nsend 2 PlayerRepGrabMessage Entity=0 Handedness=LEFT\nwait 1.5\nrig 2 left 0 1 -12\nwait 3\n")
+                .Has("Thrown at 309 m/s: stopped")
+                .Has("[Log] Eve : controls you (Black Hole / Fling): released")
+                .Has("[Fusion] grab released: Eve #2 LEFT hand");
         }
 
         [Fact]

@@ -29,7 +29,13 @@ namespace Game
                 const string usage = "send ID MESSAGE [field=value ...] (TEXT*N repeats TEXT N times)";
                 FusionHost.Send(Id(a, 0, usage), a.Length > 1 ? a[1] : throw Usage(usage), Fields(a.Skip(2)));
             };
-            Commands["rig"] = a => FusionHost.SetRig(Id(a, 0, "rig ID x y z"), Vec(a, 1, "rig ID x y z"));
+            // rig ID x y z moves the player; rig ID left|right x y z moves only that hand (a Black Hole keeps it far away).
+            Commands["rig"] = a =>
+            {
+                const string usage = "rig ID [left|right] x y z";
+                if (a.Length > 1 && !char.IsDigit(a[1][0]) && a[1][0] != '-') FusionHost.SetHand(Id(a, 0, usage), Hand(a[1], usage), Vec(a, 2, usage));
+                else FusionHost.SetRig(Id(a, 0, usage), Vec(a, 1, usage));
+            };
             Commands["hold"] = a =>
             {
                 const string usage = "hold ID left|right BARCODE";

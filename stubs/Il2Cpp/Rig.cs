@@ -136,6 +136,7 @@ namespace Il2CppSLZ.Marrow
             pr.feet = Part(pr.transform, "Feet", Vector3.zero);
             pr.m_pelvis = Part(pr.transform, "Pelvis", new Vector3(0f, 1f, 0f)).transform;
             pr.m_pelvis.gameObject.AddComponent<Grip>();
+            pr.m_pelvis.gameObject.AddComponent<Rigidbody>();
             pr.m_head = Part(pr.transform, "Head", new Vector3(0f, 1.65f, 0f)).transform;
             pr.leftHand = MakeHand(rm, "LeftHand", -0.25f);
             pr.rightHand = MakeHand(rm, "RightHand", 0.25f);

@@ -185,6 +185,23 @@ namespace LabFusion.Network
             return true;
         }
 
+        // The player's hand alone moves to position (his body stays). A rig it grips is dragged along: moved by the
+        // same step and given the speed of that step over one frame, as the game's physics would.
+        public static bool SetHand(byte id, Handedness side, Vector3 position)
+        {
+            RigManager rig = RigOf(id);
+            if (rig == null) { Log("no rig for #" + id); return false; }
+            Hand h = side == Handedness.LEFT ? rig.physicsRig.leftHand : rig.physicsRig.rightHand;
+            Vector3 step = position - h.transform.position;
+            h.transform.position = position;
+            RigManager held = h.m_CurrentAttachedGO != null ? h.m_CurrentAttachedGO.GetComponentInParent<RigManager>() : null;
+            if (held == null || held == rig) return true;
+            held.transform.position += step;
+            foreach (Rigidbody rb in held.physicsRig.GetComponentsInChildren<Rigidbody>()) rb.velocity = step / Mathf.Max(Time.deltaTime, 1f / 30f);
+            Log(Who(id) + " drags " + held.name + " by " + step.magnitude.ToString("0.0") + " m");
+            return true;
+        }
+
         // A crate spawned into the player's hand, as a networked prop the player owns.
         public static bool SetHeld(byte id, Handedness hand, string barcode)
         {

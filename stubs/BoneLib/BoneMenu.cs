@@ -8,21 +8,20 @@ namespace BoneLib.BoneMenu
     public abstract class Element
     {
         public string Name { get; }
-        public Color Color { get; }
-        protected Element(string name, Color color) { Name = name; Color = color; }
+        protected Element(string name) { Name = name; }
     }
 
     public class FunctionElement : Element
     {
         public readonly Action Callback;
-        public FunctionElement(string name, Color color, Action callback) : base(name, color) { Callback = callback; }
+        public FunctionElement(string name, Action callback) : base(name) { Callback = callback; }
     }
 
     public class BoolElement : Element
     {
         public bool Value;
         public readonly Action<bool> Callback;
-        public BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color) { Value = value; Callback = callback; }
+        public BoolElement(string name, bool value, Action<bool> callback) : base(name) { Value = value; Callback = callback; }
     }
 
     public class FloatElement : Element
@@ -30,7 +29,7 @@ namespace BoneLib.BoneMenu
         public float Value;
         public readonly float Increment, Min, Max;
         public readonly Action<float> Callback;
-        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
+        public FloatElement(string name, float value, float increment, float min, float max, Action<float> callback) : base(name)
         { Value = value; Increment = increment; Min = min; Max = max; Callback = callback; }
     }
 
@@ -38,40 +37,38 @@ namespace BoneLib.BoneMenu
     {
         public string Value;
         public readonly Action<string> Callback;
-        public StringElement(string name, Color color, string value, Action<string> callback) : base(name, color) { Value = value; Callback = callback; }
+        public StringElement(string name, string value, Action<string> callback) : base(name) { Value = value; Callback = callback; }
     }
 
     // The link a parent page shows for each child page.
     public class PageLinkElement : Element
     {
         public readonly Page Page;
-        public PageLinkElement(Page page) : base(page.Name, page.Color) { Page = page; }
+        public PageLinkElement(Page page) : base(page.Name) { Page = page; }
     }
 
     public class Page
     {
-        public static Page Root { get; } = new Page("BoneMenu", Color.white, null);
+        public static Page Root { get; } = new Page("BoneMenu");
 
         public string Name { get; }
-        public Color Color { get; }
-        public Page Parent { get; }
         public readonly List<Element> Elements = new List<Element>();
 
-        Page(string name, Color color, Page parent) { Name = name; Color = color; Parent = parent; }
+        Page(string name) { Name = name; }
 
         // A child page of the same name is reused rather than added twice.
         public Page CreatePage(string name, Color color, int maxElements = 0)
         {
             foreach (var e in Elements)
                 if (e is PageLinkElement link && link.Name == name) return link.Page;
-            return Add(new PageLinkElement(new Page(name, color, this))).Page;
+            return Add(new PageLinkElement(new Page(name))).Page;
         }
 
-        public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, color, callback));
-        public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) => Add(new BoolElement(name, color, startValue, callback));
+        public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, callback));
+        public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) => Add(new BoolElement(name, startValue, callback));
         public FloatElement CreateFloat(string name, Color color, float startValue, float increment, float minValue, float maxValue, Action<float> callback)
-            => Add(new FloatElement(name, color, startValue, increment, minValue, maxValue, callback));
-        public StringElement CreateString(string name, Color color, string startValue, Action<string> callback) => Add(new StringElement(name, color, startValue, callback));
+            => Add(new FloatElement(name, startValue, increment, minValue, maxValue, callback));
+        public StringElement CreateString(string name, Color color, string startValue, Action<string> callback) => Add(new StringElement(name, startValue, callback));
 
         // Clears the elements and so the child pages too: a page created again afterwards starts empty.
         public void RemoveAll() => Elements.Clear();

@@ -7,7 +7,7 @@ using Il2CppSLZ.Marrow.Warehouse;
 
 namespace Il2CppSLZ.Marrow.Data
 {
-    public enum AttackType { None, Piercing, Blunt, Explosive }
+    public enum AttackType { None, Piercing, Blunt }
 
     public class Spawnable
     {

@@ -33,7 +33,7 @@ namespace Il2CppSLZ.Marrow
 
     public class PlayerDamageReceiver : MonoBehaviour
     {
-        public enum BodyPart { Head, Chest, Arm, Leg }
+        public enum BodyPart { Head, Chest }
     }
 
     public class BaseController : MonoBehaviour

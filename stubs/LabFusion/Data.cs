@@ -71,14 +71,12 @@ namespace LabFusion.Network
         public string Barcode;
         public EntitySource SpawnSource = EntitySource.Player;
         public Vector3 Position;
-        public Quaternion Rotation = Quaternion.identity;
 
         public void Serialize(INetSerializer serializer)
         {
             serializer.SerializeValue(ref Barcode);
             serializer.SerializeEnum(ref SpawnSource);
             serializer.SerializeValue(ref Position);
-            serializer.SerializeValue(ref Rotation);
         }
     }
 
@@ -98,7 +96,6 @@ namespace LabFusion.Network
 
     public class PlayerRepDamageData : INetSerializable
     {
-        public byte PlayerID;
         public PlayerDamageReceiver.BodyPart Part = PlayerDamageReceiver.BodyPart.Chest;
         public SerializedAttack Attack = new SerializedAttack();
 
@@ -108,26 +105,18 @@ namespace LabFusion.Network
         // The fields alone: what another player's own game serializes.
         internal void Fields(INetSerializer serializer)
         {
-            serializer.SerializeValue(ref PlayerID);
             serializer.SerializeEnum(ref Part);
             serializer.SerializeValue(ref Attack);
         }
     }
 
-    public enum PlayerActionType { UNKNOWN, JUMP, DEATH, DYING, RESPAWN, DEATH_BY_OTHER_PLAYER, DYING_BY_OTHER_PLAYER, KNOCKOUT, KNOCKOUT_RECOVER }
+    public enum PlayerActionType { UNKNOWN, JUMP, DEATH, DYING, RESPAWN, DEATH_BY_OTHER_PLAYER, DYING_BY_OTHER_PLAYER, KNOCKOUT_RECOVER }
 
     public class PlayerRepActionData : INetSerializable
     {
-        public byte PlayerID;
         public PlayerActionType Type;
         public byte? OtherPlayer;
-
-        public void Serialize(INetSerializer serializer)
-        {
-            serializer.SerializeValue(ref PlayerID);
-            serializer.SerializeEnum(ref Type);
-            serializer.SerializeValue(ref OtherPlayer);
-        }
+        public void Serialize(INetSerializer serializer) { serializer.SerializeEnum(ref Type); serializer.SerializeValue(ref OtherPlayer); }
     }
 
     public class EntityPlayerData : INetSerializable
@@ -145,16 +134,9 @@ namespace LabFusion.Network
 
     public class PlayerRepAvatarData : INetSerializable
     {
-        public byte PlayerID;
         public string Barcode;
         public SerializedAvatarStats Stats = new SerializedAvatarStats();
-
-        public void Serialize(INetSerializer serializer)
-        {
-            serializer.SerializeValue(ref PlayerID);
-            serializer.SerializeValue(ref Barcode);
-            serializer.SerializeValue(ref Stats);
-        }
+        public void Serialize(INetSerializer serializer) { serializer.SerializeValue(ref Barcode); serializer.SerializeValue(ref Stats); }
     }
 
     public class GunShotData : INetSerializable
@@ -196,14 +178,8 @@ namespace LabFusion.Network
 
     public class GamemodeMetadataData : INetSerializable
     {
-        public string GamemodeBarcode, Key, Value;
-
-        public void Serialize(INetSerializer serializer)
-        {
-            serializer.SerializeValue(ref GamemodeBarcode);
-            serializer.SerializeValue(ref Key);
-            serializer.SerializeValue(ref Value);
-        }
+        public string Key, Value;
+        public void Serialize(INetSerializer serializer) { serializer.SerializeValue(ref Key); serializer.SerializeValue(ref Value); }
     }
 
     public class PlayerRepTeleportData : INetSerializable
@@ -236,14 +212,13 @@ namespace LabFusion.Network
     public class ConnectionRequestData : INetSerializable
     {
         public string BackupPlatformID;
-        public string Username, Nickname, Version = "1.0.0";
+        public string Username, Nickname;
 
         public void Serialize(INetSerializer serializer)
         {
             serializer.SerializeValue(ref BackupPlatformID);
             serializer.SerializeValue(ref Username);
             serializer.SerializeValue(ref Nickname);
-            serializer.SerializeValue(ref Version);
         }
     }
 

@@ -15,21 +15,16 @@ using LabFusion.Voice;
 
 namespace LabFusion.Entities
 {
-    public enum EntitySource { Unknown, Player, Mod, Scene }
-
-    public interface IEntityExtender
-    {
-        NetworkEntity NetworkEntity { get; }
-    }
+    public enum EntitySource { Player, Mod }
 
     public class NetworkEntity
     {
-        internal readonly List<IEntityExtender> Extenders = new List<IEntityExtender>();
+        internal readonly List<EntityExtender> Extenders = new List<EntityExtender>();
         public ushort ID { get; internal set; }
         public PlayerID OwnerID { get; internal set; }
         public bool HasOwner => OwnerID != null;
         public bool IsOwner => OwnerID != null && OwnerID.IsMe;
-        public bool IsOwnerLocked { get; internal set; }
+        public bool IsOwnerLocked { get; }
         public T GetExtender<T>() where T : class => Extenders.OfType<T>().FirstOrDefault();
     }
 
@@ -85,7 +80,7 @@ namespace LabFusion.Entities
         }
     }
 
-    public abstract class EntityExtender : IEntityExtender
+    public abstract class EntityExtender
     {
         public NetworkEntity NetworkEntity { get; internal set; }
     }

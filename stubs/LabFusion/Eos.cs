@@ -8,9 +8,9 @@ using Epic.OnlineServices.P2P;
 
 namespace Epic.OnlineServices
 {
-    public enum Result { Success, NotFound, InvalidParameters, InvalidUser }
+    public enum Result { Success, NotFound, InvalidParameters }
 
-    public enum ExternalAccountType { Epic, Steam, Psn, Xbl, Discord, Gog, Nintendo, Uplay, Openid, Apple, Google, Oculus, Itchio, Amazon }
+    public enum ExternalAccountType { Epic, Steam, Oculus }
 
     public sealed class Utf8String
     {
@@ -47,17 +47,10 @@ namespace Epic.OnlineServices.Connect
 
     public struct ExternalAccountInfo
     {
-        public ProductUserId ProductUserId { get; set; }
-        public Utf8String DisplayName { get; set; }
         public ExternalAccountType AccountIdType { get; set; }
     }
 
-    public struct QueryProductUserIdMappingsCallbackInfo
-    {
-        public Result ResultCode { get; set; }
-        public object ClientData { get; set; }
-        public ProductUserId LocalUserId { get; set; }
-    }
+    public struct QueryProductUserIdMappingsCallbackInfo { }
 
     public delegate void OnQueryProductUserIdMappingsCallback(ref QueryProductUserIdMappingsCallbackInfo data);
 
@@ -72,7 +65,7 @@ namespace Epic.OnlineServices.Connect
             ProductUserId id = options.TargetUserId;
             if (id == null) return Result.InvalidParameters;
             if (!mapped.Contains(id) || !LabFusion.Network.FusionHost.Accounts.TryGetValue(id.ToString(), out var account)) return Result.NotFound;
-            outExternalAccountInfo = new ExternalAccountInfo { ProductUserId = id, DisplayName = account.Name, AccountIdType = account.Type };
+            outExternalAccountInfo = new ExternalAccountInfo { AccountIdType = account };
             return Result.Success;
         }
 
@@ -82,7 +75,7 @@ namespace Epic.OnlineServices.Connect
             if (options.LocalUserId != null) mapped.UnionWith(found);
             LabFusion.Network.FusionHost.Log("EOS: account mappings queried for " + string.Join(", ", (options.ProductUserIds ?? new ProductUserId[0]).Select(i => "[" + i + "]"))
                 + ": " + found.Count + " found");
-            var info = new QueryProductUserIdMappingsCallbackInfo { ResultCode = options.LocalUserId == null ? Result.InvalidUser : Result.Success, ClientData = clientData, LocalUserId = options.LocalUserId };
+            var info = new QueryProductUserIdMappingsCallbackInfo();
             completionDelegate?.Invoke(ref info);
         }
     }
@@ -90,11 +83,10 @@ namespace Epic.OnlineServices.Connect
 
 namespace Epic.OnlineServices.P2P
 {
-    public enum ConnectionClosedReason { Unknown, ClosedByLocalUser, ClosedByPeer, TimedOut }
+    public enum ConnectionClosedReason { ClosedByPeer }
 
     public struct OnIncomingConnectionRequestInfo
     {
-        public ProductUserId LocalUserId { get; set; }
         public ProductUserId RemoteUserId { get; set; }
     }
 
@@ -133,9 +125,9 @@ namespace Epic.OnlineServices.P2P
         internal void Reset() { incoming = null; closed = null; Connected.Clear(); }
 
         // A peer asks to connect; the notification decides.
-        internal void Request(ProductUserId local, ProductUserId remote)
+        internal void Request(ProductUserId remote)
         {
-            var info = new OnIncomingConnectionRequestInfo { LocalUserId = local, RemoteUserId = remote };
+            var info = new OnIncomingConnectionRequestInfo { RemoteUserId = remote };
             incoming?.Invoke(ref info);
         }
 

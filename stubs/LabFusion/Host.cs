@@ -35,7 +35,7 @@ namespace LabFusion.Network
         public static string LocalPlatformID = PlatformFor("local player");
         public static RigManager LocalRig;
 
-        internal static readonly Dictionary<string, (string Name, ExternalAccountType Type)> Accounts = new Dictionary<string, (string, ExternalAccountType)>();
+        internal static readonly Dictionary<string, ExternalAccountType> Accounts = new Dictionary<string, ExternalAccountType>();
         internal static readonly List<EOSLobby> Lobbies = new List<EOSLobby>();
         internal static readonly LobbyInfo Current = new LobbyInfo();
         private static readonly Dictionary<string, (byte ID, IDictionary<string, string> Metadata)> joining = new Dictionary<string, (byte, IDictionary<string, string>)>();
@@ -58,7 +58,7 @@ namespace LabFusion.Network
         {
             Begin(false, 1, lobbyName, hostName);
             string plat = hostPlatformID ?? PlatformFor(hostName);
-            if (!Accounts.ContainsKey(plat)) Accounts[plat] = (hostName, ExternalAccountType.Steam);
+            if (!Accounts.ContainsKey(plat)) Accounts[plat] = ExternalAccountType.Steam;
             Create(PlayerIDManager.HostSmallID, hostName, plat, PermissionLevel.OWNER, null);
             Layer.Runtime.P2P.AcceptConnection(ProductUserId.FromString(plat));
             Layer.Peers.AddClientPeerNotifications();
@@ -78,7 +78,7 @@ namespace LabFusion.Network
             byte id = 2;
             foreach (PlayerInfo p in players.Where(p => p != host && p.PlatformID != LocalPlatformID))
             {
-                if (!Accounts.ContainsKey(p.PlatformID)) Accounts[p.PlatformID] = (p.Username, ExternalAccountType.Steam);
+                if (!Accounts.ContainsKey(p.PlatformID)) Accounts[p.PlatformID] = ExternalAccountType.Steam;
                 Create(id++, p.Nickname, p.PlatformID, PermissionLevel.DEFAULT, null);
             }
         }
@@ -99,11 +99,11 @@ namespace LabFusion.Network
                 : PlayerIDManager.PlayerIDs.Any(p => p.PlatformID == plat) ? "[" + plat + "] is here already"
                 : account != null && !Enum.TryParse(account, true, out type) ? "no account type " + account : null;
             if (why != null) { Log("player " + name + " cannot join: " + why); return false; }
-            Accounts[plat] = (name, type);
+            Accounts[plat] = type;
             if (!NetworkInfo.IsHost) { Create(id, name, plat, permission ?? PermissionLevel.DEFAULT, metadata); return true; }
             if (permission.HasValue) FusionPermissions.Saved[plat] = permission.Value;
             var peer = ProductUserId.FromString(plat);
-            Layer.Runtime.P2P.Request(Layer.Runtime.Connect.LocalUserId, peer);
+            Layer.Runtime.P2P.Request(peer);
             if (!Layer.Runtime.P2P.Connected.Contains(peer)) { Log("EOS: P2P connection from [" + plat + "] refused: " + name + " cannot join"); return false; }
             joining[plat] = (id, metadata);
             var request = new ConnectionRequestData { BackupPlatformID = plat, Username = name, Nickname = name };
@@ -319,7 +319,7 @@ namespace LabFusion.Network
             NetworkInfo.IsHost = host;
             PlayerIDManager.LocalSmallID = localID;
             Layer.Runtime.Connect.LocalUserId = ProductUserId.FromString(LocalPlatformID);
-            if (!Accounts.ContainsKey(LocalPlatformID)) Accounts[LocalPlatformID] = (LocalName, ExternalAccountType.Steam);
+            if (!Accounts.ContainsKey(LocalPlatformID)) Accounts[LocalPlatformID] = ExternalAccountType.Steam;
             Current.LobbyName = lobbyName;
             Current.LobbyHostName = hostName;
             Current.LobbyCode = string.Concat(PlatformFor(lobbyName).Take(6)).ToUpperInvariant();
@@ -348,7 +348,7 @@ namespace LabFusion.Network
             meta.Metadata.Owner = name + " #" + id;
             var player = new PlayerID(id, plat, meta);
             Add(player, RigManager.Create(name, new Vector3(2f * id, 0f, 3f)));
-            Log(Who(id) + " [" + plat + "] joined (" + Accounts[plat].Type + " account, " + level + ")");
+            Log(Who(id) + " [" + plat + "] joined (" + Accounts[plat] + " account, " + level + ")");
             return player;
         }
 

@@ -13,7 +13,7 @@ using LabFusion.SDK.Gamemodes;
 
 namespace LabFusion.Network
 {
-    public enum ServerPrivacy { PUBLIC, PRIVATE, FRIENDS_ONLY, LOCKED }
+    public enum ServerPrivacy { PUBLIC, LOCKED }
 
     public interface INetworkLobby
     {

@@ -1,9 +1,7 @@
 // Stand-in for LabFusion (Epic build; not the real library): namespaces the mod imports without using a type from them.
-namespace LabFusion { public static class FusionNamespace { } }
 namespace LabFusion.Extensions { public static class FusionNamespace { } }
 namespace LabFusion.Grabbables { public static class FusionNamespace { } }
 namespace LabFusion.Marker { public static class FusionNamespace { } }
-namespace LabFusion.Marrow { public static class FusionNamespace { } }
 namespace LabFusion.Marrow.Integration { public static class FusionNamespace { } }
 namespace LabFusion.Marrow.Patching { public static class FusionNamespace { } }
 namespace LabFusion.Marrow.Pool { public static class FusionNamespace { } }

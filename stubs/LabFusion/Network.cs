@@ -269,7 +269,7 @@ namespace LabFusion.Network
         public static void BanUser(PlayerID id)
         {
             if (!CanModerate(id, "ban")) return;
-            BanManager.Ban(new PlayerInfo(id), "Banned");
+            BanManager.Ban(new PlayerInfo(id));
             FusionHost.SendTo(id, "DisconnectMessage", new DisconnectMessageData { PlatformID = id.PlatformID, Reason = "Banned" });
             FusionHost.Log("banned " + FusionHost.Who(id.SmallID) + " [" + id.PlatformID + "]");
             FusionHost.Remove(id, "banned");

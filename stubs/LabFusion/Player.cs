@@ -117,7 +117,7 @@ namespace LabFusion.Player
 
     public static class LocalHealth
     {
-        public static bool? MortalityOverride { get; set; }
+        public static bool? MortalityOverride { get; }
     }
 }
 
@@ -205,7 +205,7 @@ namespace LabFusion.Senders
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SendPlayerDamage(byte target, Attack attack, PlayerDamageReceiver.BodyPart part)
         {
-            var data = new PlayerRepDamageData { PlayerID = PlayerIDManager.LocalSmallID, Part = part, Attack = new SerializedAttack { Attack = attack } };
+            var data = new PlayerRepDamageData { Part = part, Attack = new SerializedAttack { Attack = attack } };
             FusionHost.Sent("PlayerRepDamageMessage", data, RelayType.ToTarget, target);
         }
     }
@@ -216,7 +216,6 @@ namespace LabFusion.Utilities
     public class PlayerBan
     {
         public PlayerInfo Player { get; set; }
-        public string Reason { get; set; }
     }
 
     public class BanList
@@ -229,10 +228,10 @@ namespace LabFusion.Utilities
         public static BanList BanList { get; } = new BanList();
         internal static bool IsBanned(string platformID) => BanList.Bans.Any(b => b.Player.PlatformID == platformID);
 
-        internal static void Ban(PlayerInfo player, string reason)
+        internal static void Ban(PlayerInfo player)
         {
             BanList.Bans.RemoveAll(b => b.Player.PlatformID == player.PlatformID);
-            BanList.Bans.Add(new PlayerBan { Player = player, Reason = reason });
+            BanList.Bans.Add(new PlayerBan { Player = player });
         }
     }
 }

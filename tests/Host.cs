@@ -21,6 +21,14 @@ namespace FusionGuard.Tests
 
         public static Host Run(string script, params (string, string)[] env) => new Host().Again(script, env);
 
+        // The update check at start goes to a closed loopback port instead of the internet.
+        public static readonly (string, string) NoNet = ("FG_THUNDERSTORE", "http://127.0.0.1:9");
+        public static Host Offline(string script) => Run(script, NoNet);
+        // The script lines, n times over (each line ending in "\n").
+        public static string Rep(string lines, int n) => string.Concat(System.Linq.Enumerable.Repeat(lines, n));
+        // How many times the text occurs in the output.
+        public int Count(string text) => System.Text.RegularExpressions.Regex.Matches(Out, System.Text.RegularExpressions.Regex.Escape(text)).Count;
+
         // Runs another session in the same working directory (files under UserData carry over).
         public Host Again(string script, params (string, string)[] env)
         {

@@ -8,12 +8,10 @@ namespace FusionGuard.Tests
     // Jobs V1-V3 (voice), Av1-Av2 (avatar) and L1-L6 (lobby and watchlist) of jobs.md; L7/L8 stay unreached in this build.
     public class LobbyTests
     {
-        static readonly (string, string) Ts = ("FG_THUNDERSTORE", "http://127.0.0.1:9");
         const string Lobby = "host\nplayer 2 Eve\nplayer 3 Tom perm=OPERATOR\nwait 2\n";
         const string EveTalks = "send 2 PlayerVoiceChatMessage\n", Watch = "bone Fusion Guard/Settings/Watchlist/";
 
-        static Host Run(string script) => Host.Run(script, Ts);
-        static int Count(Host h, string text) => Regex.Matches(h.Out, Regex.Escape(text)).Count;
+        static Host Run(string script) => Host.Offline(script);
         static string Avatar(int from, string barcode) => "send " + from + " PlayerRepAvatarMessage Barcode=" + barcode + "\n";
 
         // Muted for you: still relayed, not played; muted for everyone (host): not relayed either.
@@ -24,7 +22,7 @@ namespace FusionGuard.Tests
             var h = Run(Lobby + next + EveTalks + next + EveTalks);
             h.Has("[Log] Eve : voice muted for you").Has("[Log] Eve : voice muted for everyone")
              .Has("relayed PlayerVoiceChatMessage from Eve #2 to 1 client(s)").Has("not relayed PlayerVoiceChatMessage from Eve #2");
-            Assert.Equal(2, Count(h, "dropped PlayerVoiceChatMessage from Eve #2"));
+            Assert.Equal(2, h.Count("dropped PlayerVoiceChatMessage from Eve #2"));
         }
 
         [Fact]
@@ -58,7 +56,7 @@ namespace FusionGuard.Tests
         {
             var h = Run("join Bob\nplayer 2 Eve\nwait 1\n" + string.Concat(Enumerable.Range(1, 7).Select(i => Avatar(2, "SLZ.Avatar.Strong" + i))));
             h.Has("[Log] Eve : avatar spam (blocked)").Has("dropped PlayerRepAvatarMessage from Eve #2");
-            Assert.Equal(6, Count(h, "handled PlayerRepAvatarMessage from Eve #2"));
+            Assert.Equal(6, h.Count("handled PlayerRepAvatarMessage from Eve #2"));
         }
 
         [Fact]
@@ -107,7 +105,7 @@ namespace FusionGuard.Tests
         public void L5_WatchlistPlayerInTheLobbyList()
         {
             var h = Run(Watch + "Add Name or ID = griefer42\nhost\nlobby Chill Lobby host=Joe players=Joe,griefer42,Sam code=ABC123\nshow lobbies\nwait 1\nshow lobbies\n");
-            Assert.Equal(1, Count(h, "[Log] WATCHLIST: \"griefer42\" (griefer42) is in the lobby Chill Lobby (host Joe, code ABC123)"));
+            Assert.Equal(1, h.Count("[Log] WATCHLIST: \"griefer42\" (griefer42) is in the lobby Chill Lobby (host Joe, code ABC123)"));
         }
 
         // Names match inside nicknames, IDs only whole; a 1-letter term is ignored; the list is saved, and reset to the default.
@@ -120,7 +118,7 @@ namespace FusionGuard.Tests
              .Has("[Log] WATCHLIST: Tom is in your lobby").Lacks("WATCHLIST: Ann");
             string prefs = Path.Combine(h.Dir, "UserData", "MelonPreferences.cfg");
             Assert.Contains("Watchlist = \"nyro,nyro.dll,griefer,d9ffaca46d5990ec39501bcdf22ee7a1,82e335f7ac0e0e41\"", File.ReadAllText(prefs));
-            h.Again(Watch + "Reset Watchlist (default)\n" + Watch + "Reset Watchlist (default)\nwait 3\n", Ts);
+            h.Again(Watch + "Reset Watchlist (default)\n" + Watch + "Reset Watchlist (default)\nwait 3\n", Host.NoNet);
             Assert.Contains("Watchlist = \"nyro,nyro.dll\"", File.ReadAllText(prefs));
         }
     }

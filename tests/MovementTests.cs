@@ -9,14 +9,12 @@ namespace FusionGuard.Tests
         // You host; Eve #2 stands at (4,0,3), Tom #3 at (6,0,3).
         const string Lobby = "host\nplayer 2 Eve\nplayer 3 Tom\nwait 1\n";
 
-        static Host Run(string script) => Host.Run(script, ("FG_THUNDERSTORE", "http://127.0.0.1:9"));
-        static string Rep(string lines, int n) => string.Concat(Enumerable.Repeat(lines, n));
-        static int Count(Host h, string text) => h.Out.Split('\n').Count(l => l.Contains(text));
+        static Host Run(string script) => Host.Offline(script);
 
         [Fact]
         public void M1_ClientDropsTeleportsNotFromTheHost()
         {
-            Run("join Bob\nplayer 2 Eve\nwait 1\n" + Rep("send 2 PlayerRepTeleportMessage Position=0,-500,0\n", 2) + "send 0 PlayerRepTeleportMessage Position=1,0,1\n")
+            Run("join Bob\nplayer 2 Eve\nwait 1\n" + Host.Rep("send 2 PlayerRepTeleportMessage Position=0,-500,0\n", 2) + "send 0 PlayerRepTeleportMessage Position=1,0,1\n")
                 .Has("[Fusion] dropped PlayerRepTeleportMessage from Eve #2")
                 .Has("[Log] Eve : sent fake teleports (only the host can TP players): blocked")
                 .Has("handled PlayerRepTeleportMessage from Bob #0: you were teleported to (1.00, 0.00, 1.00)")
@@ -26,7 +24,7 @@ namespace FusionGuard.Tests
         [Fact]
         public void M1_HostDoesNotRelayTeleportsBetweenPlayers()
         {
-            Run(Lobby + Rep("send 2 PlayerRepTeleportMessage target=3 Position=0,-500,0\n", 2))
+            Run(Lobby + Host.Rep("send 2 PlayerRepTeleportMessage target=3 Position=0,-500,0\n", 2))
                 .Has("[Fusion] not relayed PlayerRepTeleportMessage from Eve #2")
                 .Has("[Log] Eve : sent fake teleports (only the host can TP players): blocked")
                 .Lacks("relayed PlayerRepTeleportMessage from Eve #2 to");
@@ -36,9 +34,9 @@ namespace FusionGuard.Tests
         public void M2_TeleportSpamLimitRelaysFourIn20Seconds()
         {
             var h = Run(Lobby + "bone Fusion Guard/Network/Network Attacks/Block Fake Teleports\n"
-                + Rep("send 2 PlayerRepTeleportMessage target=3 Position=0,-500,0\n", 5) + "wait 21\nsend 2 PlayerRepTeleportMessage target=3 Position=0,-500,0\n");
-            Assert.Equal(5, Count(h, "relayed PlayerRepTeleportMessage from Eve #2 to Tom #3"));
-            Assert.Equal(1, Count(h, "not relayed PlayerRepTeleportMessage from Eve #2"));
+                + Host.Rep("send 2 PlayerRepTeleportMessage target=3 Position=0,-500,0\n", 5) + "wait 21\nsend 2 PlayerRepTeleportMessage target=3 Position=0,-500,0\n");
+            Assert.Equal(5, h.Count("relayed PlayerRepTeleportMessage from Eve #2 to Tom #3"));
+            Assert.Equal(1, h.Count("not relayed PlayerRepTeleportMessage from Eve #2"));
         }
 
         [Fact]
@@ -77,7 +75,7 @@ namespace FusionGuard.Tests
         [Fact]
         public void M6_GatherEveryoneAndSendThemBack()
         {
-            Run(Lobby + Rep("bone Fusion Guard/Server/Gather Everyone Here\n", 2) + "key f8\nwait 0.5\nclick Server\nwait 0.5\n"
+            Run(Lobby + Host.Rep("bone Fusion Guard/Server/Gather Everyone Here\n", 2) + "key f8\nwait 0.5\nclick Server\nwait 0.5\n"
                 + "click Send Everyone Back (2)\nwait 0.5\nclick Send Everyone Back (2)\n")
                 .Has("[Log] Gather: 2 player(s) brought around you")
                 .Has("[Fusion] teleported Eve #2 to (4.00, 0.10, 3.00)").Has("[Notify] Fusion Guard: 2 player(s) sent back where they were")
@@ -92,11 +90,11 @@ namespace FusionGuard.Tests
                 + "send 3 PlayerPoseUpdateMessage FeetOffset=-2000\nsend 3 PlayerPoseUpdateMessage TrackedPlayspaceExpanded=0,3,0,1\n"
                 + "send 2 PlayerPoseUpdateMessage Position=4,0,3 Velocity=99999,0,0 CrouchTarget=999 Rotation=0,0,0.7071,0.7071\n"
                 + "wait 9\nsend 3 PlayerPoseUpdateMessage Position=6,0,3\nwait 2\nsend 3 PlayerPoseUpdateMessage Position=6,0,3\n");
-            Assert.Equal(4, Count(h, "pose of Tom #3, pelvis (6.00, 1.00, 3.00): not applied"));
+            Assert.Equal(4, h.Count("pose of Tom #3, pelvis (6.00, 1.00, 3.00): not applied"));
             h.Has("pose of Eve #2, pelvis (4.00, 0.00, 3.00)").Lacks("pose of Eve #2, pelvis (4.00, 0.00, 3.00): not applied");
             // quarantine: relayed before the first bad pose only and again once 10 s have passed
-            Assert.Equal(4, Count(h, "not relayed PlayerPoseUpdateMessage from Tom #3"));
-            Assert.Equal(2, Count(h, "relayed PlayerPoseUpdateMessage from Tom #3 to"));
+            Assert.Equal(4, h.Count("not relayed PlayerPoseUpdateMessage from Tom #3"));
+            Assert.Equal(2, h.Count("relayed PlayerPoseUpdateMessage from Tom #3 to"));
         }
     }
 }

@@ -11,9 +11,7 @@ namespace FusionGuard.Tests
         const string Voice = "send 2 PlayerVoiceChatMessage";
         const string Relayed = "relayed PlayerVoiceChatMessage from Eve #2 to", Held = "not relayed PlayerVoiceChatMessage from Eve #2";
 
-        static Host Run(string script) => Host.Run(script, ("FG_THUNDERSTORE", "http://127.0.0.1:9"));
-        static int Count(Host h, string text) => Regex.Matches(h.Out, Regex.Escape(text)).Count;
-        static string Repeat(string line, int n) => string.Concat(Enumerable.Repeat(line + "\n", n));
+        static Host Run(string script) => Host.Offline(script);
 
         [Fact]
         public void N1_HugeMessageIsNotRelayed()
@@ -33,16 +31,16 @@ namespace FusionGuard.Tests
         public void N3_ForeignDespawnIsRefused()
         {
             Run(Lobby + "bone Fusion Guard/Server/Fusion Server Settings/Dev Tools (next)\nsend 3 SpawnRequestMessage Barcode=Test.Ball\n"
-                + Repeat("send 2 DespawnRequestMessage Entity=1000", 3))
+                + Host.Rep("send 2 DespawnRequestMessage Entity=1000" + "\n", 3))
                 .Has("[Log] Eve : despawns other people's objects (blocked)").Has("dropped DespawnRequestMessage from Eve #2").Lacks("despawned #1000");
         }
 
         [Fact]
         public void N4_FakeGamemodeEventsAreDropped()
         {
-            var h = Run("join Bob\nplayer 2 Eve\nwait 1\n" + Repeat("send 2 GamemodeTriggerResponseMessage GamemodeBarcode=Lakatos.Deathmatch TriggerName=Kill TriggerValue=1", 3));
+            var h = Run("join Bob\nplayer 2 Eve\nwait 1\n" + Host.Rep("send 2 GamemodeTriggerResponseMessage GamemodeBarcode=Lakatos.Deathmatch TriggerName=Kill TriggerValue=1" + "\n", 3));
             h.Has("[Log] Eve : sends fake gamemode events: blocked");
-            Assert.Equal(3, Count(h, "dropped GamemodeTriggerResponseMessage from Eve #2"));
+            Assert.Equal(3, h.Count("dropped GamemodeTriggerResponseMessage from Eve #2"));
         }
 
         [Fact]
@@ -79,7 +77,7 @@ namespace FusionGuard.Tests
                 + "wait 2\nbone Fusion Guard/Alerts/[!] Tom/Allow: kick Ann\nsend 3 PermissionCommandRequestMessage Type=KICK OtherPlayer=0\n");
             h.Has("[Log] Eve tried to kick Ann without perms (Default): refused").Has("[Log] Tom tried to kick the host: refused")
              .Has("[Log] Tom wants to kick Ann: allow it in Alerts").Has("[Log] Ann kicked (requested by Tom)").Has("[Fusion] kicked Ann #4");
-            Assert.Equal(3, Count(h, "dropped PermissionCommandRequestMessage"));
+            Assert.Equal(3, h.Count("dropped PermissionCommandRequestMessage"));
         }
 
         // A message sent as another player disconnects its real sender; packets under your own id are dropped.
@@ -98,7 +96,7 @@ namespace FusionGuard.Tests
             var h = Run("host\nplayer 3 Tom\nwait 2\nbone Fusion Guard/Players/[PC] Tom/Kick Tom\nbone Fusion Guard/Players/[PC] Tom/Kick Tom\n"
                 + "player 3 Tom\nwait 11\nplayer 3 Tom\n");
             h.Has("Connection refused: Kicked, try again in a few seconds").Has("P2P connection from [d9ffaca46d5990ec39501bcdf22ee7a1] refused");
-            Assert.Equal(2, Count(h, "Tom #3 [d9ffaca46d5990ec39501bcdf22ee7a1] joined"));
+            Assert.Equal(2, h.Count("Tom #3 [d9ffaca46d5990ec39501bcdf22ee7a1] joined"));
         }
 
         [Fact]
@@ -112,7 +110,7 @@ namespace FusionGuard.Tests
         [Fact]
         public void N11_CrashSpamDespawnsTheProps()
         {
-            Run(Lobby + "send 3 SpawnRequestMessage Barcode=Test.Ball\n" + Repeat("send 3 PlayerPoseUpdateMessage Position=NaN,0,0\nwait 1.1", 5))
+            Run(Lobby + "send 3 SpawnRequestMessage Barcode=Test.Ball\n" + Host.Rep("send 3 PlayerPoseUpdateMessage Position=NaN,0,0\nwait 1.1" + "\n", 5))
                 .Has("[Log] Tom spams crash attempts (corrupted positions) → all his props despawned").Has("despawned #1000 Test.Ball (owner Tom #3)");
         }
 
@@ -122,26 +120,26 @@ namespace FusionGuard.Tests
         {
             var h = Run(Lobby + Voice + " Bytes=262139\nwait 1.1\n" + Voice + " Bytes=262140\nwait 1.1\n"   // 5 bytes of header: 256 KB, then 1 byte over
                 + "bone Fusion Guard/Network/Network Attacks/Anti-Flood (Host)\n" + Voice + " Bytes=300000\n");
-            Assert.Equal(2, Count(h, Relayed));
-            Assert.Equal(1, Count(h, Held));
+            Assert.Equal(2, h.Count(Relayed));
+            Assert.Equal(1, h.Count(Held));
             h.Lacks("huge message");   // the first oversized message is dropped without a report
         }
 
         [Fact]
         public void Flood_MessageRateDropsOnlyThePartOverTheLimit()
         {
-            string burst = Repeat(Voice, 1001);
+            string burst = Host.Rep(Voice + "\n", 1001);
             var h = Run(Lobby + "bone Fusion Guard/Network/Network Attacks/Flood: Msgs / s = 1000\n" + burst + "wait 1\n" + burst + "wait 1\n" + Voice + "\n");
-            Assert.Equal(2, Count(h, Held));
+            Assert.Equal(2, h.Count(Held));
             h.Has("[Log] Eve : network flood (1002 messages/s): extra messages dropped");   // reported after two bad seconds in a row
         }
 
         [Fact]
         public void Flood_DataRateDropsOnlyThePartOverTheLimit()
         {
-            string burst = Repeat(Voice + " Bytes=60000", 3);   // 2 x 60 KB fit in 128 KB/s, the third does not
+            string burst = Host.Rep(Voice + " Bytes=60000" + "\n", 3);   // 2 x 60 KB fit in 128 KB/s, the third does not
             var h = Run(Lobby + "bone Fusion Guard/Network/Network Attacks/Flood: KB / s = 128\n" + burst + "wait 1\n" + burst + "wait 1\n" + Voice + "\n");
-            Assert.Equal(2, Count(h, Held));
+            Assert.Equal(2, h.Count(Held));
             h.Has("[Log] Eve : data flood (175 KB/s): extra messages dropped");
         }
     }

@@ -7,13 +7,11 @@ namespace FusionGuard.Tests
     // Jobs P1-P12 of jobs.md (permissions, kicks and bans), then the ban, trust and rejoin rules they rest on.
     public class PermissionTests
     {
-        static readonly (string, string) Ts = ("FG_THUNDERSTORE", "http://127.0.0.1:9");
         const string Lobby = "host\nplayer 2 Eve\nplayer 3 Tom\nplayer 4 Ann\nwait 2\n";
         const string Players = "bone Fusion Guard/Players/[PC] ";
         const string Tom = "d9ffaca46d5990ec39501bcdf22ee7a1", Ann = "82e335f7ac0e0e412b2ae15abe662110", Zed = "039c82509dd13bb913d4c1d881ca14aa";
 
-        static Host Run(string script) => Host.Run(script, Ts);
-        static int Count(Host h, string text) => Regex.Matches(h.Out, Regex.Escape(text)).Count;
+        static Host Run(string script) => Host.Offline(script);
         static string Twice(string line) => line + "\n" + line + "\n";   // Confirm buttons: the first press arms, the second acts
         static string BanAnn => Twice(Players + "Ann/Ban Ann") + "wait 2\n";
 
@@ -22,7 +20,7 @@ namespace FusionGuard.Tests
         {
             var h = Run(Lobby + Players + "Tom/Kick Tom\nwait 4\n" + Twice(Players + "Tom/Kick Tom"));   // an armed press expires after 3 s
             h.Has("[Fusion] kicked Tom #3").Has("[Log] Tom : kicked");
-            Assert.Equal(2, Count(h, "[Notify] Fusion Guard: Press again to confirm: Kick Tom"));
+            Assert.Equal(2, h.Count("[Notify] Fusion Guard: Press again to confirm: Kick Tom"));
             Assert.Contains("KICK Tom [" + Tom + "]", h.File("security.log"));
         }
 
@@ -60,7 +58,7 @@ namespace FusionGuard.Tests
             var h = Run(Lobby + BanAnn + "player 4 Ann\n" + Twice("bone Fusion Guard/Server/FusionGuard Bans/Unban Ann") + "player 4 Ann\n");
             h.Has("[Log] Ann (banned) tried to join your lobby: refused").Has("P2P connection from [" + Ann + "] refused")
              .Has("[Log] Ann unbanned (FusionGuard + Fusion)");
-            Assert.Equal(2, Count(h, "Ann #4 [" + Ann + "] joined"));
+            Assert.Equal(2, h.Count("Ann #4 [" + Ann + "] joined"));
             Assert.DoesNotContain(Ann, h.File("bans.txt"));
         }
 
@@ -80,7 +78,7 @@ namespace FusionGuard.Tests
             var h = Run("host\nwait 2\n" + lockdown + "player 5 Zed\n" + lockdown + "player 6 Kim\n");
             h.Has("[Log] LOCKDOWN: nobody can join anymore (except Trusted)").Has("join denied to [" + Zed + "]: Server locked (lockdown)")
              .Has("[Log] Lockdown disabled").Has("Kim #6 [");
-            h.Again("host\nplayer 5 Zed\n", Ts).Has("Zed #5 [");
+            h.Again("host\nplayer 5 Zed\n", Host.NoNet).Has("Zed #5 [");
         }
 
         // Unban on Fusion's own bans page also lifts the FusionGuard ban.
@@ -89,7 +87,7 @@ namespace FusionGuard.Tests
         {
             var h = Run(Lobby + BanAnn + Twice("bone Fusion Guard/Server/Fusion Bans (host)/Unban Ann") + "player 4 Ann\n");
             h.Has("pardoned [" + Ann + "]").Has("[Log] Ann unbanned\n");
-            Assert.Equal(2, Count(h, "Ann #4 [" + Ann + "] joined"));
+            Assert.Equal(2, h.Count("Ann #4 [" + Ann + "] joined"));
             Assert.DoesNotContain(Ann, h.File("bans.txt"));
         }
 
@@ -114,7 +112,7 @@ namespace FusionGuard.Tests
             var h = Run(Lobby + Players + "Eve/Trusted\nwait 3\n");
             h.Has("[Log] Eve trusted");
             Assert.Contains("d3f791f59cbeff0ec06afb94bb23e772\tEve", h.File("trusted.txt"));
-            h.Again(Lobby + Twice("bone Fusion Guard/Server/Blocked / Trusted/Untrust Eve") + "wait 3\n", Ts)
+            h.Again(Lobby + Twice("bone Fusion Guard/Server/Blocked / Trusted/Untrust Eve") + "wait 3\n", Host.NoNet)
              .Has("[Trusted] 1 trusted player(s) loaded").Has("[Log] Eve no longer trusted");
             Assert.DoesNotContain("Eve", h.File("trusted.txt"));
         }
@@ -146,7 +144,7 @@ namespace FusionGuard.Tests
         {
             var h = Run(Lobby + BanAnn);
             Assert.Contains(Ann + "\tAnn\tBanned by the host\t", h.File("bans.txt"));
-            h.Again("host\nplayer 4 Ann\n", Ts).Has("[Bans] 1 FusionGuard ban(s) loaded").Has("Connection refused: Banned (FusionGuard) : Banned by the host");
+            h.Again("host\nplayer 4 Ann\n", Host.NoNet).Has("[Bans] 1 FusionGuard ban(s) loaded").Has("Connection refused: Banned (FusionGuard) : Banned by the host");
         }
 
         // Comments, lines without an ID and repeated IDs are skipped; a second import finds nothing new.
@@ -158,7 +156,7 @@ namespace FusionGuard.Tests
             File.WriteAllText(Path.Combine(h.Dir, "UserData", "FusionGuard", "import_bans.txt"),
                 "# shared list\n" + Zed + "\tZed\tgriefer\t2026-01-01 10:00\n\tNoId\tbad\n\n" + Zed + "\tZed again\tother\n");
             const string import = "bone Fusion Guard/Server/FusionGuard Bans/Import (import_bans.txt)\n";
-            h.Again("host\nwait 2\n" + import + import + "player 5 Zed\n", Ts)
+            h.Again("host\nwait 2\n" + import + import + "player 5 Zed\n", Host.NoNet)
              .Has("[Log] 1 ban(s) imported from import_bans.txt").Has("Nothing to import (UserData/FusionGuard/import_bans.txt)")
              .Has("Connection refused: Banned (FusionGuard) : griefer");
             Assert.Equal(2, h.File("bans.txt").Split('\n', System.StringSplitOptions.RemoveEmptyEntries).Length);
@@ -182,7 +180,7 @@ namespace FusionGuard.Tests
             for (int i = 0; i < 7; i++) loop += "player 7 Joe\nleave 7\n";
             var h = Run("host\nwait 1\n" + loop);
             h.Has("join denied to [3a368818b7341d48660e8dd6c5a77dbe]: Too many connection attempts, try again in 10 min");
-            Assert.Equal(6, Count(h, "Joe #7 ["));
+            Assert.Equal(6, h.Count("Joe #7 ["));
         }
     }
 }

@@ -14,12 +14,10 @@ namespace FusionGuard.Tests
         const string Bone = "bone Fusion Guard/", Items = Bone + "Spawns/Explosives & Items/", Alerts = Bone + "Alerts/";
         const string Players = Bone + "Players/[PC] ", Fx = Bone + "Particles/", Shield = Bone + "Network/Shield Mode/";
 
-        static Host Run(string script) => Host.Run(Crates + script, ("FG_THUNDERSTORE", "http://127.0.0.1:9"));
-        static int Count(Host h, string text) => Regex.Matches(h.Out, Regex.Escape(text)).Count;
-        static string Repeat(string line, int n) => string.Concat(Enumerable.Repeat(line + "\n", n));
+        static Host Run(string script) => Host.Run(Crates + script, Host.NoNet);
         // n spawn requests to us as host / n spawn orders to us as client; SpawnSource Mod = menu, Player = spawn gun.
-        static string Req(int id, string bc, int n = 1, string src = "Mod") => Repeat($"send {id} SpawnRequestMessage Barcode={bc} SpawnSource={src}", n);
-        static string Resp(int id, string bc, int n = 1, string src = "Player") => Repeat($"send {id} SpawnResponseMessage Barcode={bc} SpawnSource={src}", n);
+        static string Req(int id, string bc, int n = 1, string src = "Mod") => Host.Rep($"send {id} SpawnRequestMessage Barcode={bc} SpawnSource={src}" + "\n", n);
+        static string Resp(int id, string bc, int n = 1, string src = "Player") => Host.Rep($"send {id} SpawnResponseMessage Barcode={bc} SpawnSource={src}" + "\n", n);
         // what the host's server / our client prints when a spawn went through
         static string Served(string who, string bc) => "SpawnRequestMessage from " + who + ": " + bc + " gets";
         static string Spawned(string who, string bc) => "from " + who + ": spawned " + bc + " as";
@@ -40,7 +38,7 @@ namespace FusionGuard.Tests
             var h = Run(Hosting + "wait 1\n" + Req(2, "Test.Nuke.Big") + Players + "Tom/Freeze\n" + Req(3, "Test.Ball"))
                 .Has("[Log] Eve tried to spawn Big Nuke (forbidden item: nuke)").Has("dropped SpawnRequestMessage from Eve #2")
                 .Has("dropped SpawnRequestMessage from Tom #3");
-            Assert.Equal(0, Count(h, Served("Tom #3", "Test.Ball")));
+            Assert.Equal(0, h.Count(Served("Tom #3", "Test.Ball")));
         }
 
         [Fact]
@@ -48,7 +46,7 @@ namespace FusionGuard.Tests
         {
             var h = Run(Hosting + "wait 13\n" + Req(2, "Test.Ball", 16) + "wait 1\n" + Alerts + "Eve (2 objects)/Load\nwait 1\n")
                 .Has("[Log] Eve mass spawns (Ball...) → on hold for the whole server").Has("Loading 2 props from Eve...");
-            Assert.Equal(16, Count(h, Served("Eve #2", "Test.Ball")));
+            Assert.Equal(16, h.Count(Served("Eve #2", "Test.Ball")));
         }
 
         [Fact]
@@ -157,7 +155,7 @@ namespace FusionGuard.Tests
         {
             var h = Run(Joined + "wait 1\nshow log\n" + Resp(2, "Test.Ball") + Bone + "Spawns/Loading & Warnings/Log All Spawns\n"
                 + Resp(2, "Test.Ball") + "show log\n").Has("No alerts yet");
-            Assert.Equal(2, Count(h, "  Eve : Ball"));   // one entry, printed by the notice and the console
+            Assert.Equal(2, h.Count("  Eve : Ball"));   // one entry, printed by the notice and the console
         }
 
         // ---------------------------------------------------------------- order of the checks
@@ -172,7 +170,7 @@ namespace FusionGuard.Tests
                 .Has("[Log] Eve tried to spawn Big Nuke (forbidden item: nuke)").Lacks("kicked")
                 .Has("[Log] Eve wants to spawn Frag Grenade").Has(Served("Eve #2", "Test.Nuke.Big"))
                 .Has("[Log] Eve tried to spawn Ball (blacklisted)");
-            Assert.Equal(20, Count(h, Served("Eve #2", "Test.Ball")));
+            Assert.Equal(20, h.Count(Served("Eve #2", "Test.Ball")));
         }
 
         [Fact]
@@ -182,8 +180,8 @@ namespace FusionGuard.Tests
             var h = Run(Joined + "wait 13\n" + Resp(0, "Test.Ball", 16) + who + "Trust Host\n" + Resp(0, "Test.Ball", 15)
                 + who + "Anti-Crash Other Servers\n" + Resp(2, "Test.Ball", 16))
                 .Has("[Log] Bob mass spawns (Ball...) → on hold\n");
-            Assert.Equal(30, Count(h, Spawned("Bob #0", "Test.Ball")));
-            Assert.Equal(16, Count(h, Spawned("Eve #2", "Test.Ball")));
+            Assert.Equal(30, h.Count(Spawned("Bob #0", "Test.Ball")));
+            Assert.Equal(16, h.Count(Spawned("Eve #2", "Test.Ball")));
         }
 
         [Fact]
@@ -218,8 +216,8 @@ namespace FusionGuard.Tests
             var h = Run(Hosting + "wait 13\n" + Req(2, "Test.Ball", 10) + "wait 2\n" + Req(2, "Test.Ball", 4) + "wait 1.5\n"
                 + Req(2, "Test.Ball", 10) + Req(2, "Test.Ball") + Bone + "Spawns/Preset (next)\n" + Req(3, "Test.Ball", 8))
                 .Has("[Log] Eve mass spawns (Ball...)").Has("[Log] Tom mass spawns (Ball...)");
-            Assert.Equal(24, Count(h, Served("Eve #2", "Test.Ball")));   // 14 in any 3 s pass; the 25th makes 15 and is held
-            Assert.Equal(7, Count(h, Served("Tom #3", "Test.Ball")));    // preset High: 8 within 3 s
+            Assert.Equal(24, h.Count(Served("Eve #2", "Test.Ball")));   // 14 in any 3 s pass; the 25th makes 15 and is held
+            Assert.Equal(7, h.Count(Served("Tom #3", "Test.Ball")));    // preset High: 8 within 3 s
         }
 
         [Fact]
@@ -227,7 +225,7 @@ namespace FusionGuard.Tests
         {
             var h = Run(Hosting + "wait 1\n" + Req(2, "Test.Ball", 20) + "wait 13\nscene Lab\n" + Req(2, "Test.Ball", 20)
                 + "wait 13\n" + Req(2, "Test.Ball", 15)).Has("[Log] Eve mass spawns (Ball...)");
-            Assert.Equal(54, Count(h, Served("Eve #2", "Test.Ball")));
+            Assert.Equal(54, h.Count(Served("Eve #2", "Test.Ball")));
         }
 
         [Fact]
@@ -237,9 +235,9 @@ namespace FusionGuard.Tests
                 + Req(2, "Test.Mag", 14) + Req(3, "Test.Muzzle", 20) + Req(3, "Test.Sparks", 10) + Fx + "Particle Filter\n"
                 + Req(4, "Test.Sparks", 12))
                 .Lacks("Eve mass spawns").Has("[Log] Tom spams particles (Sparks...) → on hold");
-            Assert.Equal(28, Count(h, "SpawnRequestMessage from Eve #2: Test."));
-            Assert.Equal(29, Count(h, "SpawnRequestMessage from Tom #3: Test."));   // 20 muzzle flashes + 9 sparks
-            Assert.Equal(12, Count(h, Served("Ann #4", "Test.Sparks")));
+            Assert.Equal(28, h.Count("SpawnRequestMessage from Eve #2: Test."));
+            Assert.Equal(29, h.Count("SpawnRequestMessage from Tom #3: Test."));   // 20 muzzle flashes + 9 sparks
+            Assert.Equal(12, h.Count(Served("Ann #4", "Test.Sparks")));
         }
 
         // ---------------------------------------------------------------- approval queue
@@ -252,8 +250,8 @@ namespace FusionGuard.Tests
                 + Alerts + "[?] Ann : explosive x1/Allow + Trust Explosives\n" + Alerts + "[?] Joe : explosive x1/Refuse\nwait 1\n"
                 + Req(3, "Test.Grenade") + Req(4, "Test.Grenade"))
                 .Has("[Log] Tom tried to spawn Frag Grenade (explosives blocked for him)").Has("[Log] Joe: explosives refused (1x Frag Grenade)");
-            Assert.Equal(2, Count(h, Served("Ann #4", "Test.Grenade")));
-            Assert.Equal(0, Count(h, Served("Joe #5", "Test.Grenade")));
+            Assert.Equal(2, h.Count(Served("Ann #4", "Test.Grenade")));
+            Assert.Equal(0, h.Count(Served("Joe #5", "Test.Grenade")));
         }
 
         [Fact]
@@ -263,7 +261,7 @@ namespace FusionGuard.Tests
                 + Req(3, "Test.Grenade") + Req(4, "Test.Grenade") + "leave 4\nwait 1\n" + Alerts + "[?] Eve : explosive x30/Allow\nwait 91\n")
                 .Has("[Log] Eve: explosives allowed (30x Frag Grenade)").Has("[Log] Tom: explosives refused (1x Frag Grenade)")
                 .Lacks("Joe: explosives");
-            Assert.Equal(30, Count(h, Served("Eve #2", "Test.Grenade")));
+            Assert.Equal(30, h.Count(Served("Eve #2", "Test.Grenade")));
         }
 
         // ---------------------------------------------------------------- spawn holds
@@ -277,8 +275,8 @@ namespace FusionGuard.Tests
                 + "leave 5\nwait 1\n" + Req(2, "Test.Ball") + Req(3, "Test.Ball") + Req(4, "Test.Ball", 16))
                 .Has("[Log] Eve : 2 props refused").Has("Tom blocked for the session (2 props refused)")
                 .Has("[Log] Tom tried to spawn Ball (blocked by Block Spawns");
-            Assert.Equal(new[] { 15, 14, 32 }, new[] { "Eve #2", "Tom #3", "Ann #4" }.Select(p => Count(h, Served(p, "Test.Ball"))));
-            Assert.Equal(14, Count(h, "#5: Test.Ball gets"));   // none of Joe's replayed once he left
+            Assert.Equal(new[] { 15, 14, 32 }, new[] { "Eve #2", "Tom #3", "Ann #4" }.Select(p => h.Count(Served(p, "Test.Ball"))));
+            Assert.Equal(14, h.Count("#5: Test.Ball gets"));   // none of Joe's replayed once he left
         }
 
         [Fact]
@@ -298,8 +296,8 @@ namespace FusionGuard.Tests
                 + "player 5 Staff perm=OPERATOR\nwait 1\n" + Req(3, "Test.Ball", 1, "Player") + Req(3, "Test.Ball") + Req(4, "Test.Ball", 1, "Player")
                 + Req(5, "Test.Ball", 1, "Player") + "send 3 PlayerMetadataRequestMessage Key=PermissionLevel Value=OWNER\nleave 4\nwait 46\n")
                 .Has("Newbie: detections during quarantine, decide in Alerts").Lacks("quarantine over").Has(Served("Staff #5", "Test.Ball"));
-            Assert.Equal(1, Count(h, Served("Newbie #3", "Test.Ball")));
-            Assert.Equal(0, Count(h, Served("Kim #4", "Test.Ball")));
+            Assert.Equal(1, h.Count(Served("Newbie #3", "Test.Ball")));
+            Assert.Equal(0, h.Count(Served("Kim #4", "Test.Ball")));
         }
 
         [Fact]
@@ -309,7 +307,7 @@ namespace FusionGuard.Tests
                 + Resp(3, "Test.Ball", 15) + "wait 19\n" + Resp(3, "Test.Ball") + "wait 2\n" + Resp(3, "Test.Ball"))
                 .Has(Spawned("Bob #0", "Test.Sparks")).Lacks(Spawned("Tom #3", "Test.Sparks"))
                 .Has("[Log] Tom mass spawns → ignored for you for 20 s (Shield Mode)");
-            Assert.Equal(15, Count(h, Spawned("Tom #3", "Test.Ball")));
+            Assert.Equal(15, h.Count(Spawned("Tom #3", "Test.Ball")));
         }
     }
 }

@@ -31,6 +31,9 @@ namespace FusionGuard.Tests
             Run(Lobby + "bone Fusion Guard/Server/Mute All\n" + EveTalks + "send 3 PlayerVoiceChatMessage\n")
                 .Has("[Log] MUTE ALL: only the host, Operators and Owners can talk").Has("not relayed PlayerVoiceChatMessage from Eve #2")
                 .Has("dropped PlayerVoiceChatMessage from Eve #2").Has("handled PlayerVoiceChatMessage from Tom #3");
+            // As a client (for you only), the Operator's rank is the one he publishes.
+            Run(Lobby.Replace("host\n", "join Hosty\n") + "bone Fusion Guard/Server/Mute All\n" + EveTalks + "send 3 PlayerVoiceChatMessage\n")
+                .Has("dropped PlayerVoiceChatMessage from Eve #2").Has("handled PlayerVoiceChatMessage from Tom #3");
         }
 
         [Fact]
@@ -41,13 +44,14 @@ namespace FusionGuard.Tests
                 .Has("metadata of Player #0 (you): FusionGuard.Mega = 1");
         }
 
-        // A listener hears the host's megaphone without 3D; a plain player's flag changes nothing.
+        // A listener hears the host's and an Operator's megaphone without 3D; a plain player's flag changes nothing.
         [Fact]
         public void V3_HostMegaphoneIsHeardEverywhere()
         {
-            Run("join Bob\nplayer 2 Eve FusionGuard.Mega=1\nwait 1\nsend 0 PlayerMetadataResponseMessage Key=FusionGuard.Mega Value=1\nwait 1.1\n"
-                + "send 0 PlayerVoiceChatMessage\n" + EveTalks)
-                .Has("PlayerVoiceChatMessage from Bob #0: voice 64 bytes, heard (3D 0,").Has("PlayerVoiceChatMessage from Eve #2: voice 64 bytes, heard (3D 1,");
+            Run("join Bob\nplayer 2 Eve FusionGuard.Mega=1\nplayer 3 Tom perm=OPERATOR FusionGuard.Mega=1\nwait 1\n"
+                + "send 0 PlayerMetadataResponseMessage Key=FusionGuard.Mega Value=1\nwait 1.1\nsend 0 PlayerVoiceChatMessage\n" + EveTalks + "send 3 PlayerVoiceChatMessage\n")
+                .Has("PlayerVoiceChatMessage from Bob #0: voice 64 bytes, heard (3D 0,").Has("PlayerVoiceChatMessage from Eve #2: voice 64 bytes, heard (3D 1,")
+                .Has("PlayerVoiceChatMessage from Tom #3: voice 64 bytes, heard (3D 0,");
         }
 
         // Six swaps in 10 s pass, the seventh is dropped.

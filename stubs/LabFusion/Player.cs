@@ -141,11 +141,17 @@ namespace LabFusion.Network
         internal static readonly Dictionary<string, PermissionLevel> Saved = new Dictionary<string, PermissionLevel>();
         private static readonly Dictionary<string, PermissionLevel> told = new Dictionary<string, PermissionLevel>();
 
-        // The host is OWNER; everyone else has the saved level or DEFAULT. Each new answer for an id is printed once.
+        // On the server the host is OWNER and everyone else has the saved level or DEFAULT; a client reads the level each
+        // player publishes (unknown or unparsable: DEFAULT). Each new answer for an id is printed once.
         public static void FetchPermissionLevel(string platformID, out PermissionLevel level, out Color color)
         {
             PlayerID host = PlayerIDManager.GetPlayerID(PlayerIDManager.HostSmallID);
-            if (NetworkInfo.HasServer && host != null && host.PlatformID == platformID) level = PermissionLevel.OWNER;
+            PlayerID who = PlayerIDManager.PlayerIDs.FirstOrDefault(p => p.PlatformID == platformID);
+            if (NetworkInfo.HasServer && !NetworkInfo.IsHost)
+            {
+                if (who == null || !Enum.TryParse(who.Metadata.PermissionLevel.GetValueOrEmpty(), out level)) level = PermissionLevel.DEFAULT;
+            }
+            else if (NetworkInfo.HasServer && host != null && host.PlatformID == platformID) level = PermissionLevel.OWNER;
             else if (platformID == null || !Saved.TryGetValue(platformID, out level)) level = PermissionLevel.DEFAULT;
             color = level == PermissionLevel.OWNER ? Color.red : level == PermissionLevel.OPERATOR ? Color.yellow : Color.white;
             if (platformID == null || told.TryGetValue(platformID, out PermissionLevel last) && last == level) return;

@@ -617,7 +617,7 @@ namespace FusionGuard
                     t.LastM = max;
                 }
 
-                if (!godDetect || t.Start < 0f || max <= 0.01f) continue;
+                if (!godDetect || !mortal || t.Start < 0f || max <= 0.01f) continue;
                 t.MinRatio = Mathf.Min(t.MinRatio, health / max);
                 if (now - t.Start < GraceSeconds) continue;
                 // Example: godHits 5 and max 100 mean five hits while health never went below 99.

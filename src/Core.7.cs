@@ -440,7 +440,8 @@ namespace FusionGuard
 				FxEntry e = k.Value;
 				// Own effects are skipped and stay tracked.
 				if (e == null || e.Owner == PlayerIDManager.LocalSmallID) continue;
-				if (RemoveFx(e.Poolee, e.Go, false)) n++;
+				// An effect already hidden above is not counted again.
+				if (e.Go != null && e.Go.activeSelf && RemoveFx(e.Poolee, e.Go, false)) n++;
 				// Removed from tracking even when RemoveFx fails; only successes are counted.
 				activeFx.Remove(k.Key);
 			}

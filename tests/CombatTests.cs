@@ -51,6 +51,9 @@ namespace FusionGuard.Tests
                 + "health 3 100 100\nwait 1\n" + Host.Rep("health 3 40 100\nwait 0.5\nhealth 3 100 100\nwait 1\n", 2) + "wait 10\n");
             h.Has("[Log] Eve: god mode (11 hits, health never dropped)").Has("[Notify] Fusion Guard: /!\\ Eve has god mode (11 hits, 0 damage)")
              .Has("[Log] Tom: health reset to full right after a hit").Has("/!\\ Tom: god mode (health reset instantly)");
+            // With Mortality off nobody loses health, so many hits prove nothing.
+            Run(Lobby + "bone Fusion Guard/Server/Fusion Server Settings/Mortality\nhealth 2 100 100\nmyhold right Test.Pistol\n"
+                + Host.Rep("fire\nhit 2 5\nwait 0.3\n", 11) + "wait 10\n").Has("server setting Mortality = False").Lacks("Eve: god mode");
         }
 
         [Fact]

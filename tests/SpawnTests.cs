@@ -113,10 +113,10 @@ namespace FusionGuard.Tests
         [Fact]
         public void S11_ShieldModeRefusesExplosivesAndPanicHides()
         {
-            Run(Joined + "wait 1\n" + Resp(2, "Test.Ball") + Shield + "Shield Mode (client)\n" + Resp(2, "Test.Grenade")
+            Run(Joined + "wait 1\n" + Resp(2, "Test.Ball") + Resp(2, "Test.Sparks") + Shield + "Shield Mode (client)\n" + Resp(2, "Test.Grenade")
                 + Shield + "PANIC: Hide Others' Last 30 s\n" + Shield + "PANIC: Hide Others' Last 30 s\n")
                 .Has("[Log] Eve spawned Frag Grenade (explosive, Shield Mode: not for you)")
-                .Has("[Log] Panic: 1 props / effects from others hidden for you (last 30 s)");
+                .Has("[Log] Panic: 2 props / effects from others hidden for you (last 30 s)");
         }
 
         [Fact]

@@ -146,9 +146,9 @@ namespace LabFusion.Network
         public static void FetchPermissionLevel(string platformID, out PermissionLevel level, out Color color)
         {
             PlayerID host = PlayerIDManager.GetPlayerID(PlayerIDManager.HostSmallID);
-            PlayerID who = PlayerIDManager.PlayerIDs.FirstOrDefault(p => p.PlatformID == platformID);
             if (NetworkInfo.HasServer && !NetworkInfo.IsHost)
             {
+                PlayerID who = PlayerIDManager.PlayerIDs.FirstOrDefault(p => p.PlatformID == platformID);
                 if (who == null || !Enum.TryParse(who.Metadata.PermissionLevel.GetValueOrEmpty(), out level)) level = PermissionLevel.DEFAULT;
             }
             else if (NetworkInfo.HasServer && host != null && host.PlatformID == platformID) level = PermissionLevel.OWNER;

@@ -306,8 +306,8 @@ namespace FusionGuard
                 sLabelR = Make(basis, Mathf.RoundToInt(15f * k), TextAnchor.MiddleRight, true, false);
                 sLabelC = Make(basis, Mathf.RoundToInt(15f * k), TextAnchor.MiddleCenter, true, false);
                 sTitle = Make(basis, Mathf.RoundToInt(19f * k), TextAnchor.MiddleLeft, true, false);
-                sSmall = Make(basis, Mathf.RoundToInt(GraceSeconds * k), TextAnchor.MiddleCenter, false, false);
-                sSmallL = Make(basis, Mathf.RoundToInt(GraceSeconds * k), TextAnchor.MiddleLeft, false, false);
+                sSmall = Make(basis, Mathf.RoundToInt(12f * k), TextAnchor.MiddleCenter, false, false);
+                sSmallL = Make(basis, Mathf.RoundToInt(12f * k), TextAnchor.MiddleLeft, false, false);
                 sTitle2 = Make(basis, Mathf.RoundToInt(24f * k), TextAnchor.MiddleCenter, true, false);
                 sWrap = Make(basis, Mathf.RoundToInt(13f * k), TextAnchor.MiddleCenter, false, true);
             }

@@ -47,7 +47,7 @@ namespace FusionGuard
 
                 // A null currentPage falls back to home, so the overlay always has a page to draw.
                 MenuPage page = c.currentPage ?? c.homePage;
-                float gap = GraceSeconds * s;
+                float gap = 12f * s;
                 float HDR = 46f * s;
                 Fill(new Rect(x0, y0, W, HDR), CTop);
                 Fill(new Rect(x0 + gap, y0 + 10f * s, 26f * s, 26f * s), lit);
@@ -75,7 +75,7 @@ namespace FusionGuard
                     Rect r = new Rect(x0 + gap * 0.5f + 5f * s, bodyY + 4f * s + i * rowA, SIDE - 10f * s, rowA - 6f * s);
                     bool sel = cat == hot;
                     Btn(c, r, sel ? Color.Lerp(CSide, cc, 0.32f) : CSide, () => { c.currentPage = cat; });
-                    if (sel) Fill(new Rect(r.x, r.y + 6f * s, 3f * s, r.height - GraceSeconds * s), cc);
+                    if (sel) Fill(new Rect(r.x, r.y + 6f * s, 3f * s, r.height - 12f * s), cc);
                     Fill(new Rect(r.x + 10f * s, r.y + r.height / 2f - 4f * s, 8f * s, 8f * s), cc);
                     Text(new Rect(r.x + 24f * s, r.y, r.width - 50f * s, r.height), cat == c.homePage ? "Home" : cat.Title, sLabel, sel ? CText : CTextDim);
                     // Only the pending page carries a badge. The text is capped at "99" so it fits
@@ -103,19 +103,19 @@ namespace FusionGuard
                     string sB = !c.protection ? "FusionGuard is not checking anything" : badg > 0 ? badg + " thing(s) waiting in Alerts" : !NetworkInfo.HasServer ? "Not in a server" : NetworkInfo.IsHost ? "Host: the whole server is protected" : "Client: you are protected";
                     Rect st = new Rect(cx, cy, cw, 78f * s);
                     Fill(st, CCard);
-                    Fill(new Rect(st.x + GraceSeconds * s, st.y + 14f * s, 50f * s, 50f * s), state);
+                    Fill(new Rect(st.x + 12f * s, st.y + 14f * s, 50f * s, 50f * s), state);
                     // A smaller card-coloured square over the state square leaves a 3*s ring of
                     // state colour.
                     Fill(new Rect(st.x + 17f * s, st.y + 19f * s, 40f * s, 40f * s), CCard);
-                    Text(new Rect(st.x + GraceSeconds * s, st.y + 14f * s, 50f * s, 50f * s), !c.protection ? "OFF" : badg > 0 ? badg.ToString() : "ON", sLabelC, state);
-                    Text(new Rect(st.x + 76f * s, st.y + GraceSeconds * s, cw - 86f * s, 28f * s), sA, sTitle, CText);
+                    Text(new Rect(st.x + 12f * s, st.y + 14f * s, 50f * s, 50f * s), !c.protection ? "OFF" : badg > 0 ? badg.ToString() : "ON", sLabelC, state);
+                    Text(new Rect(st.x + 76f * s, st.y + 12f * s, cw - 86f * s, 28f * s), sA, sTitle, CText);
                     Text(new Rect(st.x + 76f * s, st.y + 40f * s, cw - 86f * s, 24f * s), sB, sLabel, CSub);
                     cy += 78f * s + 8f * s;
                     if (c.updAvailable)
                     {
                         Rect banner = new Rect(cx, cy, cw, 28f * s);
                         Btn(c, banner, CCard, () => { if (c.updPage != null) c.currentPage = c.updPage; });
-                        Text(new Rect(banner.x + GraceSeconds * s, banner.y, cw - 24f * s, banner.height),
+                        Text(new Rect(banner.x + 12f * s, banner.y, cw - 24f * s, banner.height),
                             "Update available: v" + c.updLatest + "  |  update it with r2modman", sLabel, CWarn);
                         cy += 34f * s;
                     }
@@ -124,12 +124,12 @@ namespace FusionGuard
                     Btn(c, br, armingBtn ? CArmed : CCard, c.PressProtection);
                     // Turning protection off takes two clicks. While ProtectionArmed is true, the
                     // row shows the armed colour and warns that the next click turns it off.
-                    Text(new Rect(br.x + GraceSeconds * s, br.y, cw - 80f * s, br.height), armingBtn ? "Protection: click again = OFF" : "Protection" + (c.protection ? "  (click twice to turn off)" : ""), sLabel, CText);
+                    Text(new Rect(br.x + 12f * s, br.y, cw - 80f * s, br.height), armingBtn ? "Protection: click again = OFF" : "Protection" + (c.protection ? "  (click twice to turn off)" : ""), sLabel, CText);
                     Pill(new Rect(br.xMax - 62f * s, br.y + 10f * s, 50f * s, 20f * s), c.protection, COn);
                     cy += 46f * s;
                     Rect ar = new Rect(cx, cy, cw, 40f * s);
                     Btn(c, ar, CCard, () => c.SetAntiSpawn(!c.antiSpawn));
-                    Text(new Rect(ar.x + GraceSeconds * s, ar.y, cw - 80f * s, ar.height), "Anti-Spawn" + (c.antiSpawn ? "  (nobody else can spawn)" : ""), sLabel, CText);
+                    Text(new Rect(ar.x + 12f * s, ar.y, cw - 80f * s, ar.height), "Anti-Spawn" + (c.antiSpawn ? "  (nobody else can spawn)" : ""), sLabel, CText);
                     Pill(new Rect(ar.xMax - 62f * s, ar.y + 10f * s, 50f * s, 20f * s), c.antiSpawn, KSpawns);
                     cy += 50f * s;
                     int blockedN = c.combatBlocked + c.kicksBlocked + c.netBlocked + c.floodDropped + c.badPoses + c.spoofBlocked + c.godAlerts + c.aimAlerts + c.aimLockAlerts + c.multAlerts;
@@ -140,7 +140,7 @@ namespace FusionGuard
                     // vals, cls and dst are read by the same index t, so all three must keep three
                     // entries in the same order.
                     MenuPage[] dst = { c.pendingPage, c.playersPage, c.securityPage };
-                    float tileW = (cw - GraceSeconds * s) / 3f;
+                    float tileW = (cw - 12f * s) / 3f;
                     for (int t = 0; t < 3; t++)
                     {
                         // The target is copied into a local inside the loop. A lambda capturing t
@@ -312,7 +312,7 @@ namespace FusionGuard
                         break;
                     case ItemKind.Info:
                         Fill(r, CRowSoft);
-                        Text(new Rect(r.x + 6f * s, r.y, r.width - GraceSeconds * s, r.height), ActionLabel(it), sWrap, CSub);
+                        Text(new Rect(r.x + 6f * s, r.y, r.width - 12f * s, r.height), ActionLabel(it), sWrap, CSub);
                         break;
                 }
             }

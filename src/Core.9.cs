@@ -234,7 +234,7 @@ public partial class Core : MelonMod
 
     // a table term that IS a platform/account ID ("oculus.1234...")
     private static bool IsIdTerm(string t)
-        => t.Length >= 15 && t.All(char.IsLetterOrDigit) && t.Count(char.IsDigit) >= 6;
+        => t.Length >= 15 && t.All(ch => char.IsLetterOrDigit(ch) || ch == '.') && t.Count(char.IsDigit) >= 6;
 
     // the matched term, or null: nicknames by substring, IDs by exact platform id
     private string WatchHit(string nick, string user, string plat = null)

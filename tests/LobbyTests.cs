@@ -117,11 +117,11 @@ namespace FusionGuard.Tests
         public void L6_WatchlistEditing()
         {
             var h = Run(Watch + "Add Name or ID = x\n" + Watch + "Add Name or ID = Griefer\n" + Watch + "Add Name or ID = d9ffaca46d5990ec39501bcdf22ee7a1\n"
-                + Watch + "Add Name or ID = 82e335f7ac0e0e41\nhost\nplayer 2 big_griefer\nplayer 3 Tom\nplayer 4 Ann\nwait 3\n");
+                + Watch + "Add Name or ID = 82e335f7ac0e0e41\n" + Watch + "Add Name or ID = oculus.1234567890123\nhost\nplayer 2 big_griefer\nplayer 3 Tom\nplayer 4 Ann\nplayer 5 Zed plat=oculus.1234567890123\nwait 3\n");
             h.Has("Watchlist: griefer added").Lacks("Watchlist: x added").Has("[Log] WATCHLIST: big_griefer is in your lobby")
-             .Has("[Log] WATCHLIST: Tom is in your lobby").Lacks("WATCHLIST: Ann");
+             .Has("[Log] WATCHLIST: Tom is in your lobby").Lacks("WATCHLIST: Ann").Has("/!\\ WATCHLIST: Zed (ID oculus.1234567890123)");
             string prefs = Path.Combine(h.Dir, "UserData", "MelonPreferences.cfg");
-            Assert.Contains("Watchlist = \"nyro,nyro.dll,griefer,d9ffaca46d5990ec39501bcdf22ee7a1,82e335f7ac0e0e41\"", File.ReadAllText(prefs));
+            Assert.Contains("Watchlist = \"nyro,nyro.dll,griefer,d9ffaca46d5990ec39501bcdf22ee7a1,82e335f7ac0e0e41,oculus.1234567890123\"", File.ReadAllText(prefs));
             h.Again(Watch + "Reset Watchlist (default)\n" + Watch + "Reset Watchlist (default)\nwait 3\n", Host.NoNet);
             Assert.Contains("Watchlist = \"nyro,nyro.dll\"", File.ReadAllText(prefs));
         }

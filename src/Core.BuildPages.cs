@@ -219,8 +219,8 @@ public partial class Core : MelonMod
         attackPage.Items.Add(K(Toggle("Block Fake Teleports", () => antiFakeTp, v => antiFakeTp = v), "Security_AntiFakeTp"));
         attackPage.Items.Add(K(Toggle("Block Control Hijack (Host)", () => antiHijack, v => antiHijack = v), "Security_AntiHijack"));
         attackPage.Items.Add(K(Toggle("Block Foreign Despawns (Host)", () => antiForeignDespawn, v => antiForeignDespawn = v), "Security_AntiForeignDespawn"));
-        attackPage.Items.Add(K(Toggle("Limit Avatar Spam", () => GetLimitAvatarSpam(), v => lm(v)), "Security_LimitAvatarSpam"));
-        attackPage.Items.Add(K(Slider("Avatar Swaps / 10 s", () => ln(), v => lo((int)v), 3f, 20f, 1f, ""), "Security_AvatarMax"));
+        attackPage.Items.Add(K(Toggle("Limit Avatar Spam", () => GetLimitAvatarSpam(), v => SetLimitAvatarSpam(v)), "Security_LimitAvatarSpam"));
+        attackPage.Items.Add(K(Slider("Avatar Swaps / 10 s", () => GetAvatarMax(), v => SetAvatarMax((int)v), 3f, 20f, 1f, ""), "Security_AvatarMax"));
         attackPage.Items.Add(K(Toggle("Block Links & Huge Names (Host)", () => antiLinks, v => antiLinks = v), "Security_AntiLinks"));
 
         var shieldPage = NewPage("Shield Mode", netPage);
@@ -240,16 +240,16 @@ public partial class Core : MelonMod
         menuPage.Badge = () => (overlayOpen ? 1 : 0);
         // Flips between 0 and 1. This assumes menuHand only ever holds 0 or 1, because any other
         // value would flip to a value the label reads as Right.
-        menuPage.Items.Add(K(Cycle("Menu Hand", () => lv(), () => { lw(); RefreshMenuIfOpen(); }), "Settings_MenuHand"));
-        menuPage.Items.Add(K(Cycle("Open Bind", BindName, lx), "Settings_OpenBind"));
-        menuPage.Items.Add(K(Slider("Menu Size", () => ly(), v => { lz(v); RefreshMenuIfOpen(); }, 0.6f, 1.6f, 0.1f, "x"), "Settings_MenuSize"));
-        menuPage.Items.Add(K(Slider("Text Size", () => ma(), v => { mb(v); RefreshMenuIfOpen(); }, 0.6f, 1.6f, 0.1f, "x"), "Settings_TextSize"));
-        menuPage.Items.Add(K(Cycle("Color", () => mc(), () => { me(); RefreshMenuIfOpen(); }), "Settings_Accent"));
+        menuPage.Items.Add(K(Cycle("Menu Hand", () => MenuHandName(), () => { SwitchMenuHand(); RefreshMenuIfOpen(); }), "Settings_MenuHand"));
+        menuPage.Items.Add(K(Cycle("Open Bind", BindName, CycleMenuBind), "Settings_OpenBind"));
+        menuPage.Items.Add(K(Slider("Menu Size", () => GetMenuSize(), v => { SetMenuSize(v); RefreshMenuIfOpen(); }, 0.6f, 1.6f, 0.1f, "x"), "Settings_MenuSize"));
+        menuPage.Items.Add(K(Slider("Text Size", () => GetTextSize(), v => { SetTextSize(v); RefreshMenuIfOpen(); }, 0.6f, 1.6f, 0.1f, "x"), "Settings_TextSize"));
+        menuPage.Items.Add(K(Cycle("Color", () => AccentName(), () => { CycleAccent(); RefreshMenuIfOpen(); }), "Settings_Accent"));
         // Cycles the two TouchNames states: 0 Normal, 1 Strict, then back to 0.
-        menuPage.Items.Add(K(Cycle("Touch Safety", () => mf(), () => { mg(); QueueSave(); }), "Settings_TouchSafety"));
+        menuPage.Items.Add(K(Cycle("Touch Safety", () => TouchSafetyName(), () => { CycleTouchSafety(); QueueSave(); }), "Settings_TouchSafety"));
         menuPage.Items.Add(Info("Strict: hold your finger a bit longer on a button to press it"));
-        menuPage.Items.Add(K(Toggle("Haptics", () => mh(), v => mi(v)), "Settings_Haptics"));
-        menuPage.Items.Add(Button("Show the \"How to Open\" Hint Again", TTrust, mj));
+        menuPage.Items.Add(K(Toggle("Haptics", () => GetHaptics(), v => SetHaptics(v)), "Settings_Haptics"));
+        menuPage.Items.Add(Button("Show the \"How to Open\" Hint Again", TTrust, ShowHintAgain));
 
         updPage = NewPage("Updates", settingsPage);
         // The badge stays dark while the latest version reads "?", even if updAvailable is set.
@@ -257,15 +257,15 @@ public partial class Core : MelonMod
         // On Quest there is no toggle or Check Now button, only the version text and manual steps.
         if (IsQuest)
         {
-            updPage.Items.Add(Info(() => ml()));
+            updPage.Items.Add(Info(() => InstalledText()));
             updPage.Items.Add(Info("Quest: no automatic check. Look for new versions on Thunderstore (ObriBex-" + TsPackage + ")"));
             updPage.Items.Add(Info("To update: download it and replace FusionGuard.dll in your Mods folder"));
         }
         else
         {
-            updPage.Items.Add(Info(() => mm()));
+            updPage.Items.Add(Info(() => UpdateStatusText()));
             updPage.Items.Add(K(Toggle("Check for Updates at Start", () => checkUpdates, v => checkUpdates = v), "Settings_CheckUpdates"));
-            updPage.Items.Add(Button("Check Now", TTrust, mp));
+            updPage.Items.Add(Button("Check Now", TTrust, CheckUpdatesNow));
             updPage.Items.Add(Info("Only checks the version on thunderstore.io (ObriBex-" + TsPackage + "). It never downloads anything"));
             updPage.Items.Add(Info("To update: use r2modman / Thunderstore Mod Manager (or download it from Thunderstore)"));
         }
@@ -276,34 +276,34 @@ public partial class Core : MelonMod
             pcPage.Badge = () => (overlayOpen ? 1 : 0);
             // The getter clamps, so a saved key index beyond the current list still maps to a
             // valid name instead of going out of range.
-            pcPage.Items.Add(K(Cycle("Overlay Key", () => mq(), () => { mr(); QueueSave(); }), "PcOverlay_Key"));
-            pcPage.Items.Add(K(Slider("Overlay Size", () => ms(), v => { mt(v); QueueSave(); }, 0.7f, 1.6f, 0.1f, "x"), "PcOverlay_Scale"));
-            pcPage.Items.Add(Button("Open / Close Overlay Now", TTrust, () => mu()));
+            pcPage.Items.Add(K(Cycle("Overlay Key", () => OverlayKeyName(), () => { CycleOverlayKey(); QueueSave(); }), "PcOverlay_Key"));
+            pcPage.Items.Add(K(Slider("Overlay Size", () => GetOverlayScale(), v => { SetOverlayScale(v); QueueSave(); }, 0.7f, 1.6f, 0.1f, "x"), "PcOverlay_Scale"));
+            pcPage.Items.Add(Button("Open / Close Overlay Now", TTrust, () => ToggleOverlay()));
             pcPage.Items.Add(Info(() => "Opens a floating window next to your screen (box on the right edge). Works on PC and Linux. Look:  Mods\\FusionGuard\\FusionGuard-PC.exe"));
         }
 
         var notifyPage = NewPage("Notifications & Alerts", settingsPage);
         notifyPage.Badge = () => (secPopup ? 1 : 0);
-        notifyPage.Items.Add(K(Toggle("Notifications", () => mw(), v => mx(v)), "Settings_Notifications"));
-        notifyPage.Items.Add(K(Toggle("Alert Popup (opens the menu)", () => my(), v => mz(v)), "Security_Popup"));
-        notifyPage.Items.Add(K(Toggle("Strong Vibration", () => na(), v => nb(v)), "Security_StrongHaptics"));
-        notifyPage.Items.Add(K(Toggle("Warn Banned Join Attempts", () => nc(), v => nd(v)), "Security_WarnBannedJoin"));
+        notifyPage.Items.Add(K(Toggle("Notifications", () => GetNotifications(), v => SetNotifications(v)), "Settings_Notifications"));
+        notifyPage.Items.Add(K(Toggle("Alert Popup (opens the menu)", () => GetSecPopup(), v => SetSecPopup(v)), "Security_Popup"));
+        notifyPage.Items.Add(K(Toggle("Strong Vibration", () => GetStrongHaptics(), v => SetStrongHaptics(v)), "Security_StrongHaptics"));
+        notifyPage.Items.Add(K(Toggle("Warn Banned Join Attempts", () => GetWarnBannedJoin(), v => SetWarnBannedJoin(v)), "Security_WarnBannedJoin"));
         notifyPage.Items.Add(Info("Popups never switch pages while the menu is already open"));
 
         watchPage = NewPage("Watchlist", settingsPage);
         // The badge shows how many names are on the list.
         watchPage.Badge = () => WatchTerms().Count;
         watchPage.Items.Add(Info(() => (WatchTerms().Count == 0 ? "Watchlist is EMPTY - add banned / suspicious names:" : WatchTerms().Count + " name(s) on the watchlist")));
-        watchPage.Items.Add(K(Toggle("Also Scan Lobby List", () => nf(), v => ng(v)), "Security_WatchLobbies"));
+        watchPage.Items.Add(K(Toggle("Also Scan Lobby List", () => GetWatchScanLobbies(), v => SetWatchScanLobbies(v)), "Security_WatchLobbies"));
         watchPage.Items.Add(Info("Add names: BoneMenu > Fusion Guard > Settings > Watchlist"));
-        watchPage.Items.Add(Confirm("Reset Watchlist (default)", "resetwatch", TRefuse, nh));
+        watchPage.Items.Add(Confirm("Reset Watchlist (default)", "resetwatch", TRefuse, ResetWatchlist));
 
         var logPage = NewPage("Logs", settingsPage);
         logPage.Badge = () => (securityLogFile ? 1 : 0);
-        logPage.Items.Add(K(Toggle("Security Log File", () => ni(), v => nj(v)), "Security_LogFile"));
+        logPage.Items.Add(K(Toggle("Security Log File", () => GetSecurityLogFile(), v => SetSecurityLogFile(v)), "Security_LogFile"));
         logPage.Items.Add(Info("File: UserData/FusionGuard/security.log"));
-        logPage.Items.Add(K(Toggle("Network Log (MelonLoader)", () => nk(), v => nl(v)), "Security_NetDebug"));
-        logPage.Items.Add(K(Slider("Net Summary Every", () => nm(), v => nn(v), 5f, 60f, 5f, "s"), "Security_NetSummarySecs"));
+        logPage.Items.Add(K(Toggle("Network Log (MelonLoader)", () => GetNetDebug(), v => SetNetDebug(v)), "Security_NetDebug"));
+        logPage.Items.Add(K(Slider("Net Summary Every", () => GetNetSummarySecs(), v => SetNetSummarySecs(v), 5f, 60f, 5f, "s"), "Security_NetSummarySecs"));
         logPage.Items.Add(Info("[NET] lines in the console = traffic. Blocks are in [Log]"));
 
         homePage.Items.Add(K(Toggle("Protection", () => protection, SetProtection), "Protection"));

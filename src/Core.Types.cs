@@ -75,97 +75,97 @@ namespace FusionGuard
             public readonly Dictionary<string, int> Types = new Dictionary<string, int>();
         }
 
-        private float ln() => avatarMax;
-        private void lo(float v) => avatarMax = v;
-        private bool lp() => antiLinks;
-        private void lq(bool v) => antiLinks = v;
-        private bool lr() => shieldMode;
-        private void ls(bool v) => shieldMode = v;
-        private float ly() => menuSize;
-        private void lz(float v) => menuSize = v;
-        private float ma() => textSize;
-        private void mb(float v) => textSize = v;
+        private float GetAvatarMax() => avatarMax;
+        private void SetAvatarMax(float v) => avatarMax = v;
+        private bool GetAntiLinks() => antiLinks;
+        private void SetAntiLinks(bool v) => antiLinks = v;
+        private bool GetShieldMode() => shieldMode;
+        private void SetShieldMode(bool v) => shieldMode = v;
+        private float GetMenuSize() => menuSize;
+        private void SetMenuSize(float v) => menuSize = v;
+        private float GetTextSize() => textSize;
+        private void SetTextSize(float v) => textSize = v;
         /// <summary>
         /// Returned as an int so it can serve as a MenuPage.Badge count.
         /// </summary>
-        private int mk() => updAvailable ? 1 : 0;
-        private string ml() => "Installed: v" + CurrentVersion();
-        private string mm() => "Installed: v" + CurrentVersion() + "  |  " + updStatus;
-        private bool mn() => checkUpdates;
-        private void mo(bool v) => checkUpdates = v;
+        private int UpdateBadge() => updAvailable ? 1 : 0;
+        private string InstalledText() => "Installed: v" + CurrentVersion();
+        private string UpdateStatusText() => "Installed: v" + CurrentVersion() + "  |  " + updStatus;
+        private bool GetCheckUpdates() => checkUpdates;
+        private void SetCheckUpdates(bool v) => checkUpdates = v;
         /// <summary>
         /// Three states: the shield is active, this player is host, or the shield is off.
         /// </summary>
-        private string lt() => ShieldActive ? "ACTIVE  |  " + shieldDropped.ToString() + " spawns ignored for you" : NetworkInfo.IsHost ? "Host: not needed, the whole server is protected" : "OFF";
-        private int lu() => updAvailable ? 1 : 0;
-        private void lm(bool v) => limitAvatarSpam = v;
-        private string lv() => menuHand == 0 ? "Left" : "Right";
+        private string ShieldStatusText() => ShieldActive ? "ACTIVE  |  " + shieldDropped.ToString() + " spawns ignored for you" : NetworkInfo.IsHost ? "Host: not needed, the whole server is protected" : "OFF";
+        private int UpdateAvailableCount() => updAvailable ? 1 : 0;
+        private void SetLimitAvatarSpam(bool v) => limitAvatarSpam = v;
+        private string MenuHandName() => menuHand == 0 ? "Left" : "Right";
         /// <summary>
         /// Switches between 0 and 1, so menuHand must already be 0 or 1. fingerAnim is cleared so
         /// the animation starts again on the other hand.
         /// </summary>
-        private void lw() { menuHand = 1 - menuHand; fingerAnim = null; }
+        private void SwitchMenuHand() { menuHand = 1 - menuHand; fingerAnim = null; }
         /// <summary>
         /// Cycles menuBind through 0 to 4.
         /// </summary>
-        private void lx() { menuBind = (menuBind + 1) % 5; }
+        private void CycleMenuBind() { menuBind = (menuBind + 1) % 5; }
         /// <summary>
         /// Clamp so a saved index outside the array can't throw.
         /// </summary>
-        private string mc() => AccentNames[Mathf.Clamp(menuAccent, 0, AccentNames.Length - 1)];
-        private string mf() => TouchNames[Mathf.Clamp(touchSafety, 0, TouchNames.Length - 1)];
+        private string AccentName() => AccentNames[Mathf.Clamp(menuAccent, 0, AccentNames.Length - 1)];
+        private string TouchSafetyName() => TouchNames[Mathf.Clamp(touchSafety, 0, TouchNames.Length - 1)];
         /// <summary>
         /// Wraps to 0 after the last accent.
         /// </summary>
-        private void me() { menuAccent = (menuAccent + 1) % AccentNames.Length; }
-        private void mg() { touchSafety = (touchSafety + 1) % TouchNames.Length; }
-        private string mq() => OverlayKeyNames[Mathf.Clamp(overlayKey, 0, OverlayKeyNames.Length - 1)];
-        private void mr() { overlayKey = (overlayKey + 1) % OverlayKeyNames.Length; }
-        private float ms() => overlayScale;
-        private void mt(float v) => overlayScale = v;
-        private bool mh() => haptics;
-        private void mi(bool v) => haptics = v;
-        private void mj() { ResetTutorial(); Notify("Close the menu: the hint will show above your " + (menuHand == 0 ? "left" : "right") + " hand", 4f); }
-        private void mp() => CheckForUpdates(true);
-        private void mu() => SetOverlayOpen(!overlayOpen);
+        private void CycleAccent() { menuAccent = (menuAccent + 1) % AccentNames.Length; }
+        private void CycleTouchSafety() { touchSafety = (touchSafety + 1) % TouchNames.Length; }
+        private string OverlayKeyName() => OverlayKeyNames[Mathf.Clamp(overlayKey, 0, OverlayKeyNames.Length - 1)];
+        private void CycleOverlayKey() { overlayKey = (overlayKey + 1) % OverlayKeyNames.Length; }
+        private float GetOverlayScale() => overlayScale;
+        private void SetOverlayScale(float v) => overlayScale = v;
+        private bool GetHaptics() => haptics;
+        private void SetHaptics(bool v) => haptics = v;
+        private void ShowHintAgain() { ResetTutorial(); Notify("Close the menu: the hint will show above your " + (menuHand == 0 ? "left" : "right") + " hand", 4f); }
+        private void CheckUpdatesNow() => CheckForUpdates(true);
+        private void ToggleOverlay() => SetOverlayOpen(!overlayOpen);
         /// <summary>
         /// Once overlayBroken is set, the key hint is replaced by the disabled message.
         /// </summary>
-        private string mv() => overlayBroken ? "Overlay disabled: this game build can't draw it (see log)" : "Press " + OverlayKeyNames[Mathf.Clamp(overlayKey, 0, OverlayKeyNames.Length - 1)] + " on the PC keyboard (click the game window first) to control FusionGuard with the mouse";
-        private bool mw() => notifications;
-        private void mx(bool v) => notifications = v;
-        private bool my() => secPopup;
-        private void mz(bool v) => secPopup = v;
-        private bool na() => strongHaptics;
-        private void nb(bool v) => strongHaptics = v;
-        private bool nc() => warnBannedJoin;
-        private void nd(bool v) => warnBannedJoin = v;
-        private string ne() => "Watching: " + string.Join(", ", (IEnumerable<string>)WatchTerms());
-        private bool nf() => watchScanLobbies;
-        private void ng(bool v) => watchScanLobbies = v;
+        private string OverlayHelpText() => overlayBroken ? "Overlay disabled: this game build can't draw it (see log)" : "Press " + OverlayKeyNames[Mathf.Clamp(overlayKey, 0, OverlayKeyNames.Length - 1)] + " on the PC keyboard (click the game window first) to control FusionGuard with the mouse";
+        private bool GetNotifications() => notifications;
+        private void SetNotifications(bool v) => notifications = v;
+        private bool GetSecPopup() => secPopup;
+        private void SetSecPopup(bool v) => secPopup = v;
+        private bool GetStrongHaptics() => strongHaptics;
+        private void SetStrongHaptics(bool v) => strongHaptics = v;
+        private bool GetWarnBannedJoin() => warnBannedJoin;
+        private void SetWarnBannedJoin(bool v) => warnBannedJoin = v;
+        private string WatchingText() => "Watching: " + string.Join(", ", WatchTerms());
+        private bool GetWatchScanLobbies() => watchScanLobbies;
+        private void SetWatchScanLobbies(bool v) => watchScanLobbies = v;
         /// <summary>
         /// Nothing happens if the preference was never created. Resetting the terms also empties
         /// watchSeen before the save is queued.
         /// </summary>
-        private void nh() { if (watchPref != null) { watchPref.Value = DefaultWatchlist; watchSeen.Clear(); QueueSave(); } }
-        private bool ni() => securityLogFile;
-        private void nj(bool v) => securityLogFile = v;
-        private bool nk() => netDebug;
-        private void nl(bool v) => netDebug = v;
-        private float nm() => netSummarySecs;
-        private void nn(float v) => netSummarySecs = v;
-        private bool no() => adminLogFile;
-        private void nq(bool v) => adminLogFile = v;
-        private bool nr() => adminVerbose;
-        private void ns(bool v) => adminVerbose = v;
-        private float nt() => adminSnapSecs;
-        private void nu(float v) => adminSnapSecs = v;
-        private bool nv() => watchAutoScan;
-        private void nw(bool v) => watchAutoScan = v;
-        private float nx() => watchScanMins;
-        private void ny(float v) => watchScanMins = v;
-        private bool nz() => protection;
-        private bool oa() => antiSpawn;
+        private void ResetWatchlist() { if (watchPref != null) { watchPref.Value = DefaultWatchlist; watchSeen.Clear(); QueueSave(); } }
+        private bool GetSecurityLogFile() => securityLogFile;
+        private void SetSecurityLogFile(bool v) => securityLogFile = v;
+        private bool GetNetDebug() => netDebug;
+        private void SetNetDebug(bool v) => netDebug = v;
+        private float GetNetSummarySecs() => netSummarySecs;
+        private void SetNetSummarySecs(float v) => netSummarySecs = v;
+        private bool GetAdminLogFile() => adminLogFile;
+        private void SetAdminLogFile(bool v) => adminLogFile = v;
+        private bool GetAdminVerbose() => adminVerbose;
+        private void SetAdminVerbose(bool v) => adminVerbose = v;
+        private float GetAdminSnapSecs() => adminSnapSecs;
+        private void SetAdminSnapSecs(float v) => adminSnapSecs = v;
+        private bool GetWatchAutoScan() => watchAutoScan;
+        private void SetWatchAutoScan(bool v) => watchAutoScan = v;
+        private float GetWatchScanMins() => watchScanMins;
+        private void SetWatchScanMins(float v) => watchScanMins = v;
+        private bool GetProtection() => protection;
+        private bool GetAntiSpawn() => antiSpawn;
 
         private enum ItemKind { Page, Toggle, Slider, Cycle, Action, Info, Header }
         private class MenuItem
@@ -231,7 +231,7 @@ namespace FusionGuard
                 Keyboard kb = Keyboard.current;
                 if (kb == null) return false;
                 KeyControl key = null;
-                // Indices 0 to 6 must follow the order of OverlayKeyNames, since mr cycles through
+                // Indices 0 to 6 must follow the order of OverlayKeyNames, since CycleOverlayKey cycles through
                 // that array. Any other value leaves key null and no press is reported.
                 switch (c.overlayKey)
                 {

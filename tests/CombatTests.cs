@@ -3,7 +3,8 @@ using Xunit;
 
 namespace FusionGuard.Tests
 {
-    // jobs.md section 2 (C1-C14) and the damage checks' reasons (src/Core.4.cs IsCheatDamage, Core.9.cs multiplier).
+    // Combat protection, then the damage checks' reasons (src/Core.DamageChecks.cs IsCheatDamage, the multiplier check in
+    // src/Core.MultiplierAndWatchlist.cs).
     public class CombatTests
     {
         // You host; Eve #2 stands at (4,0,3), Tom #3 at (6,0,3); Test.Pistol is a gun (damage multiplier 1).
@@ -14,10 +15,9 @@ namespace FusionGuard.Tests
         // Player ID shoots his held gun and hits you for DAMAGE.
         static string Shot(int id, string damage) => "send " + id + " GunShotMessage\nsend " + id + " PlayerRepDamageMessage damage=" + damage + "\n";
 
-        // ---- jobs ----
 
         [Fact]
-        public void C1_CheatDamageOnYouIsDroppedAndAlerted()
+        public void CheatDamageOnYouIsDroppedAndAlerted()
         {
             Run(Lobby + "send 2 PlayerRepDamageMessage damage=-5\nsend 2 PlayerRepDamageMessage damage=NaN\n" + SecLog)
                 .Has("[Notify] Fusion Guard: /!\\ Eve: cheat damage on you (blocked)")
@@ -27,7 +27,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C2_HostDoesNotRelayCheatDamageOnAnotherPlayer()
+        public void HostDoesNotRelayCheatDamageOnAnotherPlayer()
         {
             Run(Lobby + "send 2 PlayerRepDamageMessage target=3 damage=NaN\nsend 3 PlayerRepDamageMessage target=2 damage=5 attackType=Blunt\n")
                 .Has("/!\\ Eve: cheat damage on Tom (blocked)")
@@ -36,7 +36,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C3_CheaterIsDisarmed()
+        public void CheaterIsDisarmed()
         {
             Run(Lobby + "hold 3 right Test.Pistol\n" + Host.Rep("send 3 PlayerRepDamageMessage damage=1\n", 2) + SecLog)
                 .Has("[Fusion] despawned #1000 Test.Pistol (owner Tom #3)")
@@ -45,7 +45,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C4_GodModeAndInstantRegenAreDetected()
+        public void GodModeAndInstantRegenAreDetected()
         {
             var h = Run(Lobby + "health 2 100 100\nmyhold right Test.Pistol\n" + Host.Rep("fire\nhit 2 5\nwait 0.3\n", 11)
                 + "health 3 100 100\nwait 1\n" + Host.Rep("health 3 40 100\nwait 0.5\nhealth 3 100 100\nwait 1\n", 2) + "wait 10\n");
@@ -57,7 +57,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C5_HealthHackIsDetectedAndScanned()
+        public void HealthHackIsDetectedAndScanned()
         {
             Run(Lobby + "health 2 100 100\nhealth 3 NaN 100\nwait 3\nbone Fusion Guard/Anti-Cheat/God Mode & Health/Scan God Mode Now\n")
                 .Has("[Log] Tom: modified health (NaN / infinite health)")
@@ -66,7 +66,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C6_ShotsFromSomeoneElsesGunAreDropped()
+        public void ShotsFromSomeoneElsesGunAreDropped()
         {
             Run(Lobby + "hold 2 right Test.Pistol\nsend 2 GunShotMessage\n" + Host.Rep("send 3 GunShotMessage Gun=1000\n", 4))
                 .Has("handled GunShotMessage from Eve #2: gun #1000 fires")
@@ -75,7 +75,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C7_ModdedFireRateAndInfiniteAmmoWarn()
+        public void ModdedFireRateAndInfiniteAmmoWarn()
         {
             string burst = Host.Rep("send 2 GunShotMessage\nframes 1\n", 26) + "send 2 MagazineInsertMessage\n";
             var h = Run(Lobby + "hold 2 right Test.Pistol\nhold 3 right Test.Pistol\n" + Host.Rep(burst, 3)
@@ -85,7 +85,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C8_SilentAimWarnsAndDisarms()
+        public void SilentAimWarnsAndDisarms()
         {
             // Tom's gun points +z, you stand at his back-left: every bullet is ~117° off his barrel.
             Run(Lobby + "hold 3 right Test.Pistol\n" + Host.Rep(Shot(3, "1") + "wait 0.5\n", 4))
@@ -94,7 +94,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C9_AimbotSnapsAndLongHeadshotsWarn()
+        public void AimbotSnapsAndLongHeadshotsWarn()
         {
             // Eve (20 m off) turns 20° away, snaps onto the moving Tom and lands a headshot, 6 times.
             string round(int z) => "send 2 PlayerPoseUpdateMessage Rotation=0,0.9848,0,0.1736\nframes 4\nsend 2 PlayerPoseUpdateMessage Rotation=0,1,0,0\nframes 3\n"
@@ -106,7 +106,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C10_DamageMultiplierIsBlockedAndReferenceCanBeReset()
+        public void DamageMultiplierIsBlockedAndReferenceCanBeReset()
         {
             var h = Run(Lobby + "hold 2 right Test.Pistol\n" + Shot(2, "40") + "wait 0.2\n" + Shot(2, "40")
                 + Host.Rep("bone Fusion Guard/Anti-Cheat/Weapons/Reset Damage Reference\n", 2));
@@ -116,7 +116,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C11_YourOwnHitWithoutAShotIsSentWithNoDamage()
+        public void YourOwnHitWithoutAShotIsSentWithNoDamage()
         {
             Run(Lobby + "hit 2 20\nwait 1\nmyhold right Test.Pistol\nfire\nhit 2 30\n" + SecLog)
                 .Has("[Notify] Fusion Guard: FusionGuard: your hit was blocked (bullet hit without shooting)")
@@ -125,7 +125,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C12_FalseAlarmStopsDamageChecksUntilReset()
+        public void FalseAlarmStopsDamageChecksUntilReset()
         {
             const string nan = "send 3 PlayerRepDamageMessage damage=NaN\n";
             var h = Run(Lobby + nan + "wait 1\nbone Fusion Guard/Alerts/[!] Tom/False alarm: allow\n" + nan
@@ -137,7 +137,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C13_GrabFromFarAwayIsBlocked()
+        public void GrabFromFarAwayIsBlocked()
         {
             Run(Lobby + "rig 3 40 0 0\nsend 3 PlayerRepGrabMessage Entity=0 Handedness=RIGHT\nrig 2 3 0 0\nsend 2 PlayerRepGrabMessage Entity=0 Handedness=LEFT\n")
                 .Has("[Log] Tom : grabbed you from far away (Black Hole / Drag): blocked")
@@ -146,7 +146,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C13_HandDraggingYouAwayIsReleasedAndTheFlingStopped()
+        public void HandDraggingYouAwayIsReleasedAndTheFlingStopped()
         {
             // Eve grabs you from close by, then her hand alone flies 10 m away with you in it (the fling notice
             // waits for 15 s of game time, as after a real start).
@@ -157,7 +157,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void C14_ForcedSlowMoIsBlockedUnlessEveryoneMayUseIt()
+        public void ForcedSlowMoIsBlockedUnlessEveryoneMayUseIt()
         {
             Run(Lobby + Host.Rep("send 2 SlowMoButtonMessage\n", 2) + Host.Rep("bone Fusion Guard/Server/Fusion Server Settings/Slow-Mo (next)\n", 2) + "send 3 SlowMoButtonMessage\n")
                 .Has("[Log] Eve : forces slow-mo without the right: blocked")

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace FusionGuard.Tests
 {
-    // Jobs V1-V3 (voice), Av1-Av2 (avatar) and L1-L6 (lobby and watchlist) of jobs.md; L7/L8 stay unreached in this build.
+    // Voice, avatar, lobby and watchlist protection.
     public class LobbyTests
     {
         const string Lobby = "host\nplayer 2 Eve\nplayer 3 Tom perm=OPERATOR\nwait 2\n";
@@ -16,7 +16,7 @@ namespace FusionGuard.Tests
 
         // Muted for you: still relayed, not played; muted for everyone (host): not relayed either.
         [Fact]
-        public void V1_VoiceMutePerPlayer()
+        public void VoiceMutePerPlayer()
         {
             const string next = "bone Fusion Guard/Players/[PC] Eve/Voice (next)\n";
             var h = Run(Lobby + next + EveTalks + next + EveTalks);
@@ -26,7 +26,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void V2_MuteAllKeepsStaffTalking()
+        public void MuteAllKeepsStaffTalking()
         {
             Run(Lobby + "bone Fusion Guard/Server/Mute All\n" + EveTalks + "send 3 PlayerVoiceChatMessage\n")
                 .Has("[Log] MUTE ALL: only the host, Operators and Owners can talk").Has("not relayed PlayerVoiceChatMessage from Eve #2")
@@ -37,7 +37,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void V3_MegaphoneNeedsARank()
+        public void MegaphoneNeedsARank()
         {
             Run("join Bob\nbone Fusion Guard/Server/Megaphone\nhost\nbone Fusion Guard/Server/Megaphone\n")
                 .Has("Megaphone: you need to be host, Operator or Owner").Has("[Log] Megaphone ON: players with FusionGuard hear you everywhere")
@@ -46,7 +46,7 @@ namespace FusionGuard.Tests
 
         // A listener hears the host's and an Operator's megaphone without 3D; a plain player's flag changes nothing.
         [Fact]
-        public void V3_HostMegaphoneIsHeardEverywhere()
+        public void HostMegaphoneIsHeardEverywhere()
         {
             Run("join Bob\nplayer 2 Eve FusionGuard.Mega=1\nplayer 3 Tom perm=OPERATOR FusionGuard.Mega=1\nwait 1\n"
                 + "send 0 PlayerMetadataResponseMessage Key=FusionGuard.Mega Value=1\nwait 1.1\nsend 0 PlayerVoiceChatMessage\n" + EveTalks + "send 3 PlayerVoiceChatMessage\n")
@@ -56,7 +56,7 @@ namespace FusionGuard.Tests
 
         // Six swaps in 10 s pass, the seventh is dropped.
         [Fact]
-        public void Av1_AvatarSwapSpamIsDropped()
+        public void AvatarSwapSpamIsDropped()
         {
             var h = Run("join Bob\nplayer 2 Eve\nwait 1\n" + string.Concat(Enumerable.Range(1, 7).Select(i => Avatar(2, "SLZ.Avatar.Strong" + i))));
             h.Has("[Log] Eve : avatar spam (blocked)").Has("dropped PlayerRepAvatarMessage from Eve #2");
@@ -64,7 +64,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void Av2_BrokenAvatarIsDropped()
+        public void BrokenAvatarIsDropped()
         {
             var h = Run("join Bob\nplayer 2 Eve\nplayer 3 Tom\nwait 1\n" + Avatar(3, "not_a_barcode") + Avatar(2, "SLZ.Avatar.Tall height=NaN") + Avatar(2, "SLZ.Avatar.Tall"));
             h.Has("[Log] Tom : broken avatar (blocked)").Has("dropped PlayerRepAvatarMessage from Tom #3").Has("handled PlayerRepAvatarMessage from Eve #2");
@@ -74,14 +74,14 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void L1_HostWithFusionGuardTurnsAutoKicksOff()
+        public void HostWithFusionGuardTurnsAutoKicksOff()
         {
             Run("join Bob\nsend 0 PlayerMetadataResponseMessage Key=FusionGuard Value=FG|8.6.9|PC\nwait 3\n")
                 .Has("metadata of Player #1 (you): FusionGuard = FG|8.6.9|PC").Has("[Log] Your auto actions (kick) are off on this server, manual only");
         }
 
         [Fact]
-        public void L2_CheatTagIsShown()
+        public void CheatTagIsShown()
         {
             Run("host\nplayer 2 Eve RuntimePlatform=WindowsPlayer\nplayer 3 Tom\nwait 3\nshow bone Fusion Guard/Players\n")
                 .Has("[Log] Eve may be using nyro (cheat menu trace in his player data, info only)").Has("[BoneMenu]   [PC] Eve [nyro?]/")
@@ -90,14 +90,14 @@ namespace FusionGuard.Tests
 
         // The host's lobby listing carries the FusionGuard info until the setting is turned off.
         [Fact]
-        public void L3_FusionGuardInfoInTheLobbyList()
+        public void FusionGuardInfoInTheLobbyList()
         {
             Run("host\nwait 1\nshow lobbies\nbone Fusion Guard/Network/Share FG Info in Lobby List (Host)\nwait 3\nshow lobbies\n")
                 .Has("players Player | FusionGuard FG|8.6.9|PC|fcb49864b6e379ec4b1bd6216751f2ae~8.6.9~PC\n").Has("players Player\n");
         }
 
         [Fact]
-        public void L4_WatchlistPlayerInYourLobby()
+        public void WatchlistPlayerInYourLobby()
         {
             var h = Run("host\nplayer 3 nyro_fan\nwait 3\n");
             h.Has("[Log] WATCHLIST: nyro_fan is in your lobby").Has("/!\\ WATCHLIST: nyro_fan (nyro) is in your lobby!");
@@ -106,7 +106,7 @@ namespace FusionGuard.Tests
 
         // Reported once per lobby and player within 120 s, however often the list is read.
         [Fact]
-        public void L5_WatchlistPlayerInTheLobbyList()
+        public void WatchlistPlayerInTheLobbyList()
         {
             var h = Run(Watch + "Add Name or ID = griefer42\nhost\nlobby Chill Lobby host=Joe players=Joe,griefer42,Sam code=ABC123\nshow lobbies\nwait 1\nshow lobbies\n");
             Assert.Equal(1, h.Count("[Log] WATCHLIST: \"griefer42\" (griefer42) is in the lobby Chill Lobby (host Joe, code ABC123)"));
@@ -114,7 +114,7 @@ namespace FusionGuard.Tests
 
         // Names match inside nicknames, IDs only whole; a 1-letter term is ignored; the list is saved, and reset to the default.
         [Fact]
-        public void L6_WatchlistEditing()
+        public void WatchlistEditing()
         {
             var h = Run(Watch + "Add Name or ID = x\n" + Watch + "Add Name or ID = Griefer\n" + Watch + "Add Name or ID = d9ffaca46d5990ec39501bcdf22ee7a1\n"
                 + Watch + "Add Name or ID = 82e335f7ac0e0e41\n" + Watch + "Add Name or ID = oculus.1234567890123\nhost\nplayer 2 big_griefer\nplayer 3 Tom\nplayer 4 Ann\nplayer 5 Zed plat=oculus.1234567890123\nwait 3\n");

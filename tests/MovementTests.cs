@@ -3,7 +3,8 @@ using Xunit;
 
 namespace FusionGuard.Tests
 {
-    // jobs.md section 3 (M1-M6) and the pose limits (src/Core.4.cs BadRigPose / BadBody, Core.5.cs OnBadPose).
+    // Movement protection and the pose limits (src/Core.DamageChecks.cs BadRigPose / BadBody, src/Core.NetChecksAndLobbies.cs
+    // OnBadPose).
     public class MovementTests
     {
         // You host; Eve #2 stands at (4,0,3), Tom #3 at (6,0,3).
@@ -12,7 +13,7 @@ namespace FusionGuard.Tests
         static Host Run(string script) => Host.Offline(script);
 
         [Fact]
-        public void M1_ClientDropsTeleportsNotFromTheHost()
+        public void ClientDropsTeleportsNotFromTheHost()
         {
             Run("join Bob\nplayer 2 Eve\nwait 1\n" + Host.Rep("send 2 PlayerRepTeleportMessage Position=0,-500,0\n", 2) + "send 0 PlayerRepTeleportMessage Position=1,0,1\n")
                 .Has("[Fusion] dropped PlayerRepTeleportMessage from Eve #2")
@@ -22,7 +23,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void M1_HostDoesNotRelayTeleportsBetweenPlayers()
+        public void HostDoesNotRelayTeleportsBetweenPlayers()
         {
             Run(Lobby + Host.Rep("send 2 PlayerRepTeleportMessage target=3 Position=0,-500,0\n", 2))
                 .Has("[Fusion] not relayed PlayerRepTeleportMessage from Eve #2")
@@ -31,7 +32,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void M2_TeleportSpamLimitRelaysFourIn20Seconds()
+        public void TeleportSpamLimitRelaysFourIn20Seconds()
         {
             var h = Run(Lobby + "bone Fusion Guard/Network/Network Attacks/Block Fake Teleports\n"
                 + Host.Rep("send 2 PlayerRepTeleportMessage target=3 Position=0,-500,0\n", 5) + "wait 21\nsend 2 PlayerRepTeleportMessage target=3 Position=0,-500,0\n");
@@ -40,7 +41,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void M3_CorruptedPositionsAreNotAppliedAndReported()
+        public void CorruptedPositionsAreNotAppliedAndReported()
         {
             Run("crate Test.Ball Ball\n" + Lobby + "send 3 PlayerPoseUpdateMessage Position=NaN,0,0\nsend 3 PlayerPoseUpdateMessage Position=1e6,0,0\n"
                 + "send 3 PlayerPoseUpdateMessage Rotation=5,0,0,1\nsend 2 SpawnRequestMessage Barcode=Test.Ball\nsend 2 EntityPoseUpdateMessage Entity=1000 Position=NaN,1,1\n")
@@ -50,7 +51,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void M4_FrozenPlayerIsPulledBackAndHarmless()
+        public void FrozenPlayerIsPulledBackAndHarmless()
         {
             const string freeze = "bone Fusion Guard/Players/[PC] Eve/Freeze\n";
             Run(Lobby + freeze + "rig 2 10 0 10\nwait 1\nsend 2 PlayerRepDamageMessage damage=5 attackType=Blunt\n" + freeze + freeze)
@@ -61,7 +62,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void M5_AdminTeleports()
+        public void AdminTeleports()
         {
             // "Bring Back" shows only on the overlay: BoneMenu's player page is not rebuilt after "Bring Here".
             Run(Lobby + "me 20 0 20\nbone Fusion Guard/Players/[PC] Tom/Bring Here\nbone Fusion Guard/Players/[PC] Eve/Freeze + TP To Me\n"
@@ -73,7 +74,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void M6_GatherEveryoneAndSendThemBack()
+        public void GatherEveryoneAndSendThemBack()
         {
             Run(Lobby + Host.Rep("bone Fusion Guard/Server/Gather Everyone Here\n", 2) + "key f8\nwait 0.5\nclick Server\nwait 0.5\n"
                 + "click Send Everyone Back (2)\nwait 0.5\nclick Send Everyone Back (2)\n")

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace FusionGuard.Tests
 {
-    // Jobs N1-N11 of jobs.md (network flood and forged messages), then the flood limits they rest on.
+    // Network flood and forged messages, then the flood limits they rest on.
     public class NetworkTests
     {
         const string Lobby = "crate Test.Ball Ball\nhost\nplayer 2 Eve\nplayer 3 Tom\nwait 1\n";
@@ -14,21 +14,21 @@ namespace FusionGuard.Tests
         static Host Run(string script) => Host.Offline(script);
 
         [Fact]
-        public void N1_HugeMessageIsNotRelayed()
+        public void HugeMessageIsNotRelayed()
         {
             Run(Lobby + Voice + " Bytes=300000\n" + Voice + " Bytes=300000\n")
                 .Has("[Log] Eve : huge message (292 KB, crash attempt): blocked").Lacks(Relayed);
         }
 
         [Fact]
-        public void N2_OwnershipOfAPlayerIsRefused()
+        public void OwnershipOfAPlayerIsRefused()
         {
             Run(Lobby + "send 2 EntityOwnershipRequestMessage Entity=0\n")
                 .Has("[Log] Eve : tried to take control of a player (blocked)").Has("dropped EntityOwnershipRequestMessage from Eve #2");
         }
 
         [Fact]
-        public void N3_ForeignDespawnIsRefused()
+        public void ForeignDespawnIsRefused()
         {
             Run(Lobby + "bone Fusion Guard/Server/Fusion Server Settings/Dev Tools (next)\nsend 3 SpawnRequestMessage Barcode=Test.Ball\n"
                 + Host.Rep("send 2 DespawnRequestMessage Entity=1000" + "\n", 3))
@@ -36,7 +36,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void N4_FakeGamemodeEventsAreDropped()
+        public void FakeGamemodeEventsAreDropped()
         {
             var h = Run("join Bob\nplayer 2 Eve\nwait 1\n" + Host.Rep("send 2 GamemodeTriggerResponseMessage GamemodeBarcode=Lakatos.Deathmatch TriggerName=Kill TriggerValue=1" + "\n", 3));
             h.Has("[Log] Eve : sends fake gamemode events: blocked");
@@ -44,7 +44,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void N5_FakeRankIsBlockedAndFixed()
+        public void FakeRankIsBlockedAndFixed()
         {
             Run("host\nplayer 2 Eve\nplayer 3 Tom PermissionLevel=OPERATOR\nwait 1\nsend 2 PlayerMetadataRequestMessage Key=PermissionLevel Value=OWNER\n")
                 .Has("[Log] Eve tried to set himself OWNER (real level Default): blocked").Has("dropped PlayerMetadataRequestMessage from Eve #2")
@@ -52,7 +52,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void N6_LinksInProfilesAreBlockedAndRemoved()
+        public void LinksInProfilesAreBlockedAndRemoved()
         {
             Run("host\nplayer 2 Eve\nplayer 4 Ann Description=join discord.gg/cheats\nwait 1\nsend 2 PlayerMetadataRequestMessage Key=Nickname Value=visit www.cheat.gg now\n")
                 .Has("[Log] Eve: advertising link in his profile: blocked").Has("dropped PlayerMetadataRequestMessage from Eve #2")
@@ -61,7 +61,7 @@ namespace FusionGuard.Tests
 
         // A disconnect from another client is blocked; the host's goes through.
         [Fact]
-        public void N7_OnlyTheHostCanDisconnectYou()
+        public void OnlyTheHostCanDisconnectYou()
         {
             Run("join Bob\nplayer 2 Eve\nwait 1\nsend 2 DisconnectMessage\nsend 0 DisconnectMessage Reason=Bye\n")
                 .Has("[Log] Eve tried to kick you (fake disconnect): blocked").Has("dropped DisconnectMessage from Eve #2")
@@ -70,7 +70,7 @@ namespace FusionGuard.Tests
 
         // A guest's kick is refused, a kick of the host too; with Confirm Operator Kicks an operator's kick waits for "Allow".
         [Fact]
-        public void N8_KickCommandsNeedPermsAndYourOk()
+        public void KickCommandsNeedPermsAndYourOk()
         {
             var h = Run("host\nplayer 2 Eve\nplayer 3 Tom perm=OPERATOR\nplayer 4 Ann\nbone Fusion Guard/Network/Anti-Kick/Confirm Operator Kicks\n"
                 + "send 2 PermissionCommandRequestMessage Type=KICK OtherPlayer=4\nsend 3 PermissionCommandRequestMessage Type=KICK OtherPlayer=4\n"
@@ -82,7 +82,7 @@ namespace FusionGuard.Tests
 
         // A message sent as another player disconnects its real sender; packets under your own id are dropped.
         [Fact]
-        public void N9_SpoofedSenderIsDisconnected()
+        public void SpoofedSenderIsDisconnected()
         {
             Run(Lobby + "send 3 PlayerRepActionMessage Type=JUMP\nsend 2 PlayerRepActionMessage sender=3 Type=DEATH\nsend 3 PlayerRepActionMessage peer=0 Type=JUMP\n")
                 .Has("handled PlayerRepActionMessage from Tom #3").Has("[Log] Eve sent messages as another player: disconnected")
@@ -91,7 +91,7 @@ namespace FusionGuard.Tests
 
         // A kicked player's peer is blocked for 10 s: refused at once, let in after.
         [Fact]
-        public void N9_KickedPeerIsRefusedUntilTheBlockEnds()
+        public void KickedPeerIsRefusedUntilTheBlockEnds()
         {
             var h = Run("host\nplayer 3 Tom\nwait 2\nbone Fusion Guard/Players/[PC] Tom/Kick Tom\nbone Fusion Guard/Players/[PC] Tom/Kick Tom\n"
                 + "player 3 Tom\nwait 11\nplayer 3 Tom\n");
@@ -100,7 +100,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void N10_NetworkTraceLinesAreLogged()
+        public void NetworkTraceLinesAreLogged()
         {
             Run(Lobby + "send 2 SpawnRequestMessage Barcode=Test.Ball\nleave 2\nwait 1\n")
                 .Has("[NET] + Eve #2 | ").Has("[NET] SPAWN requested by Eve #2 : Test.Ball").Has("[NET] - Eve #2 left").Has("[NET] STATUS: HOST");
@@ -108,7 +108,7 @@ namespace FusionGuard.Tests
 
         // Corrupted poses in 5 distinct seconds: the host despawns all of the player's props.
         [Fact]
-        public void N11_CrashSpamDespawnsTheProps()
+        public void CrashSpamDespawnsTheProps()
         {
             Run(Lobby + "send 3 SpawnRequestMessage Barcode=Test.Ball\n" + Host.Rep("send 3 PlayerPoseUpdateMessage Position=NaN,0,0\nwait 1.1" + "\n", 5))
                 .Has("[Log] Tom spams crash attempts (corrupted positions) → all his props despawned").Has("despawned #1000 Test.Ball (owner Tom #3)");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace FusionGuard.Tests
 {
-    // Jobs P1-P12 of jobs.md (permissions, kicks and bans), then the ban, trust and rejoin rules they rest on.
+    // Permissions, kicks and bans, then the ban, trust and rejoin rules they rest on.
     public class PermissionTests
     {
         const string Lobby = "host\nplayer 2 Eve\nplayer 3 Tom\nplayer 4 Ann\nwait 2\n";
@@ -16,7 +16,7 @@ namespace FusionGuard.Tests
         static string BanAnn => Twice(Players + "Ann/Ban Ann") + "wait 2\n";
 
         [Fact]
-        public void P1_HostKicksFromThePlayersPage()
+        public void HostKicksFromThePlayersPage()
         {
             var h = Run(Lobby + Players + "Tom/Kick Tom\nwait 4\n" + Twice(Players + "Tom/Kick Tom"));   // an armed press expires after 3 s
             h.Has("[Fusion] kicked Tom #3").Has("[Log] Tom : kicked");
@@ -25,7 +25,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void P1_OperatorKicksThroughAPermissionRequest()
+        public void OperatorKicksThroughAPermissionRequest()
         {
             var h = Run("join Bob\nplayer 2 Eve\nsend 0 PlayerMetadataResponseMessage PlayerID=1 Key=PermissionLevel Value=OPERATOR\nwait 2\n" + Twice(Players + "Eve/Kick Eve"));
             h.Has("sent PermissionCommandRequestMessage to the host: {Type=KICK, OtherPlayer=2}").Has("[Log] Eve : kicked (with your perms)");
@@ -34,7 +34,7 @@ namespace FusionGuard.Tests
 
         // An alert lists the player in Alerts with its kick button; a player who left is not kicked.
         [Fact]
-        public void P2_AlertsOfferAKick()
+        public void AlertsOfferAKick()
         {
             var h = Run(Lobby + "send 2 EntityOwnershipRequestMessage Entity=0\nsend 3 EntityOwnershipRequestMessage Entity=0\nwait 2\nleave 3\n"
                 + "bone Fusion Guard/Alerts/[!] Tom/Kick Tom\nbone Fusion Guard/Alerts/[!] Eve/Kick Eve\n");
@@ -44,7 +44,7 @@ namespace FusionGuard.Tests
 
         // SUS score: fake rank (1), then flood (2: block), then a spoofed sender (3: kick).
         [Fact]
-        public void P3_SusScoreBlocksThenKicks()
+        public void SusScoreBlocksThenKicks()
         {
             Run(Lobby + "send 2 PlayerMetadataRequestMessage Key=PermissionLevel Value=OWNER\nwait 6\n"
                 + Twice("send 2 PlayerVoiceChatMessage Bytes=300000") + "wait 6\nsend 2 PlayerRepActionMessage sender=3\n")
@@ -53,7 +53,7 @@ namespace FusionGuard.Tests
 
         // A host ban is also a FusionGuard ban: the rejoin is refused until "Unban" on the FusionGuard Bans page.
         [Fact]
-        public void P4_GuardBanRefusesTheJoinUntilUnbanned()
+        public void GuardBanRefusesTheJoinUntilUnbanned()
         {
             var h = Run(Lobby + BanAnn + "player 4 Ann\n" + Twice("bone Fusion Guard/Server/FusionGuard Bans/Unban Ann") + "player 4 Ann\n");
             h.Has("[Log] Ann (banned) tried to join your lobby: refused").Has("P2P connection from [" + Ann + "] refused")
@@ -63,7 +63,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void P5_TwoKicksIn30MinBlockTheRejoin()
+        public void TwoKicksIn30MinBlockTheRejoin()
         {
             string kick = Twice(Players + "Tom/Kick Tom") + "wait 11\n";   // past the 10 s peer block
             Run(Lobby + kick + "player 3 Tom\nwait 2\n" + kick + "player 3 Tom\n")
@@ -72,7 +72,7 @@ namespace FusionGuard.Tests
 
         // Lockdown refuses joins until it is turned off; it is not kept for the next session.
         [Fact]
-        public void P6_LockdownRefusesJoins()
+        public void LockdownRefusesJoins()
         {
             const string lockdown = "bone Fusion Guard/Server/Lockdown\n";
             var h = Run("host\nwait 2\n" + lockdown + "player 5 Zed\n" + lockdown + "player 6 Kim\n");
@@ -83,7 +83,7 @@ namespace FusionGuard.Tests
 
         // Unban on Fusion's own bans page also lifts the FusionGuard ban.
         [Fact]
-        public void P7_FusionUnbanAlsoLiftsTheGuardBan()
+        public void FusionUnbanAlsoLiftsTheGuardBan()
         {
             var h = Run(Lobby + BanAnn + Twice("bone Fusion Guard/Server/Fusion Bans (host)/Unban Ann") + "player 4 Ann\n");
             h.Has("pardoned [" + Ann + "]").Has("[Log] Ann unbanned\n");
@@ -92,14 +92,14 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void P8_FusionPermCycles()
+        public void FusionPermCycles()
         {
             Run(Lobby + Players + "Eve/Fusion Perm (next)\n")
                 .Has("permission of Eve [d3f791f59cbeff0ec06afb94bb23e772] set to OPERATOR").Has("[Log] Eve : Fusion perm Operator");
         }
 
         [Fact]
-        public void P9_EpicOnlyAccountIsKicked()
+        public void EpicOnlyAccountIsKicked()
         {
             Run("host\nplayer 6 Kim account=Epic\nplayer 7 Oli account=Oculus\nwait 3\n")
                 .Has("[Log] Kim: Epic account with no Steam / Oculus (PC (Epic)) → kick").Has("[Fusion] kicked Kim #6").Lacks("kicked Oli");
@@ -107,7 +107,7 @@ namespace FusionGuard.Tests
 
         // Trusted is kept in trusted.txt, read back by the next session, and can be taken back.
         [Fact]
-        public void P10_TrustedListIsSavedAndReadBack()
+        public void TrustedListIsSavedAndReadBack()
         {
             var h = Run(Lobby + Players + "Eve/Trusted\nwait 3\n");
             h.Has("[Log] Eve trusted");
@@ -119,7 +119,7 @@ namespace FusionGuard.Tests
 
         // Players already there when the server starts are a snapshot; a later join is logged.
         [Fact]
-        public void P11_JoinsAreLogged()
+        public void JoinsAreLogged()
         {
             var h = Run("host\nplayer 2 Eve\nwait 11\nplayer 3 Tom\nwait 1\n");
             string log = h.File("security.log");
@@ -129,7 +129,7 @@ namespace FusionGuard.Tests
 
         // Kicking raised to Owner: an operator's kick command is then refused by the guard.
         [Fact]
-        public void P12_ServerSettingsPage()
+        public void ServerSettingsPage()
         {
             const string page = "bone Fusion Guard/Server/Fusion Server Settings/";
             Run("host\nplayer 3 Tom perm=OPERATOR\nplayer 4 Ann\nwait 2\n" + page + "Friendly Fire\n" + page + "Kicking (next)\n"

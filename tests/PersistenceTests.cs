@@ -3,7 +3,7 @@ using Xunit;
 
 namespace FusionGuard.Tests
 {
-    // R1-R3: settings, FusionGuard prefs and the data files, written in one session and read back in the next.
+    // Settings, FusionGuard prefs and the data files, written in one session and read back in the next.
     public class PersistenceTests
     {
         const string HandMenuPage2 = "wait 1\npress stick y left\ntouch Settings\ntouch Hand Menu\ntouch Next >\n";

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace FusionGuard.Tests
 {
-    // Jobs S1-S16 of jobs.md (spawn and FX protection), then the rules they rest on: the order of the spawn
+    // Spawn and FX protection, then the rules they rest on: the order of the spawn
     // checks, the rate windows, the explosive approval queue and the spawn holds.
     public class SpawnTests
     {
@@ -22,10 +22,10 @@ namespace FusionGuard.Tests
         static string Served(string who, string bc) => "SpawnRequestMessage from " + who + ": " + bc + " gets";
         static string Spawned(string who, string bc) => "from " + who + ": spawned " + bc + " as";
 
-        // ---------------------------------------------------------------- jobs
+        // ---------------------------------------------------------------- spawn and FX protection
 
         [Fact]
-        public void S1_ClientFilterDropsForbiddenSpawnAndPassesOthers()
+        public void ClientFilterDropsForbiddenSpawnAndPassesOthers()
         {
             Run(Joined + "wait 1\n" + Resp(2, "Test.Nuke.Big") + Resp(2, "Test.Ball"))
                 .Has("[Log] Eve tried to spawn Big Nuke (forbidden item: nuke)").Has("dropped SpawnResponseMessage from Eve #2")
@@ -33,7 +33,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S2_HostFilterJudgesRequestsAndDropsFrozenPlayers()
+        public void HostFilterJudgesRequestsAndDropsFrozenPlayers()
         {
             var h = Run(Hosting + "wait 1\n" + Req(2, "Test.Nuke.Big") + Players + "Tom/Freeze\n" + Req(3, "Test.Ball"))
                 .Has("[Log] Eve tried to spawn Big Nuke (forbidden item: nuke)").Has("dropped SpawnRequestMessage from Eve #2")
@@ -42,7 +42,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S3_MassSpawnIsHeldThenLoaded()
+        public void MassSpawnIsHeldThenLoaded()
         {
             var h = Run(Hosting + "wait 13\n" + Req(2, "Test.Ball", 16) + "wait 1\n" + Alerts + "Eve (2 objects)/Load\nwait 1\n")
                 .Has("[Log] Eve mass spawns (Ball...) → on hold for the whole server").Has("Loading 2 props from Eve...");
@@ -50,7 +50,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S4_ExplosiveWaitsForApprovalThenReplays()
+        public void ExplosiveWaitsForApprovalThenReplays()
         {
             Run(Hosting + "wait 1\n" + Req(2, "Test.Grenade") + "wait 1\n" + Alerts + "[?] Eve : explosive x1/Allow\nwait 1\n"
                 + Players + "Tom/Explosives (next)\n" + Req(3, "Test.Grenade"))
@@ -60,7 +60,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S5_BlockedItemByNameIsRefusedAndKept()
+        public void BlockedItemByNameIsRefusedAndKept()
         {
             var h = Run(Hosting + "wait 1\n" + Bone + "Spawns/Add Blocked Item (name) = Ball\n" + Req(2, "Test.Ball"))
                 .Has("[Log] Blocked item added: ball").Has("[Log] Eve tried to spawn Ball (forbidden item: ball)");
@@ -68,7 +68,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S6_BlacklistLaserRemovesTheCrateForGood()
+        public void BlacklistLaserRemovesTheCrateForGood()
         {
             var h = Run(Joined + "wait 1\nsend 2 SpawnResponseMessage Barcode=Test.Ball Position=0.25,1.2,2\n" + Items + "Blacklist Laser\n"
                 + "wait 0.2\npress trigger right\nwait 0.5\n" + Resp(2, "Test.Ball"))
@@ -78,14 +78,14 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S7_AntiSpawnRemovesSpawnsOfPlayersWithoutPerms()
+        public void AntiSpawnRemovesSpawnsOfPlayersWithoutPerms()
         {
             Run(Hosting + "player 4 Op perm=OPERATOR\nwait 1\n" + Bone + "Anti-Spawn\n" + Req(2, "Test.Ball") + Req(4, "Test.Ball"))
                 .Has("Anti-Spawn ON: nobody can spawn").Has("[Log] Eve tried to spawn Ball (removed)").Has(Served("Op #4", "Test.Ball"));
         }
 
         [Fact]
-        public void S8_BlockSpawnsAndBlockParticlesPerPlayer()
+        public void BlockSpawnsAndBlockParticlesPerPlayer()
         {
             Run(Joined + "wait 1\n" + Players + "Eve/Block Spawns\n" + Resp(2, "Test.Ball") + Players + "Tom/Block Particles\n"
                 + Resp(3, "Test.Sparks") + Resp(3, "Test.Ball"))
@@ -94,7 +94,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S9_NewPlayerSpawnsWaitInQuarantine()
+        public void NewPlayerSpawnsWaitInQuarantine()
         {
             Run("host\nwait 13\nplayer 3 Newbie\nwait 1\n" + Req(3, "Test.Ball", 1, "Player") + "wait 46\n")
                 .Has("[Log] Newbie: new player, spawns in quarantine (45 s)")
@@ -102,7 +102,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S10_NukeAndExplosiveSpamIsKicked()
+        public void NukeAndExplosiveSpamIsKicked()
         {
             var h = Run(Hosting + "wait 1\n" + Req(3, "Test.Nuke.Big", 2) + Req(2, "Test.Grenade", 6))
                 .Has("[Log] Tom spawned 2 forbidden items (Big Nuke) → kicked").Has("[Fusion] kicked Tom #3")
@@ -111,7 +111,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S11_ShieldModeRefusesExplosivesAndPanicHides()
+        public void ShieldModeRefusesExplosivesAndPanicHides()
         {
             Run(Joined + "wait 1\n" + Resp(2, "Test.Ball") + Resp(2, "Test.Sparks") + Shield + "Shield Mode (client)\n" + Resp(2, "Test.Grenade")
                 + Shield + "PANIC: Hide Others' Last 30 s\n" + Shield + "PANIC: Hide Others' Last 30 s\n")
@@ -120,7 +120,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S12_ParticleSpamIsHeldAndBlockAllDropsParticles()
+        public void ParticleSpamIsHeldAndBlockAllDropsParticles()
         {
             Run(Hosting + "wait 13\n" + Req(2, "Test.Sparks", 10) + Fx + "Block All Particles\n" + Req(3, "Test.Sparks"))
                 .Has("[Log] Eve spams particles (Sparks...) → on hold for the whole server")
@@ -128,21 +128,21 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S13_ParticlesOverTheCapAreDespawnedOldestFirst()
+        public void ParticlesOverTheCapAreDespawnedOldestFirst()
         {
             Run(Hosting + "wait 1\n" + Fx + "Max Active = 5\n" + Req(3, "Test.Sparks", 7) + "wait 1\n")
                 .Has("despawned #1000 Test.Sparks").Has("despawned #1001 Test.Sparks").Lacks("despawned #1002");
         }
 
         [Fact]
-        public void S14_SpawnEffectsAreLimitedPerSecond()
+        public void SpawnEffectsAreLimitedPerSecond()
         {
             Run(Hosting + "wait 1\n" + Req(2, "Test.Ball", 11) + "wait 1.1\n" + Req(2, "Test.Ball"))
                 .Has("spawn effect of #1010 not played").Lacks("#1009 not played").Lacks("#1011 not played");
         }
 
         [Fact]
-        public void S15_ClearParticlesOfOnePlayerOrTheServer()
+        public void ClearParticlesOfOnePlayerOrTheServer()
         {
             Run(Hosting + "wait 1\n" + Req(3, "Test.Sparks", 3) + Req(2, "Test.Sparks", 2) + "wait 1\n" + Players + "Tom/Clear Their Particles\n"
                 + Fx + "Clear Particles (Server)\ndisconnect\njoin Bob\n" + Fx + "Clear Particles (Server)\n")
@@ -151,7 +151,7 @@ namespace FusionGuard.Tests
         }
 
         [Fact]
-        public void S16_SpawnLogKeepsWarningsAndOthersSpawnsOnRequest()
+        public void SpawnLogKeepsWarningsAndOthersSpawnsOnRequest()
         {
             var h = Run(Joined + "wait 1\nshow log\n" + Resp(2, "Test.Ball") + Bone + "Spawns/Loading & Warnings/Log All Spawns\n"
                 + Resp(2, "Test.Ball") + "show log\n").Has("No alerts yet");

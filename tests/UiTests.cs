@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FusionGuard.Tests
 {
-    // Tools (T1-T3), the menus and notices (U1-U8, issue 7's menu parts) and logging (G1-G3).
+    // Tools, the menus and notices (each kind of menu row) and logging.
     public class UiTests
     {
         const string Open = "wait 1\npress stick y left\n";
@@ -135,7 +135,7 @@ namespace FusionGuard.Tests
             h.Has("[FusionGuard] Anti-Spawn ON: nobody can spawn").Lacks("[Notify] Fusion Guard: Anti-Spawn ON");
         }
 
-        // Issue 7: a slider row (Spawn Limit 15 -> 14) and a toggle row (Log All Spawns) change what the spawn checks do.
+        // A slider row (Spawn Limit 15 -> 14) and a toggle row (Log All Spawns) change what the spawn checks do.
         [Fact]
         public void HandMenuSliderAndToggleRowsChangeTheSettingsTheChecksRead()
         {
@@ -144,7 +144,7 @@ namespace FusionGuard.Tests
             h.Has("[Log] Bob mass spawns (Box...) → on hold").Has("  Bob : Box");
         }
 
-        // Issue 7: Server > Fusion Server Settings; the kick level set there is what the mod's kick-permission check requires.
+        // Server > Fusion Server Settings; the kick level set there is what the mod's kick-permission check requires.
         [Fact]
         public void FusionServerSettingsPageChangesTheKickLevelTheModChecks()
         {
@@ -156,7 +156,7 @@ namespace FusionGuard.Tests
              .Has("[Log] Bob tried to kick Zed without perms (Operator): refused");
         }
 
-        // Issue 7 / S11: with Shield Mode on a mass spawn is ignored for you; turned off again, the same spam is put on hold.
+        // With Shield Mode on a mass spawn is ignored for you; turned off again, the same spam is put on hold.
         [Fact]
         public void ShieldModeFromTheMenuChangesWhatAMassSpawnDoes()
         {

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace FusionGuard.Tests
 {
-    // Up1: the update check against the stand-in Thunderstore (FG_THUNDERSTORE_LATEST at start, `thunderstore` later).
+    // The update check against the stand-in Thunderstore (FG_THUNDERSTORE_LATEST at start, `thunderstore` later).
     public class UpdateTests
     {
         const string CheckNow = "bone Fusion Guard/Settings/Updates/Check Now\nthunderstore wait\n";

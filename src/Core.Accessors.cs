@@ -98,8 +98,8 @@ namespace FusionGuard
         /// Looked up once by reflection as public instance fields. GetField gives null if the field
         /// is absent.
         /// </summary>
-        static readonly FieldInfo _discPlatF2 = typeof(DisconnectMessageData).GetField("PlatformID", BindingFlags.Instance | BindingFlags.Public);
-        static readonly FieldInfo _discReasonF2 = typeof(DisconnectMessageData).GetField("Reason", BindingFlags.Instance | BindingFlags.Public);
+        static readonly FieldInfo _discPlatF = typeof(DisconnectMessageData).GetField("PlatformID", BindingFlags.Instance | BindingFlags.Public);
+        static readonly FieldInfo _discReasonF = typeof(DisconnectMessageData).GetField("Reason", BindingFlags.Instance | BindingFlags.Public);
         /// <summary>
         /// Keyed by layer index, so each layer name is judged against SoftLayerWords only once.
         /// </summary>
@@ -407,13 +407,13 @@ namespace FusionGuard
             if (NetworkInfo.IsHost) return "Host: crash spam = his props despawn (ban: your SUS sanctions)";
             // ShowFgUsers is false, so the line omits the mod name.
             if (HostHasGuard()) return ShowFgUsers ? "Host has FusionGuard: your auto kicks are off (manual only)" : "Auto kicks are off on this server (manual only)";
-            Required(out var kickOf, out var banOf);
+            Required(out var kickLevel, out var banLevel);
             var mine = MyLevel();
             // Kick and ban show OK when the local level is at least the required level, so equal
             // counts.
             return "Your rank: " + PermNames[PermIndex(mine)]
-                 + "  |  kick " + (mine >= kickOf ? "OK" : "no")
-                 + "  |  ban " + (mine >= banOf ? "OK" : "no")
+                 + "  |  kick " + (mine >= kickLevel ? "OK" : "no")
+                 + "  |  ban " + (mine >= banLevel ? "OK" : "no")
                  + "  |  " + autoBans + " auto kick(s)";
         }
         bool GetOperatorMode() => operatorMode;

@@ -44,9 +44,9 @@ public partial class Core : MelonMod
         // No shadows either way, so the text never darkens or is darkened by the scene.
         mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         mr.receiveShadows = false;
-        Material tm2 = GetTextMat();
+        Material mat = GetTextMat();
         // With no material found, the renderer keeps whatever it already had.
-        if (tm2 != null) mr.sharedMaterial = tm2;
+        if (mat != null) mr.sharedMaterial = mat;
         return tm;
     }
 

@@ -52,12 +52,12 @@ namespace FusionGuard
 		string pl = PlatformDetect.Get(plat);
 		string pshow = pl == "QUEST" ? "Quest / Meta" : pl == "?" ? "unknown (asking Epic...)" : pl;
 		string note = FusionCompat.StringIds ? "" : "  (Steam server)";
-		string fgShow = ShowFgUsers ? ("  |  " + (HasGuard(pid, out string fv, out string ffl) ? "FG " + fv + " (" + ffl + ")" : "no FusionGuard")) : "";
+		string fgShow = ShowFgUsers ? ("  |  " + (HasGuard(pid, out string fgVer, out string fgPlat) ? "FG " + fgVer + " (" + fgPlat + ")" : "no FusionGuard")) : "";
 		p.Items.Add(Info("Platform: " + pshow + note + fgShow));
 		if (FusionCompat.Has(plat) && cheatScore.TryGetValue(plat, out int csc) && csc > 0) {
 			// Kick alerts are left out of the suspect list.
-			List<string> pd = alerts.Where(a => a.PlatformID == plat && a.Kind != "kick").Select(a => a.Kind).Distinct().ToList();
-			p.Items.Add(Info("SUSPECT: " + csc + " detection(s)" + (pd.Count > 0 ? " (" + string.Join(", ", pd) + ")" : "")));
+			List<string> kinds = alerts.Where(a => a.PlatformID == plat && a.Kind != "kick").Select(a => a.Kind).Distinct().ToList();
+			p.Items.Add(Info("SUSPECT: " + csc + " detection(s)" + (kinds.Count > 0 ? " (" + string.Join(", ", kinds) + ")" : "")));
 		}
 		spawnCount.TryGetValue(small, out int sc);
 		p.Items.Add(Info(sc + " spawns" + (holds.ContainsKey(small) ? "  |  ON HOLD" : "") + (pid.IsHost ? "  |  HOST" : "") + (HasSpawnPerm(pid) ? "  |  SPAWN PERM" : "") + (frozen.ContainsKey(small) ? "  |  FROZEN" : "")));
@@ -288,7 +288,7 @@ namespace FusionGuard
 	/// The menu jumps straight to the hold only when there is exactly one. Otherwise it shows the
 	/// list.
 	/// </summary>
-	private void OpenHoldPage(PlayerHold h) { currentPage = pendingPage; if (holds.Count==1&&h!=null){foreach(var it in pendingPage.Items)if(it.Target!=null&&it.Target.Tag==(object)h)currentPage=it.Target;} if (menuRoot!=null&&menuRoot.activeSelf) RebuildMenu(); }
+	private void OpenHoldPage(PlayerHold h) { currentPage = pendingPage; if (holds.Count==1&&h!=null){foreach(var it in pendingPage.Items)if(it.Target!=null&&it.Target.Tag==h)currentPage=it.Target;} if (menuRoot!=null&&menuRoot.activeSelf) RebuildMenu(); }
 	private void OpenTagPage(object tag) {
 		currentPage = pendingPage;
 		foreach (var it in pendingPage.Items) if (it.Target != null && it.Target.Tag == tag) currentPage = it.Target;
@@ -324,12 +324,12 @@ namespace FusionGuard
 		if (r == null || homePage == null) return homePage;
 		try {
 			List<MenuPage> pages = new List<MenuPage>();
-			HashSet<MenuPage> gone = new HashSet<MenuPage>();
+			HashSet<MenuPage> visited = new HashSet<MenuPage>();
 			Stack<MenuPage> st = new Stack<MenuPage>(); st.Push(homePage);
-			// "gone" is the visited set, so a page reached twice is walked only once.
-			while (st.Count > 0) { MenuPage q = st.Pop(); if (q == null || !gone.Add(q)) continue; pages.Add(q); foreach (var it in q.Items) if (it.Kind == ItemKind.Page && it.Target != null) st.Push(it.Target); }
+			// "visited" holds every page already walked, so a page reached twice is walked only once.
+			while (st.Count > 0) { MenuPage q = st.Pop(); if (q == null || !visited.Add(q)) continue; pages.Add(q); foreach (var it in q.Items) if (it.Kind == ItemKind.Page && it.Target != null) st.Push(it.Target); }
 			MenuPage cur = r;
-			while (cur != null) { if (gone.Contains(cur)) return cur; MenuPage c = pages.FirstOrDefault(x => x.Title == cur.Title && x.Parent != null && cur.Parent != null && x.Parent.Title == cur.Parent.Title); if (c != null) return c; cur = cur.Parent; }
+			while (cur != null) { if (visited.Contains(cur)) return cur; MenuPage c = pages.FirstOrDefault(x => x.Title == cur.Title && x.Parent != null && cur.Parent != null && x.Parent.Title == cur.Parent.Title); if (c != null) return c; cur = cur.Parent; }
 		} catch { }
 		return homePage;
 	}

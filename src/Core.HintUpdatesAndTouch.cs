@@ -90,8 +90,8 @@ namespace FusionGuard
                 return;
             }
             Camera head = FindHeadCamera();
-            Hand mh = MenuHand(rm);
-            if (head == null || mh == null) return;
+            Hand hand = MenuHand(rm);
+            if (head == null || hand == null) return;
 
             // Any change to bind, hand, accent or text size makes the key differ, and the hint is
             // rebuilt with the new wording and colours.
@@ -105,8 +105,8 @@ namespace FusionGuard
             if (!hintRoot.activeSelf) hintRoot.SetActive(true);
 
             // Floats just above the menu hand, turned toward the head.
-            Transform palm = mh.palmPositionTransform != null ? mh.palmPositionTransform
-                                                              : mh.transform;
+            Transform palm = hand.palmPositionTransform != null ? hand.palmPositionTransform
+                                                              : hand.transform;
             // The bubble bobs 6 mm up and down, one cycle about every 2.9 s (2π / 2.2).
             float bob = Mathf.Sin(Time.time * 2.2f) * 0.006f;
             Vector3 pos = palm.position + Vector3.up * (0.11f + bob);
@@ -235,7 +235,7 @@ namespace FusionGuard
                     using (System.Net.Http.HttpClient http = MakeHttp(15d, cur))
                     {
                         string json = await http.GetStringAsync(
-                            (Environment.GetEnvironmentVariable("FG_THUNDERSTORE") ?? "https://thunderstore.io") + "/api/experimental/package/ObriBex/" + TsPackage + "/");
+                            (Environment.GetEnvironmentVariable("FG_THUNDERSTORE") ?? "https://thunderstore.io") + "/api/experimental/package/" + TsNamespace + "/" + TsPackage + "/");
                         using (System.Text.Json.JsonDocument doc =
                                System.Text.Json.JsonDocument.Parse(json))
                         {
@@ -347,25 +347,25 @@ namespace FusionGuard
             // The panel's front is local negative z, where the text sits. Touching means -0.012 to
             // 0.025; the approach zone is -0.075 to -0.012 in front of it. Anything else over a
             // button is ignored.
-            Vector3 lp = menuRoot.transform.InverseTransformPoint(tip);
+            Vector3 localTip = menuRoot.transform.InverseTransformPoint(tip);
             float now = Time.time;
 
             Core.UiButton touching = null;
-            Core.UiButton sideButton = null;
+            Core.UiButton frontButton = null;
             foreach (Core.UiButton b in uiButtons)
             {
                 if (b.Rend == null) continue;
                 // HitInset shrinks each hit box from every side, so a finger grazing a button's
                 // edge or the gap between buttons selects nothing.
-                bool overButton = Mathf.Abs(lp.x - b.Center.x) <= b.Half.x - HitInset
-                               && Mathf.Abs(lp.y - b.Center.y) <= b.Half.y - HitInset;
+                bool overButton = Mathf.Abs(localTip.x - b.Center.x) <= b.Half.x - HitInset
+                               && Mathf.Abs(localTip.y - b.Center.y) <= b.Half.y - HitInset;
                 if (!overButton) continue;
-                if (lp.z >= -0.012f && lp.z <= 0.025f) touching = b;
-                else if (lp.z > -0.075f && lp.z < -0.012f) sideButton = b;
+                if (localTip.z >= -0.012f && localTip.z <= 0.025f) touching = b;
+                else if (localTip.z > -0.075f && localTip.z < -0.012f) frontButton = b;
             }
 
             // A button in front of the finger records a fresh approach.
-            if (sideButton != null) { approachBtn = sideButton; approachTime = now; }
+            if (frontButton != null) { approachBtn = frontButton; approachTime = now; }
 
             if (touching == null)
             {
@@ -382,14 +382,14 @@ namespace FusionGuard
             if (locked && touching != null) pressLock = true;
 
             Color accent = Accent();
-            Core.UiButton hov = touching ?? sideButton;
+            Core.UiButton hovered = touching ?? frontButton;
             foreach (Core.UiButton b in uiButtons)
             {
                 if (b.Rend == null) continue;
                 Color c = b.Base;
                 if (b == armedBtn)
                     c = Color.Lerp(b.Base, COn, 0.6f);
-                else if (b == hov)
+                else if (b == hovered)
                     c = Color.Lerp(b.Base, accent,
                                    (b == touching && locked) ? 0.15f
                                    : (b == touching ? 0.45f : 0.25f));
@@ -399,7 +399,7 @@ namespace FusionGuard
                 SetMatColor(pointerRend.sharedMaterial,
                     armedBtn != null ? COn
                     : (touching != null && locked) ? COff
-                    : hov != null ? accent : Color.white);
+                    : hovered != null ? accent : Color.white);
 
             if (locked || touching == null) return;
 
@@ -485,7 +485,7 @@ namespace FusionGuard
             // looked up again on the new buttons. Keys must therefore stay stable between draws of
             // the same page.
             string armedKey = armedBtn != null ? armedBtn.Key : null;
-            string apKey = approachBtn != null ? approachBtn.Key : null;
+            string approachKey = approachBtn != null ? approachBtn.Key : null;
             bool sameScreen = page == lastDrawnPage;
             ClearMenu();
             try
@@ -503,7 +503,7 @@ namespace FusionGuard
             if (sameScreen)
             {
                 armedBtn = armedKey != null ? uiButtons.FirstOrDefault(b => b.Key == armedKey) : null;
-                approachBtn = apKey != null ? uiButtons.FirstOrDefault(b => b.Key == apKey) : null;
+                approachBtn = approachKey != null ? uiButtons.FirstOrDefault(b => b.Key == approachKey) : null;
             }
             else
             {
@@ -657,7 +657,7 @@ namespace FusionGuard
             // The border is 5 mm wider and taller than the card and sits behind it, at z 0.009 and
             // queue 3995, leaving a 2.5 mm accent rim.
             accentRends.Add(MakeRound(root, new Vector3(0f, 0f, 0.009f), new Vector2(0.375f, 0.365f), 0.0185f, accent, 3995));
-            MakeRound(root, new Vector3(0f, 0f, 0.007f), new Vector2(0.37f, 0.36f), 0.016f, CBg, 3996);
+            MakeRound(root, new Vector3(0f, 0f, 0.007f), new Vector2(PW, PH), 0.016f, CBg, 3996);
             float hdrY = top - 0.025f;
             MakeRound(root, new Vector3(0f, hdrY, 0.005f), new Vector2(0.354f, 0.036f), 0.012f, CTop, 3997);
             accentRends.Add(MakeDot(root, new Vector3(-0.159f, hdrY, 0.003f),
@@ -673,35 +673,35 @@ namespace FusionGuard
                      new Vector3(-0.139f, hdrY - 0.0085f, -0.005f), 0.0056f, CSub,
                      TextAnchor.MiddleLeft);
             int holdCount = alerts.Count + approvals.Count + holds.Count;
-            string badge; Color bc, bt;
+            string badge; Color badgeFill, badgeTextColor;
             // The checks run in priority order and only the first match sets the badge. Protection
             // off hides a pending count, and pending hides vanish or anti-spawn.
             if (!protection)
             {
                 // Standing down is the loudest state on the card.
                 badge = "PROTECTION OFF";
-                bc = new Color(0.36f, 0.08f, 0.10f, 1f); bt = CAlert;
+                badgeFill = new Color(0.36f, 0.08f, 0.10f, 1f); badgeTextColor = CAlert;
             }
             else if (holdCount > 0)
             {
-                badge = holdCount + " PENDING"; bc = new Color(0.34f, 0.24f, 0.05f, 1f); bt = CWarn;
+                badge = holdCount + " PENDING"; badgeFill = new Color(0.34f, 0.24f, 0.05f, 1f); badgeTextColor = CWarn;
             }
             else if (vanish)
             {
-                badge = "VANISHED"; bc = new Color(0.26f, 0.16f, 0.42f, 1f); bt = KServer;
+                badge = "VANISHED"; badgeFill = new Color(0.26f, 0.16f, 0.42f, 1f); badgeTextColor = KServer;
             }
             else if (antiSpawn)
             {
-                badge = "ANTI-SPAWN ON"; bc = new Color(0.34f, 0.24f, 0.05f, 1f); bt = CWarn;
+                badge = "ANTI-SPAWN ON"; badgeFill = new Color(0.34f, 0.24f, 0.05f, 1f); badgeTextColor = CWarn;
             }
             else
             {
-                badge = "PROTECTED"; bc = new Color(0.08f, 0.28f, 0.17f, 1f); bt = COn;
+                badge = "PROTECTED"; badgeFill = new Color(0.08f, 0.28f, 0.17f, 1f); badgeTextColor = COn;
             }
             float bx = 0.125f;
-            MakeRound(root, new Vector3(bx, hdrY, 0.003f), new Vector2(0.088f, 0.021f), 0.0105f, bc, 3998);
-            MakeDot(root, new Vector3(bx - 0.034f, hdrY, 0.001f), 0.006f, bt, 3999);
-            MakeTextFit(root, badge, new Vector3(bx + 0.004f, hdrY, -0.005f), 0.0066f, bt,
+            MakeRound(root, new Vector3(bx, hdrY, 0.003f), new Vector2(0.088f, 0.021f), 0.0105f, badgeFill, 3998);
+            MakeDot(root, new Vector3(bx - 0.034f, hdrY, 0.001f), 0.006f, badgeTextColor, 3999);
+            MakeTextFit(root, badge, new Vector3(bx + 0.004f, hdrY, -0.005f), 0.0066f, badgeTextColor,
                         TextAnchor.MiddleCenter, 0.070f);
         }
 
@@ -733,18 +733,18 @@ namespace FusionGuard
                 MenuPage cat = cats[i];
                 float py = sideTop - 0.004f - row * (i + 0.5f);
                 bool isCur = cat == openCat;
-                Color cvs = CatColor(cat);
+                Color catColor = CatColor(cat);
                 AddRoundButton(root, "side_" + cat.Title, new Vector2(sideX, py),
                     new Vector2(SideW - 0.008f, pillH), pillH / 2f,
-                    isCur ? Color.Lerp(CSide, cvs, 0.32f) : CSide,
+                    isCur ? Color.Lerp(CSide, catColor, 0.32f) : CSide,
                     () => { currentPage = cat; });
                 // The open tile's own tick, in its category colour.
                 if (isCur)
                     MakeRound(root, new Vector3(sideX - SideW / 2f + 0.0025f, py, -0.003f),
-                              new Vector2(0.0025f, pillH - 0.012f), 0.00125f, cvs,
+                              new Vector2(0.0025f, pillH - 0.012f), 0.00125f, catColor,
                               4004);
                 MakeDot(root, new Vector3(sideX - SideW / 2f + 0.013f, py, -0.003f),
-                        0.008f, cvs, 4004);
+                        0.008f, catColor, 4004);
                 MakeTextFit(root, cat == homePage ? "Home" : cat.Title,
                     new Vector3(sideX - SideW / 2f + 0.021f, py, -0.005f), 0.0076f,
                     isCur ? CText : CTextDim, TextAnchor.MiddleLeft, SideW - 0.040f);

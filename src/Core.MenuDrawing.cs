@@ -29,7 +29,7 @@ namespace FusionGuard
 
             // ---- status card: one glance answers "is the protection up?" ----
             float cardY = top - 0.0880f;
-            MakeRound(root, new Vector3(cx, cardY, 0.003f), new Vector2(0.262f, 0.070f), 0.012f, CCard, 4001);
+            MakeRound(root, new Vector3(cx, cardY, 0.003f), new Vector2(CW, 0.070f), 0.012f, CCard, 4001);
             Color sc; string sMark, sMain; string sSub = ""; string sFoot;
             if (!protection) { sc = CAlert; sMark = "OFF"; sMain = "Protection OFF"; sSub = "FusionGuard is not checking anything"; sFoot = "Turn it back on below"; }
             else if (issues > 0)
@@ -49,7 +49,7 @@ namespace FusionGuard
                     + (frozen.Count > 0 ? "  |  " + frozen.Count + " frozen" : "") + (lockdown ? "  |  LOCKDOWN" : "")) : "Join or host a server";
             }
             float sx = -0.051f;
-            MakeDot(root, new Vector3(sx, cardY, HitInset), 0.054f, sc, 4002);
+            MakeDot(root, new Vector3(sx, cardY, 0.002f), 0.054f, sc, 4002);
             // The smaller card-coloured dot draws over the larger one (queue 4003 over 4002),
             // leaving a ring in the status colour.
             MakeDot(root, new Vector3(sx, cardY, 0.001f), 0.045f, CCard, 4003);
@@ -57,25 +57,25 @@ namespace FusionGuard
             // tw is 0.182, which spans from tx to 0.167.
             float tx = -0.015f, tw = 0.167f - tx;
             MakeTextFit(root, sMain, new Vector3(tx, cardY + 0.0135f, -0.005f), 0.0125f, CText, TextAnchor.MiddleLeft, tw);
-            MakeTextFit(root, sSub, new Vector3(tx, cardY - HitInset, -0.005f), 0.0068f, CTextDim, TextAnchor.MiddleLeft, tw);
+            MakeTextFit(root, sSub, new Vector3(tx, cardY - 0.002f, -0.005f), 0.0068f, CTextDim, TextAnchor.MiddleLeft, tw);
             MakeTextFit(root, sFoot, new Vector3(tx, cardY - 0.0155f, -0.005f), 0.0062f, CSub, TextAnchor.MiddleLeft, tw);
 
             // ---- two big switches -- one obvious choice per thought, nothing to decode ----
             float yP = top - 0.123f - 0.006f - 0.017f;        // just under the status card
             float yR = yP - 0.034f - 0.006f;
             bool armed = ProtectionArmed();
-            AddRoundButton(root, "master_protection", new Vector2(cx, yP), new Vector2(0.262f, 0.034f), 0.010f,
+            AddRoundButton(root, "master_protection", new Vector2(cx, yP), new Vector2(CW, 0.034f), 0.010f,
                 armed ? CArmed : CCard, PressProtection);
             MakeText(root, "Protection", new Vector3(-0.0750f, yP + 0.0055f, -0.005f), 0.0092f, CText, TextAnchor.MiddleLeft);
             MakeTextFit(root, armed ? "TAP AGAIN to turn everything OFF" : protection ? "All checks on  |  tap twice to turn off" : "Everything is off  |  tap to turn on",
-                new Vector3(-0.0750f, yP - 0.0075f, -0.005f), 0.0058f, armed ? CText : CSub, TextAnchor.MiddleLeft, 0.262f - 0.070f);
+                new Vector3(-0.0750f, yP - 0.0075f, -0.005f), 0.0058f, armed ? CText : CSub, TextAnchor.MiddleLeft, CW - 0.070f);
             DrawSwitch(root, CR - 0.026f, yP, protection, COn);
-            AddRoundButton(root, "master_antispawn", new Vector2(cx, yR), new Vector2(0.262f, 0.034f), 0.010f,
+            AddRoundButton(root, "master_antispawn", new Vector2(cx, yR), new Vector2(CW, 0.034f), 0.010f,
                 CCard, () => { SetAntiSpawn(!antiSpawn); });
             MakeText(root, "Anti-Spawn", new Vector3(-0.0750f, yR + 0.0055f, -0.005f), 0.0092f, CText, TextAnchor.MiddleLeft);
             MakeTextFit(root, antiSpawn ? "Nobody else can spawn" + (NetworkInfo.IsHost ? "" : " (when you host)")
                                         : "Off  |  normal spawn limits apply",
-                new Vector3(-0.0750f, yR - 0.0075f, -0.005f), 0.0058f, antiSpawn ? CWarn : CSub, TextAnchor.MiddleLeft, 0.262f - 0.070f);
+                new Vector3(-0.0750f, yR - 0.0075f, -0.005f), 0.0058f, antiSpawn ? CWarn : CSub, TextAnchor.MiddleLeft, CW - 0.070f);
             DrawSwitch(root, CR - 0.026f, yR, antiSpawn, KSpawns);
 
             // ---- one summary line, then one-tap links to every page (all counts in one place) ----
@@ -93,9 +93,9 @@ namespace FusionGuard
                 float x = CL + cw / 2f + i * (cw + 0.006f);
                 // tgt is a fresh local each iteration, so each chip's lambda keeps its own page.
                 // Capturing i would give every lambda the final value.
-                MenuPage tgt = targets[i]; Color ac2 = CatColor(tgt);
+                MenuPage tgt = targets[i]; Color chipColor = CatColor(tgt);
                 AddRoundButton(root, "chip_" + i, new Vector2(x, chipY), new Vector2(cw, 0.046f), 0.010f, CCard, () => { currentPage = tgt; });
-                MakeText(root, chips[i].Value.ToString(), new Vector3(x, chipY + 0.006f, -0.005f), 0.0165f, chips[i].Value > 0 ? ac2 : CSub, TextAnchor.MiddleCenter);
+                MakeText(root, chips[i].Value.ToString(), new Vector3(x, chipY + 0.006f, -0.005f), 0.0165f, chips[i].Value > 0 ? chipColor : CSub, TextAnchor.MiddleCenter);
                 MakeText(root, chips[i].Key.ToUpperInvariant(), new Vector3(x, chipY - 0.0135f, -0.005f), 0.0058f, CSub, TextAnchor.MiddleCenter);
             }
             float lateY = chipY - 0.023f - 0.011f;
@@ -113,13 +113,13 @@ namespace FusionGuard
             {
                 float byy = -0.14000f;
                 // Pressing the banner does nothing while updPage is null.
-                AddRoundButton(root, "upd_banner", new Vector2(cx, byy), new Vector2(0.262f, 0.026f), 0.008f, CCard, () => { if (updPage != null) currentPage = updPage; });
+                AddRoundButton(root, "upd_banner", new Vector2(cx, byy), new Vector2(CW, 0.026f), 0.008f, CCard, () => { if (updPage != null) currentPage = updPage; });
                 MakeTextFit(root, "Update available: v" + updLatest + (IsQuest ? "  |  download it from Thunderstore" : "  |  update it with r2modman"),
                     new Vector3(cx, byy, -0.005f), 0.0068f, CWarn, TextAnchor.MiddleCenter, 0.250f);
             }
             // When the bind is "Off", the hint points to BoneMenu instead.
-            string hint2 = BindName() == "Off" ? "BoneMenu to close" : BindName() + " to close";
-            MakeText(root, hint2 + "   |   v8.6.9", new Vector3(cx, -0.165f, -0.005f), 0.0056f, CSub, TextAnchor.MiddleCenter);
+            string hint = BindName() == "Off" ? "BoneMenu to close" : BindName() + " to close";
+            MakeText(root, hint + "   |   v8.6.9", new Vector3(cx, -0.165f, -0.005f), 0.0056f, CSub, TextAnchor.MiddleCenter);
         }
         private void DrawList(Transform root, MenuPage page)
         {
@@ -146,18 +146,18 @@ namespace FusionGuard
             MakeTextFit(root, page.Title, new Vector3(tx, hy - 0.0035f, -0.005f), 0.0122f, CText, TextAnchor.MiddleLeft, CR - tx);
 
             // ---- accent rule under the header: section colour at a glance ----
-            MakeRound(root, new Vector3(cx, top - 0.0855f, 0.003f), new Vector2(0.262f, 0.0012f), 0.0006f, CChip, 4000);
-            MakeRound(root, new Vector3(-0.067f, top - 0.0855f, HitInset), new Vector2(0.040f, 0.0018f), 0.0009f, ac, 4001);
+            MakeRound(root, new Vector3(cx, top - 0.0855f, 0.003f), new Vector2(CW, 0.0012f), 0.0006f, CChip, 4000);
+            MakeRound(root, new Vector3(-0.067f, top - 0.0855f, 0.002f), new Vector2(0.040f, 0.0018f), 0.0009f, ac, 4001);
             // Page count is the item count divided by six, rounded up, and never less than one.
             // For example, 13 items give (13 + 5) / 6 = 3 pages, and an empty list still gives one
             // page.
-            int pages = Mathf.Max(1, (page.Items.Count + 6 - 1) / 6);
+            int pages = Mathf.Max(1, (page.Items.Count + RowsPerPage - 1) / RowsPerPage);
             // The list may have shrunk since the last draw, so Scroll is pulled back into
             // 0..pages-1 before it is used as an offset.
             page.Scroll = Mathf.Clamp(page.Scroll, 0, pages - 1);
-            int firstAt = page.Scroll * 6;
+            int firstAt = page.Scroll * RowsPerPage;
             float rowY = top - 0.0920f - 0.0155f;                // centre of row slot 0
-            for (int s = 0; s < 6; s++)
+            for (int s = 0; s < RowsPerPage; s++)
             {
                 if (firstAt + s >= page.Items.Count) break;
                 // Each row gets its own try so that one item whose getter throws only loses that
@@ -212,7 +212,7 @@ namespace FusionGuard
                 {
                     // If the getter throws, the row still draws and shows off.
                     bool on = false; try { on = it.GetBool(); } catch { }
-                    AddRoundButton(root, id, new Vector2(cx, y), new Vector2(0.262f, RowH), 0.009f, CCard, it.Click);
+                    AddRoundButton(root, id, new Vector2(cx, y), new Vector2(RW, RowH), 0.009f, CCard, it.Click);
                     MakeTextFit(root, it.Label, new Vector3(x0, y, -0.005f), 0.0088f, on ? CText : CTextDim, TextAnchor.MiddleLeft, 0.192f);
                     DrawSwitch(root, vcx - 0.016f, y, on, ac);
                     break;
@@ -220,7 +220,7 @@ namespace FusionGuard
                 case ItemKind.Slider:
                 {
                     float v = 0f; try { v = it.GetFloat(); } catch { }
-                    MakeRound(root, new Vector3(cx, y, 0.001f), new Vector2(0.262f, RowH), 0.009f, CCard, 4001);
+                    MakeRound(root, new Vector3(cx, y, 0.001f), new Vector2(RW, RowH), 0.009f, CCard, 4001);
                     float mx = -0.068f, px = 0.156f;
                     AddRoundButton(root, id + ":-", new Vector2(mx, y), new Vector2(0.030f, 0.025f), 0.0125f, CChip, () => SliderStep(it, -1f));
                     MakeText(root, "-", new Vector3(mx, y + 0.001f, -0.005f), 0.0160f, CText, TextAnchor.MiddleCenter);
@@ -246,10 +246,10 @@ namespace FusionGuard
                 case ItemKind.Cycle:
                 {
                     string txt = ""; try { txt = it.GetText(); } catch { }
-                    AddRoundButton(root, id, new Vector2(cx, y), new Vector2(0.262f, RowH), 0.009f, CCard, it.Click);
-                    MakeTextFit(root, it.Label, new Vector3(x0, y, -0.005f), 0.0088f, CText, TextAnchor.MiddleLeft, 0.262f * 0.48f);
+                    AddRoundButton(root, id, new Vector2(cx, y), new Vector2(RW, RowH), 0.009f, CCard, it.Click);
+                    MakeTextFit(root, it.Label, new Vector3(x0, y, -0.005f), 0.0088f, CText, TextAnchor.MiddleLeft, CW * 0.48f);
                     // The pill is the text width plus padding, clamped between 0.045 and 0.1205.
-                    float pw = Mathf.Clamp(TextWidth(txt, 0.0078f * textSize) + 0.030f, 0.045f, 0.262f * 0.46f);
+                    float pw = Mathf.Clamp(TextWidth(txt, 0.0078f * textSize) + 0.030f, 0.045f, CW * 0.46f);
                     // The pill's right edge is pinned to the value column, so it grows to the
                     // left.
                     float pcx = vcx - pw / 2f;
@@ -262,10 +262,10 @@ namespace FusionGuard
                 {
                     MenuPage target = it.Target;
                     Color rowBg = it.HasTint ? Color.Lerp(CCard, it.Tint, 0.55f) : CCard;
-                    AddRoundButton(root, id, new Vector2(cx, y), new Vector2(0.262f, RowH), 0.009f, rowBg, () => { currentPage = target; });
+                    AddRoundButton(root, id, new Vector2(cx, y), new Vector2(RW, RowH), 0.009f, rowBg, () => { currentPage = target; });
                     MakeDot(root, new Vector3(x0 + 0.001f, y, -0.003f), 0.0070f, it.HasTint ? KPlayers : drawCat, 4004);   // section dot
                     int cnt = target != null ? CountActive(target) : 0;
-                    MakeTextFit(root, it.Label, new Vector3(x0 + 0.010f, y, -0.005f), 0.0088f, CText, TextAnchor.MiddleLeft, 0.262f - (cnt > 0 ? 0.075f : 0.045f));
+                    MakeTextFit(root, it.Label, new Vector3(x0 + 0.010f, y, -0.005f), 0.0088f, CText, TextAnchor.MiddleLeft, CW - (cnt > 0 ? 0.075f : 0.045f));
                     if (cnt > 0)
                     {
                         // The badge is capped at "999+" to keep the pill short.
@@ -280,18 +280,18 @@ namespace FusionGuard
                 case ItemKind.Action:
                 {
                     bool armed = IsArmed(it);
-                    AddRoundButton(root, id, new Vector2(cx, y), new Vector2(0.262f, RowH), 0.0155f, armed ? CArmed : (it.HasTint ? it.Tint : CDanger), it.Click);
+                    AddRoundButton(root, id, new Vector2(cx, y), new Vector2(RW, RowH), 0.0155f, armed ? CArmed : (it.HasTint ? it.Tint : CDanger), it.Click);
                     MakeTextFit(root, ActionLabel(it), new Vector3(cx, y, -0.005f), 0.0088f, CText, TextAnchor.MiddleCenter, 0.242f);
                     break;
                 }
                 case ItemKind.Header:
                     MakeTextFit(root, it.Label.ToUpperInvariant(), new Vector3(x0 - 0.009f, y - 0.004f, -0.005f), 0.0066f, drawCat, TextAnchor.MiddleLeft, 0.252f);
-                    MakeRound(root, new Vector3(cx, y - 0.0115f, HitInset), new Vector2(0.262f, 0.0012f), 0.0006f, CChip, 4000);
+                    MakeRound(root, new Vector3(cx, y - 0.0115f, 0.002f), new Vector2(CW, 0.0012f), 0.0006f, CChip, 4000);
                     break;
                 case ItemKind.Info:
-                    MakeRound(root, new Vector3(cx, y, 0.001f), new Vector2(0.262f, RowH), 0.009f, CInfo, 4001);
-                    MakeRound(root, new Vector3(x0 - 0.008f, y, -0.002f), new Vector2(HitInset, 0.019f), 0.001f, Color.Lerp(CInfo, drawCat, 0.6f), 4003);
-                    DrawWrapped(root, ActionLabel(it), 0.046f, y, 0.262f - 0.020f, 0.0074f, CSub);
+                    MakeRound(root, new Vector3(cx, y, 0.001f), new Vector2(RW, RowH), 0.009f, CInfo, 4001);
+                    MakeRound(root, new Vector3(x0 - 0.008f, y, -0.002f), new Vector2(0.002f, 0.019f), 0.001f, Color.Lerp(CInfo, drawCat, 0.6f), 4003);
+                    DrawWrapped(root, ActionLabel(it), 0.046f, y, CW - 0.020f, 0.0074f, CSub);
                     break;
             }
         }
@@ -343,8 +343,8 @@ namespace FusionGuard
             text = text ?? "";
             // textSize is floored at 0.1 so that a zero or negative setting cannot make every
             // width come out as zero.
-            float curW = Mathf.Max(0.1f, textSize);
-            float w = TextWidth(text, height * curW);
+            float textScale = Mathf.Max(0.1f, textSize);
+            float w = TextWidth(text, height * textScale);
             // The w > 0 test guards the division below.
             if (w > maxW && w > 0f)
             {
@@ -356,7 +356,7 @@ namespace FusionGuard
                 else
                 {
                     height *= 0.72f;
-                    while (text.Length > 3 && TextWidth(text + "..", height * curW) > maxW) text = text.Substring(0, text.Length - 1);   // shave chars
+                    while (text.Length > 3 && TextWidth(text + "..", height * textScale) > maxW) text = text.Substring(0, text.Length - 1);   // shave chars
                     text = text.TrimEnd() + "..";
                 }
             }

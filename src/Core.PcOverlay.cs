@@ -71,21 +71,21 @@ namespace FusionGuard
                 for (int i = 0; i < cats.Count; i++)
                 {
                     MenuPage cat = cats[i];
-                    Color cc = c.CatColor(cat);
+                    Color catColor = c.CatColor(cat);
                     Rect r = new Rect(x0 + gap * 0.5f + 5f * s, bodyY + 4f * s + i * rowA, SIDE - 10f * s, rowA - 6f * s);
                     bool sel = cat == hot;
-                    Btn(c, r, sel ? Color.Lerp(CSide, cc, 0.32f) : CSide, () => { c.currentPage = cat; });
-                    if (sel) Fill(new Rect(r.x, r.y + 6f * s, 3f * s, r.height - 12f * s), cc);
-                    Fill(new Rect(r.x + 10f * s, r.y + r.height / 2f - 4f * s, 8f * s, 8f * s), cc);
+                    Btn(c, r, sel ? Color.Lerp(CSide, catColor, 0.32f) : CSide, () => { c.currentPage = cat; });
+                    if (sel) Fill(new Rect(r.x, r.y + 6f * s, 3f * s, r.height - 12f * s), catColor);
+                    Fill(new Rect(r.x + 10f * s, r.y + r.height / 2f - 4f * s, 8f * s, 8f * s), catColor);
                     Text(new Rect(r.x + 24f * s, r.y, r.width - 50f * s, r.height), cat == c.homePage ? "Home" : cat.Title, sLabel, sel ? CText : CTextDim);
                     // Only the pending page carries a badge. The text is capped at "99" so it fits
                     // the 24*s box.
                     int cnt = cat == c.pendingPage ? c.holds.Count + c.alerts.Count + c.approvals.Count : 0;
                     if (cnt > 0)
                     {
-                        Rect bd = new Rect(r.xMax - 30f * s, r.y + r.height / 2f - 9f * s, 24f * s, 18f * s);
-                        Fill(bd, new Color(0.85f, 0.22f, 0.2f, 1f));
-                        Text(bd, cnt > 99 ? "99" : cnt.ToString(), sSmall, Color.white);
+                        Rect badgeRect = new Rect(r.xMax - 30f * s, r.y + r.height / 2f - 9f * s, 24f * s, 18f * s);
+                        Fill(badgeRect, new Color(0.85f, 0.22f, 0.2f, 1f));
+                        Text(badgeRect, cnt > 99 ? "99" : cnt.ToString(), sSmall, Color.white);
                     }
                 }
 
@@ -95,21 +95,21 @@ namespace FusionGuard
                 Color curTint = c.CatColor(hot);
                 if (page == c.homePage)
                 {
-                    int badg = c.alerts.Count + c.approvals.Count + c.holds.Count;
+                    int pendingCount = c.alerts.Count + c.approvals.Count + c.holds.Count;
                     // Priority is: protection off, then anything pending, then protected. The
                     // colour, headline and sub-line must follow the same order.
-                    Color state = !c.protection ? CAlert : badg > 0 ? CWarn : COn;
-                    string sA = !c.protection ? "Protection OFF" : badg > 0 ? "Needs your attention" : "Protected";
-                    string sB = !c.protection ? "FusionGuard is not checking anything" : badg > 0 ? badg + " thing(s) waiting in Alerts" : !NetworkInfo.HasServer ? "Not in a server" : NetworkInfo.IsHost ? "Host: the whole server is protected" : "Client: you are protected";
+                    Color state = !c.protection ? CAlert : pendingCount > 0 ? CWarn : COn;
+                    string headline = !c.protection ? "Protection OFF" : pendingCount > 0 ? "Needs your attention" : "Protected";
+                    string subLine = !c.protection ? "FusionGuard is not checking anything" : pendingCount > 0 ? pendingCount + " thing(s) waiting in Alerts" : !NetworkInfo.HasServer ? "Not in a server" : NetworkInfo.IsHost ? "Host: the whole server is protected" : "Client: you are protected";
                     Rect st = new Rect(cx, cy, cw, 78f * s);
                     Fill(st, CCard);
                     Fill(new Rect(st.x + 12f * s, st.y + 14f * s, 50f * s, 50f * s), state);
                     // A smaller card-coloured square over the state square leaves a 3*s ring of
                     // state colour.
                     Fill(new Rect(st.x + 17f * s, st.y + 19f * s, 40f * s, 40f * s), CCard);
-                    Text(new Rect(st.x + 12f * s, st.y + 14f * s, 50f * s, 50f * s), !c.protection ? "OFF" : badg > 0 ? badg.ToString() : "ON", sLabelC, state);
-                    Text(new Rect(st.x + 76f * s, st.y + 12f * s, cw - 86f * s, 28f * s), sA, sTitle, CText);
-                    Text(new Rect(st.x + 76f * s, st.y + 40f * s, cw - 86f * s, 24f * s), sB, sLabel, CSub);
+                    Text(new Rect(st.x + 12f * s, st.y + 14f * s, 50f * s, 50f * s), !c.protection ? "OFF" : pendingCount > 0 ? pendingCount.ToString() : "ON", sLabelC, state);
+                    Text(new Rect(st.x + 76f * s, st.y + 12f * s, cw - 86f * s, 28f * s), headline, sTitle, CText);
+                    Text(new Rect(st.x + 76f * s, st.y + 40f * s, cw - 86f * s, 24f * s), subLine, sLabel, CSub);
                     cy += 78f * s + 8f * s;
                     if (c.updAvailable)
                     {
@@ -119,12 +119,12 @@ namespace FusionGuard
                             "Update available: v" + c.updLatest + "  |  update it with r2modman", sLabel, CWarn);
                         cy += 34f * s;
                     }
-                    bool armingBtn = c.ProtectionArmed();
+                    bool armed = c.ProtectionArmed();
                     Rect br = new Rect(cx, cy, cw, 40f * s);
-                    Btn(c, br, armingBtn ? CArmed : CCard, c.PressProtection);
+                    Btn(c, br, armed ? CArmed : CCard, c.PressProtection);
                     // Turning protection off takes two clicks. While ProtectionArmed is true, the
                     // row shows the armed colour and warns that the next click turns it off.
-                    Text(new Rect(br.x + 12f * s, br.y, cw - 80f * s, br.height), armingBtn ? "Protection: click again = OFF" : "Protection" + (c.protection ? "  (click twice to turn off)" : ""), sLabel, CText);
+                    Text(new Rect(br.x + 12f * s, br.y, cw - 80f * s, br.height), armed ? "Protection: click again = OFF" : "Protection" + (c.protection ? "  (click twice to turn off)" : ""), sLabel, CText);
                     Pill(new Rect(br.xMax - 62f * s, br.y + 10f * s, 50f * s, 20f * s), c.protection, COn);
                     cy += 46f * s;
                     Rect ar = new Rect(cx, cy, cw, 40f * s);
@@ -135,9 +135,9 @@ namespace FusionGuard
                     int blockedN = c.combatBlocked + c.kicksBlocked + c.netBlocked + c.floodDropped + c.badPoses + c.spoofBlocked + c.godAlerts + c.aimAlerts + c.aimLockAlerts + c.multAlerts;
                     // The player count excludes the local player. Max keeps it at 0 when
                     // PlayerCount is 0.
-                    int[] vals = { badg, Mathf.Max(0, PlayerIDManager.PlayerCount - 1), blockedN };
-                    string[] cls = { "ALERTS", "PLAYERS", "BLOCKED" };
-                    // vals, cls and dst are read by the same index t, so all three must keep three
+                    int[] vals = { pendingCount, Mathf.Max(0, PlayerIDManager.PlayerCount - 1), blockedN };
+                    string[] labels = { "ALERTS", "PLAYERS", "BLOCKED" };
+                    // vals, labels and dst are read by the same index t, so all three must keep three
                     // entries in the same order.
                     MenuPage[] dst = { c.pendingPage, c.playersPage, c.securityPage };
                     float tileW = (cw - 12f * s) / 3f;
@@ -149,7 +149,7 @@ namespace FusionGuard
                         Rect tr = new Rect(cx + t * (tileW + 6f * s), cy, tileW, 58f * s);
                         Btn(c, tr, CCard, () => { c.currentPage = target; });
                         Text(new Rect(tr.x, tr.y + 4f * s, tr.width, 32f * s), vals[t].ToString(), sTitle2, vals[t] > 0 ? c.CatColor(target) : CSub);
-                        Text(new Rect(tr.x, tr.y + 36f * s, tr.width, 18f * s), cls[t], sSmall, CSub);
+                        Text(new Rect(tr.x, tr.y + 36f * s, tr.width, 18f * s), labels[t], sSmall, CSub);
                     }
                     cy += 58f * s + 8f * s;
 
@@ -182,11 +182,11 @@ namespace FusionGuard
                     Fill(new Rect(cx, cy + 46f * s, cw, 1f * s), CChip);
                     Fill(new Rect(cx, cy + 45f * s, 40f * s, 2f * s), curTint);
                     float listTop = cy + 54f * s;
-                    List<MenuItem> its = page.Items;
+                    List<MenuItem> items = page.Items;
                     float total = 0f;
                     // total includes a gap after the last row, so the list can scroll that far
                     // past its last item.
-                    foreach (MenuItem it in its) total += RowHeight(it, rowH) + gapR;
+                    foreach (MenuItem it in items) total += RowHeight(it, rowH) + gapR;
                     float view = ch - listTop;
                     scroll.TryGetValue(page, out float off);
                     // The wheel scrolls only while the pointer is over the panel. Use() consumes
@@ -197,7 +197,7 @@ namespace FusionGuard
                     // Offsets are kept per page, so returning to a page restores its position.
                     scroll[page] = off;
                     float yy = listTop - off;
-                    foreach (MenuItem it in its)
+                    foreach (MenuItem it in items)
                     {
                         float rh = RowHeight(it, rowH);
                         // Rows that would cross the top or bottom of the view are skipped rather

@@ -80,8 +80,8 @@ public partial class Core : MelonMod {
             dp.Items.Add(Info("Auto refused after " + Mathf.RoundToInt(ApprovalTimeout) + " s"));
         }
         // cheat suspicions
-        foreach (var someA in alerts.ToList()) {
-            var a = someA;
+        foreach (var alert in alerts.ToList()) {
+            var a = alert;
             var da = new MenuPage { Title = "ALERT: " + a.Name, Parent = pendingPage, NoSave = true, Tag = a, Badge = () => 0 };
             // Any kind not listed here, including a misspelled one, is shown as "fake kick".
             string what = a.Kind == "damage" ? "cheat damage" : a.Kind == "godmode" ? "god mode?" :
@@ -117,12 +117,12 @@ public partial class Core : MelonMod {
                 string sName = a.Name;
                 da.Items.Add(FreezeItem(() => AlertPlayer(a), sId, sName));
                 da.Items.Add(Button("Freeze + TP To Me", TBlock, () => {
-                    var pid0 = AlertPlayer(a);
+                    var pid = AlertPlayer(a);
                     // The player can leave between the page being built and the tap.
-                    if (pid0 == null) { Notify(sName + " already left", 2f); return; }
+                    if (pid == null) { Notify(sName + " already left", 2f); return; }
                     // Freezes only if not already frozen, so the tap never undoes an existing
                     // freeze.
-                    if (!frozen.ContainsKey(sId)) SetFreeze(pid0, true);
+                    if (!frozen.ContainsKey(sId)) SetFreeze(pid, true);
                     Bring(sId, sName);
                     RefreshPending(true);
                 }));
@@ -377,11 +377,11 @@ public partial class Core : MelonMod {
             try {
                 foreach (var b in BanManager.BanList.Bans.ToList()) {
                     if (b == null || b.Player == null) continue;
-                    string pid = FusionCompat.BanPlat(b.Player);   // real platform ID
+                    string plat = FusionCompat.BanPlat(b.Player);   // real platform ID
                     // Without a username, the platform ID is used as the label.
-                    string bname = string.IsNullOrEmpty(b.Player.Username) ? pid : b.Player.Username;
-                    banPage.Items.Add(Confirm("Unban " + bname, "unban" + pid, TTrust, () => {
-                        FusionCompat.Pardon(pid); AddLog(bname + " unbanned"); RefreshAdmin(true);
+                    string bname = string.IsNullOrEmpty(b.Player.Username) ? plat : b.Player.Username;
+                    banPage.Items.Add(Confirm("Unban " + bname, "unban" + plat, TTrust, () => {
+                        FusionCompat.Pardon(plat); AddLog(bname + " unbanned"); RefreshAdmin(true);
                     }));
                     nb++;
                 }

@@ -40,7 +40,7 @@ namespace FusionGuard
             if (owner == PlayerIDManager.LocalSmallID) return true; // ses propres spawns
             PlayerID pid = PlayerIDManager.GetPlayerID(owner);
             string plat = FusionCompat.Plat(pid);
-            bool fc = FusionCompat.Has(plat);
+            bool hasPlat = FusionCompat.Has(plat);
             bool fx = IsParticle(barcode);
             // Ammo for a gun is exempt from the blacklist, from Block Spawns, from Shield Mode and
             // from server removal. Particles never count as ammo.
@@ -55,7 +55,7 @@ namespace FusionGuard
             }
 
             // Blocage de spawn : le joueur ne peut plus spawner du tout (sauf munitions d'arme en main)
-            if (fc && blocked.ContainsKey(plat) && !gunAmmo)
+            if (hasPlat && blocked.ContainsKey(plat) && !gunAmmo)
             {
                 blockedDropped++;
                 Warn(owner, GetName(pid, owner), "tried to spawn " + GetCrateTitle(barcode) + " (blocked by Block Spawns: Players > " + GetName(pid, owner) + " to unblock)");
@@ -63,12 +63,12 @@ namespace FusionGuard
             }
 
             // Fiables par défaut : approuvés (FusionGuard) / ami (FusionCompat) + host dans le lobby
-            bool safe = (fc && trusted.ContainsKey(plat)) || (trustHost && pid != null && pid.IsHost);
+            bool safe = (hasPlat && trusted.ContainsKey(plat)) || (trustHost && pid != null && pid.IsHost);
             // Exemptés des filtres d'items/explosifs, sauf si les exceptions sont désactivées
             bool exempt = safe && !noExplosiveExceptions;
 
             // Vérification centralisée des contournements de keywords
-            if (!fx && !gunAmmo && !safe && fc && ExplosiveModeOf(plat) != 1)
+            if (!fx && !gunAmmo && !safe && hasPlat && ExplosiveModeOf(plat) != 1)
             {
                 // Strikes are recorded here, before any of the drops below. A spawn that is later
                 // refused or held still counts toward the player's strikes. Explosive mode 1 skips
@@ -153,7 +153,7 @@ namespace FusionGuard
             }
 
             // Joueur interdit de particules : warn + drop
-            if (fx && fc && fxBlocked.ContainsKey(plat))
+            if (fx && hasPlat && fxBlocked.ContainsKey(plat))
             {
                 fxDropped++;
                 Warn(owner, GetName(pid, owner), "tried to spawn particles (" + GetCrateTitle(barcode) + ", blocked)");
@@ -168,7 +168,7 @@ namespace FusionGuard
             // Protection off, filtre off (load screen), joueur de confiance : laissé passer
             if (!protection || !filterOn) return true;
             if (trustHost && pid != null && pid.IsHost) return true;
-            if (fc && trusted.ContainsKey(plat)) return true;
+            if (hasPlat && trusted.ContainsKey(plat)) return true;
 
             // Mode suppression serveur : coupe ce qui vient des joueurs (sauf permission de spawn)
             if (antiSpawn && NetworkInfo.IsHost && (!allowPerms || !HasSpawnPerm(pid)) && !gunAmmo)
@@ -351,9 +351,9 @@ namespace FusionGuard
             holds.Remove(hold.SmallID);
             // The rate windows are cleared so that leftover timestamps do not put the player
             // straight back on hold with the next spawn.
-            if (recent.TryGetValue(hold.SmallID, out Queue<float> q)) q.Clear();
-            if (recentFx.TryGetValue(hold.SmallID, out Queue<float> q2)) q2.Clear();
-            if (recentAmmo.TryGetValue(hold.SmallID, out Queue<float> q3)) q3.Clear();
+            if (recent.TryGetValue(hold.SmallID, out Queue<float> propTimes)) propTimes.Clear();
+            if (recentFx.TryGetValue(hold.SmallID, out Queue<float> fxTimes)) fxTimes.Clear();
+            if (recentAmmo.TryGetValue(hold.SmallID, out Queue<float> ammoTimes)) ammoTimes.Clear();
             holdsDirty = true; holdsRefreshTimer = 0f;
             RefreshPending(true);
             AutoCloseIfDone();
@@ -424,8 +424,8 @@ namespace FusionGuard
             try { UpdateSelfCheck(); } catch (Exception e) { LoggerInstance.Warning("[SelfCheck] " + e.Message); }
 
             // Replay étalé : au plus loadSpeed spawns rejoués par frame
-            int slow = Math.Max(1, Mathf.RoundToInt(loadSpeed));
-            while (slow-- > 0 && replayQueue.Count > 0)
+            int replaysLeft = Math.Max(1, Mathf.RoundToInt(loadSpeed));
+            while (replaysLeft-- > 0 && replayQueue.Count > 0)
             {
                 PendingSpawn p = replayQueue.Dequeue();
                 try

@@ -82,7 +82,7 @@ namespace FusionGuard
                 if (cheatScore.TryGetValue(plat, out int cs) && cs > 0) line.Append(" | SUS ").Append(cs);
             }
             if (IsFrozen(sid)) line.Append(" | FROZEN");
-            if (HasGuard(pid, out string gv, out string gf)) line.Append(" | FG ").Append(gv).Append(" ").Append(gf);
+            if (HasGuard(pid, out string fgVer, out string fgPlat)) line.Append(" | FG ").Append(fgVer).Append(" ").Append(fgPlat);
             string ctag = CheatTagOf(pid);
             if (ctag != null) line.Append(" | [").Append(ctag).Append("?]");
             if (watchHits.TryGetValue(sid, out string wterm)) line.Append(" | WATCHLIST (").Append(wterm).Append(")");
@@ -194,8 +194,8 @@ namespace FusionGuard
                 var page = BuildSightingPage(s);
                 bool fresh = (DateTime.UtcNow - s.Last).TotalMinutes < 10;
                 string where = Cut(s.Mine ? "your lobby" : s.Lobby, 26);
-                string eas = fresh ? "/!\\ " : "";
-                pg.Items.Add(new MenuItem { Label = eas + Cut(s.Name, 24) + "  |  " + where +
+                string mark = fresh ? "/!\\ " : "";
+                pg.Items.Add(new MenuItem { Label = mark + Cut(s.Name, 24) + "  |  " + where +
                              "  |  " + Ago(s.Last), Kind = ItemKind.Page, Target = page, HasTint = fresh, Tint = TRefuse });
                 if (wasSighting && oldTag is not null && oldTag.Equals(page.Tag)) backTo = page;
             }
@@ -359,11 +359,11 @@ namespace FusionGuard
                     Assembly asm = null;
                     try { asm = m.MelonAssembly?.Assembly; } catch { }
                     if (asm is null || friends.Contains(asm)) continue;
-                    string as2 = "";
-                    try { as2 = asm.GetName().Name ?? ""; } catch { }
+                    string asmName = "";
+                    try { asmName = asm.GetName().Name ?? ""; } catch { }
                     // The mod name, the author and the assembly name are each tried. The first
                     // that matches flags the mod.
-                    string w = CheatWord(m.Info.Name) ?? CheatWord(m.Info.Author) ?? CheatWord(as2);
+                    string w = CheatWord(m.Info.Name) ?? CheatWord(m.Info.Author) ?? CheatWord(asmName);
                     if (w is null) continue;
                     // One assembly maps to the first flagged mod name found for it. That name is
                     // used in logs.
@@ -384,11 +384,11 @@ namespace FusionGuard
                 // All four patch kinds are checked. A patch is removed only when its method is
                 // declared in a flagged assembly.
                 var all = info.Prefixes.Concat(info.Transpilers).Concat(info.Postfixes).Concat(info.Finalizers).ToList();
-                foreach (var pp in all)
+                foreach (var patch in all)
                 {
                     try
                     {
-                        var patchMethod = pp.PatchMethod;
+                        var patchMethod = patch.PatchMethod;
                         var asm = patchMethod?.DeclaringType?.Assembly;
                         if (asm is null || friends.Contains(asm)) continue;
                         if (!byAsm.TryGetValue(asm, out var modName)) continue;
@@ -472,7 +472,7 @@ namespace FusionGuard
                 if (dmg != dmg || dmg == float.PositiveInfinity || dmg < 0f) fake = "invalid damage";
                 else if (dmg <= 0f) return;
                 else if (bullet && atk.direction.sqrMagnitude == 0f && atk.normal.sqrMagnitude == 0f) fake = "forged hit (never fired)";
-                else if (bullet && now - lastLocalFire > 6f && now - lastLocalHeld > 6f) fake = "bullet hit without shooting";
+                else if (bullet && now - lastLocalFire > 6f && now - lastLocalHeld > HoldGrace) fake = "bullet hit without shooting";
                 if (fake is null)
                 {
                     // Only bullet hits within 1 second of a local shot are recorded as your own

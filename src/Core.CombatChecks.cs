@@ -28,12 +28,12 @@ namespace FusionGuard
                 if (maxHp <= max * 2f) return 0f; // cheap check first, avoids the rig lookup
                 NetworkPlayer np;
                 if (!NetworkPlayerManager.TryGetPlayer(small, out np) || np == null || !np.HasRig) return 0f;
-                var vr = np.RigRefs.RigManager != null ? np.RigRefs.RigManager.avatar : null;
-                if (vr == null || vr.vitality <= 0.01f) return 0f;
+                var hisAvatar = np.RigRefs.RigManager != null ? np.RigRefs.RigManager.avatar : null;
+                if (hisAvatar == null || hisAvatar.vitality <= 0.01f) return 0f;
                 // His max health per vitality divided by ours. For example, ours is 100 at
                 // vitality 1 and his is 1000 at vitality 2, so 500 / 100 gives 5, which
                 // HealthAnomaly reports because it is above 4.
-                return (maxHp / vr.vitality) / (max / vit);
+                return (maxHp / hisAvatar.vitality) / (max / vit);
             }
             catch
             {
@@ -79,7 +79,7 @@ namespace FusionGuard
             // past every check below.
             if (float.IsNaN(h) || float.IsInfinity(h) || float.IsNaN(m) || float.IsInfinity(m)) return "NaN / infinite health";
             if (m < 0f) return "negative max health";
-            if (h > PoseLimit || m > PoseLimit) return "absurd health (" + h.ToString("0.##E+0") + ")";
+            if (h > 1e5f || m > 1e5f) return "absurd health (" + h.ToString("0.##E+0") + ")";
             if (maxRatio > 4f) return "max health x" + maxRatio.ToString("0.0") + " for his avatar";
             // Up to 1.5 times max passes, so with max 100 a health of 150 is accepted. A max of 0
             // skips this test.
@@ -217,9 +217,8 @@ namespace FusionGuard
                     Transform fp = t.Gun.firePointTransform;
                     if (fp == null) continue;
                     t.Aim.Add(new KeyValuePair<float, Vector3>(now, fp.forward));
-                    // The oldest sample is dropped once the list holds more than MaxApprovalQueue
-                    // entries.
-                    if (t.Aim.Count > MaxApprovalQueue) t.Aim.RemoveAt(0);
+                    // The oldest sample is dropped once the list holds more than 30 entries.
+                    if (t.Aim.Count > 30) t.Aim.RemoveAt(0);
                 }
                 catch { t.Gun = null; }
             }
@@ -242,13 +241,13 @@ namespace FusionGuard
             // The gun of his last shot must be in one of his hands, otherwise the hit is not judged.
             try
             {
-                LastShotInfo mine;
-                if (lastShotBy.TryGetValue(attacker, out mine) && mine.Gun != null)
+                LastShotInfo lastShot;
+                if (lastShotBy.TryGetValue(attacker, out lastShot) && lastShot.Gun != null)
                 {
-                    Gun lg2 = lg ? l.GetComponentInParent<Gun>() : null, rg2 = rg ? r.GetComponentInParent<Gun>() : null;
+                    Gun leftGun = lg ? l.GetComponentInParent<Gun>() : null, rightGun = rg ? r.GetComponentInParent<Gun>() : null;
                     // If his last shot's gun is in neither hand, the hit is not judged. If the
                     // lookup throws, judging goes on.
-                    if (lg2 != mine.Gun && rg2 != mine.Gun) return;
+                    if (leftGun != lastShot.Gun && rightGun != lastShot.Gun) return;
                 }
             }
             catch { }
@@ -328,20 +327,20 @@ namespace FusionGuard
             foreach (PlayerID pid in PlayerIDManager.PlayerIDs.ToList<PlayerID>())
             {
                 if (pid == null || pid.IsMe) continue;
-                byte sm = pid.SmallID;
+                byte small = pid.SmallID;
                 try
                 {
                     // Samples are dropped for unreliable players so the next good sample is not
                     // measured against a stale position.
-                    if (Unreliable(sm))
+                    if (Unreliable(small))
                     {
-                        pelvisLast.Remove(sm);
+                        pelvisLast.Remove(small);
                         List<KeyValuePair<float, Vector3>> held;
-                        if (holdAim.TryGetValue(sm, out held)) held.Clear();
+                        if (holdAim.TryGetValue(small, out held)) held.Clear();
                         continue;
                     }
                     NetworkPlayer np;
-                    if (!(NetworkPlayerManager.TryGetPlayer(sm, out np) && np != null && np.HasRig)) { continue; }
+                    if (!(NetworkPlayerManager.TryGetPlayer(small, out np) && np != null && np.HasRig)) { continue; }
                     Transform pel = PelvisOf(np.RigRefs.RigManager);
                     if (pel != null)
                     {
@@ -349,22 +348,22 @@ namespace FusionGuard
                         KeyValuePair<float, Vector3> prev;
                         // Updates less than 1 ms apart are ignored to avoid dividing by nearly
                         // zero.
-                        if (pelvisLast.TryGetValue(sm, out prev) && now - prev.Key > 0.001f)
+                        if (pelvisLast.TryGetValue(small, out prev) && now - prev.Key > 0.001f)
                         {
                             float inst = Vector3.Distance(p, prev.Value) / (now - prev.Key);
                             float old;
-                            pelvisSpeed.TryGetValue(sm, out old);
+                            pelvisSpeed.TryGetValue(small, out old);
                             // The speed is smoothed. Each sample is capped at 50 m/s and moves the
                             // value a fifth of the way, so going from 0 at 10 m/s gives 2.
-                            pelvisSpeed[sm] = Mathf.Lerp(old, Mathf.Min(inst, 50f), 0.2f);
+                            pelvisSpeed[small] = Mathf.Lerp(old, Mathf.Min(inst, 50f), 0.2f);
                         }
-                        pelvisLast[sm] = new KeyValuePair<float, Vector3>(now, p);
+                        pelvisLast[small] = new KeyValuePair<float, Vector3>(now, p);
                     }
-                    GameObject obj;
-                    Gun g = HeldGun(np, out obj);
+                    GameObject heldGo;
+                    Gun g = HeldGun(np, out heldGo);
                     Transform fp = g != null ? g.firePointTransform : null;
                     List<KeyValuePair<float, Vector3>> q;
-                    if (!holdAim.TryGetValue(sm, out q)) { q = new List<KeyValuePair<float, Vector3>>(); holdAim[sm] = q; }
+                    if (!holdAim.TryGetValue(small, out q)) { q = new List<KeyValuePair<float, Vector3>>(); holdAim[small] = q; }
                     if (fp == null) { if (q.Count > 0) q.Clear(); continue; }
                     q.Add(new KeyValuePair<float, Vector3>(now, fp.forward));
                     // Only the last 0.5 s of barrel directions is kept.

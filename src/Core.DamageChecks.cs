@@ -124,7 +124,7 @@ namespace FusionGuard
             }
             // For culled players the rule is looser and never certain. It needs no real shot for
             // over 3 s, and nothing held in the last 6 s or never held at all.
-            if (stale && bullet && antiNoShotDamage && shotWatchPatched && RealShotAge(attacker, now) > 3f && (!lastHeld.TryGetValue(attacker, out heldAt) || now - heldAt >= 6f))
+            if (stale && bullet && antiNoShotDamage && shotWatchPatched && RealShotAge(attacker, now) > 3f && (!lastHeld.TryGetValue(attacker, out heldAt) || now - heldAt >= HoldGrace))
             {
                 reason = "Bullet without any shot (invisible gun, far away)";
                 combatBlocked++;
@@ -205,7 +205,7 @@ namespace FusionGuard
                 // HeldGO and IsHolding must both see empty hands, nothing may have been held for 6
                 // s, and there must be no real shot for 2 s. The block is certain only when a fake
                 // shot from a gun that doesn't exist came within 2 s.
-                if (bullet && antiNoShotDamage && shotWatchPatched && left == null && right == null && !IsHolding(refs.LeftHand) && !IsHolding(refs.RightHand) && (!lastHeld.TryGetValue(attacker, out lastHeldAt) || tNow - lastHeldAt >= 6f) && RealShotAge(attacker, tNow) > 2f)
+                if (bullet && antiNoShotDamage && shotWatchPatched && left == null && right == null && !IsHolding(refs.LeftHand) && !IsHolding(refs.RightHand) && (!lastHeld.TryGetValue(attacker, out lastHeldAt) || tNow - lastHeldAt >= HoldGrace) && RealShotAge(attacker, tNow) > 2f)
                 {
                     float dist = HandDistance(refs, victim, origin);
                     float fakeShotAt;
@@ -222,7 +222,7 @@ namespace FusionGuard
                     // empty-hand checks above read it before this update on the same hit, so a hit
                     // never counts its own held object.
                     if (IsHolding(refs.LeftHand) || IsHolding(refs.RightHand)) lastHeld[attacker] = tNow;
-                    else if (!lastHeld.TryGetValue(attacker, out lastHeldAt) || tNow - lastHeldAt >= 6f)
+                    else if (!lastHeld.TryGetValue(attacker, out lastHeldAt) || tNow - lastHeldAt >= HoldGrace)
                     {
                         float dist = HandDistance(refs, victim, origin);
                         // Remote victims get 3 m of slack and the local victim 1.5 m. Example:
@@ -428,10 +428,10 @@ namespace FusionGuard
                 // Any death-type action drops the open god-mode window, so hits before death don't
                 // mix with those after it.
                 GodTrack gt; if (godTrack.TryGetValue(player, out gt)) { gt.Start = -1f; gt.Hits = 0; gt.MinRatio = 1f; }
-                // Death and dying mark the player as downed for ApprovalTimeout. Respawn and
+                // Death and dying mark the player as downed for 90 s. Respawn and
                 // knockout recovery clear the mark.
                 if (data.Type != PlayerActionType.RESPAWN && data.Type != PlayerActionType.KNOCKOUT_RECOVER)
-                    downUntil[player] = Time.realtimeSinceStartup + ApprovalTimeout;
+                    downUntil[player] = Time.realtimeSinceStartup + 90f;
                 else
                     downUntil.Remove(player);
             }
@@ -467,11 +467,11 @@ namespace FusionGuard
         float MaxHealthOf(byte small)
         {
             float max = 0f;
-            float m2; float h2;
+            float syncedMax; float syncedHealth;
             // The local player's max always comes from the local rig. A remote player whose synced
             // max is missing or invalid also falls back to the local rig. The result is 0 when
             // both fail, and callers treat 0.01 or less as unknown.
-            if (small != PlayerIDManager.LocalSmallID && TryGetSyncedHealth(small, out h2, out m2) && !float.IsNaN(m2) && !float.IsInfinity(m2) && m2 > 0.01f) max = m2;
+            if (small != PlayerIDManager.LocalSmallID && TryGetSyncedHealth(small, out syncedHealth, out syncedMax) && !float.IsNaN(syncedMax) && !float.IsInfinity(syncedMax) && syncedMax > 0.01f) max = syncedMax;
             if (max <= 0.01f)
             {
                 try
@@ -619,7 +619,7 @@ namespace FusionGuard
 
                 if (!godDetect || !mortal || t.Start < 0f || max <= 0.01f) continue;
                 t.MinRatio = Mathf.Min(t.MinRatio, health / max);
-                if (now - t.Start < GraceSeconds) continue;
+                if (now - t.Start < 12f) continue;
                 // Example: godHits 5 and max 100 mean five hits while health never went below 99.
                 bool god = t.Hits >= Mathf.RoundToInt(godHits) && t.MinRatio >= 0.99f;
                 int hits = t.Hits;
@@ -697,7 +697,7 @@ namespace FusionGuard
             {
                 if (!BadRigPose(__0 as RigPose)) return true;
                 // 255 is reported when the sender can't be found.
-                byte small = 255;
+                byte small = NetNoSender;
                 try { if (__instance != null && __instance.PlayerID != null) small = __instance.PlayerID.SmallID; } catch { }
                 c.OnBadPose(small, "player");
                 // Returning false makes Harmony skip the original method, so the pose is never
@@ -714,7 +714,7 @@ namespace FusionGuard
             try
             {
                 if (!BadEntityPose(__0 as EntityPose)) return true;
-                byte small = 255;
+                byte small = NetNoSender;
                 try
                 {
                     NetworkEntity ne = __instance.NetworkEntity;

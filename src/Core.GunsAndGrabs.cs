@@ -266,7 +266,7 @@ namespace FusionGuard
                     return true;
                 }
                 c.lastRealShot[small] = Time.realtimeSinceStartup;
-                bool tr = c.TrustedSmall(small);
+                bool trusted = c.TrustedSmall(small);
                 float now = Time.realtimeSinceStartup;
                 // everyone's guns: fire-rate and ammo, per GunID
                 if (!c.gunTracks.TryGetValue(gunId, out GunTrack t)) { t = new GunTrack(); c.gunTracks[gunId] = t; }
@@ -299,7 +299,7 @@ namespace FusionGuard
                     }
                     bool shotUnrel = c.Unreliable(small);
                     if (!shotUnrel) r.Add(new RecentShot { Time = now, Muzzle = ft != null ? ft.position : Vector3.zero, Forward = ft != null ? ft.forward : Vector3.zero, Spread = spread, TurnSpeed = spike });
-                    if (ft != null && !tr && !shotUnrel) c.RecordAimShot(small, ft.position, ft.forward);
+                    if (ft != null && !trusted && !shotUnrel) c.RecordAimShot(small, ft.position, ft.forward);
                     // Recent shots older than 2 s are dropped, and at most the newest 24 are kept.
                     r.RemoveAll(x => now - x.Time > 2f);
                     if (r.Count > 24) r.RemoveRange(0, r.Count - 24);
@@ -315,7 +315,7 @@ namespace FusionGuard
                 // rounds/s with a 20% margin allows ceil(10 * 4 * 1.2) + 8 = 56 shots before it
                 // counts as too fast.
                 int max = Mathf.CeilToInt(rps * 4f * (1f + c.fireRateMargin / 100f)) + 8;  // window is 4 s
-                if (c.antiGodGuns && !tr && t.Times.Count > max && !LagBurst(t.Times, rps))
+                if (c.antiGodGuns && !trusted && t.Times.Count > max && !LagBurst(t.Times, rps))
                 {
                     // The rate is averaged over the whole 4 s window.
                     float roundsPerSec = t.Times.Count / 4f;
@@ -324,7 +324,7 @@ namespace FusionGuard
                                  "Modded gun (" + roundsPerSec.ToString("0") + " shots/s, gun max " + rps.ToString("0") + ")", 2, 30f, 30f);
                 }
                 int ammoNow = AmmoOf(d);
-                if (c.antiInfiniteAmmo && !tr && ammoNow >= 0)
+                if (c.antiInfiniteAmmo && !trusted && ammoNow >= 0)
                 {
                     // A counter rises only when two shots come less than 0.8 s apart and the
                     // magazine did not go down. Any drop resets it. A slower shot with no drop

@@ -252,7 +252,7 @@ public partial class Core : MelonMod
     // a saved list older than version 2 gets the missing default terms once
     private void MigrateWatchlist()
     {
-        if (watchPref == null || watchVer == null || watchVer.Value >= 2) return;
+        if (watchPref == null || watchVer == null || watchVer.Value >= WatchlistVersion) return;
         var cur = WatchTerms();
         var added = new List<string>();
         foreach (var a in DefaultWatchlist.Split(',').Select(x => x.Trim().ToLowerInvariant()).Where(x => x.Length >= 2))
@@ -260,7 +260,7 @@ public partial class Core : MelonMod
         // The preference is rewritten only when terms were added. The version is always raised, so
         // defaults the user deletes later are not added back.
         if (added.Count > 0) watchPref.Value = string.Join(",", cur);
-        watchVer.Value = 2;
+        watchVer.Value = WatchlistVersion;
         try { MelonLoader.MelonPreferences.Save(); } catch { }
         LoggerInstance.Msg("[Watchlist] updated" + (added.Count > 0 ? ": added " + string.Join(", ", added) : " (nothing to add)"));
     }
@@ -284,24 +284,24 @@ public partial class Core : MelonMod
     private void ScanWatchlistInLobby()
     {
         if (!NetworkInfo.HasServer) { watchSeen.Clear(); return; }
-        var now = new HashSet<byte>();
+        var present = new HashSet<byte>();
         // The player list is copied before iterating.
         foreach (var pid in PlayerIDManager.PlayerIDs.ToList())
         {
             if (pid == null || pid.IsMe) continue;
             // The id is recorded before the empty-metadata skip, so a present player's saved
             // signature is not dropped at the end of the scan.
-            now.Add(pid.SmallID);
+            present.Add(pid.SmallID);
             string nick = "", user = "";
             try { nick = pid.Metadata.Nickname.GetValueOrEmpty(); user = pid.Metadata.Username.GetValueOrEmpty(); } catch { /* metadata not read yet, caught by the next scan */ }
-            string pl = FusionCompat.Plat(pid);
+            string plat = FusionCompat.Plat(pid);
             // nothing loaded yet (nickname/username/id all empty): check again next scan
-            if (string.IsNullOrEmpty(nick) && string.IsNullOrEmpty(user) && !FusionCompat.Has(pl)) continue;
-            string sig = nick + "|" + user + "|" + pl;
+            if (string.IsNullOrEmpty(nick) && string.IsNullOrEmpty(user) && !FusionCompat.Has(plat)) continue;
+            string sig = nick + "|" + user + "|" + plat;
             // An unchanged signature means this player was already checked with the current data.
             if (watchSeen.TryGetValue(pid.SmallID, out var prev) && prev == sig) continue;
             watchSeen[pid.SmallID] = sig;
-            string hit = WatchHit(nick, user, pl);
+            string hit = WatchHit(nick, user, plat);
             if (hit == null) continue;
             string nm = GetName(pid, pid.SmallID);
             AddLog("WATCHLIST: " + nm + " is in your lobby (nickname \"" + NoTags(nick) + "\", username \"" + NoTags(user) + "\", ID " + FusionCompat.Plat(pid) + ")");
@@ -312,7 +312,7 @@ public partial class Core : MelonMod
                 null, false, true);
         }
         // and forget whoever has left, for the next join
-        foreach (var id in watchSeen.Keys.Where(k => !now.Contains(k)).ToList()) watchSeen.Remove(id);
+        foreach (var id in watchSeen.Keys.Where(k => !present.Contains(k)).ToList()) watchSeen.Remove(id);
     }
 
     static string PropStr(object o, string prop)
@@ -498,7 +498,7 @@ public partial class Core : MelonMod
         var lst = dmgSamples[headHit ? 0 : 1];
         bool trusted = TrustedSmall(attacker);
         // A shooter counts as flagged for 300 s after his last action.
-        bool flagged = multFlagged.TryGetValue(attacker, out var pf) && now - pf < 300f;
+        bool flagged = multFlagged.TryGetValue(attacker, out var flaggedAt) && now - flaggedAt < 300f;
         // the reference per part (head and body scale differently) and for THIS
         // gun: our own first, otherwise the other shooters' hits
         bool precise = false;

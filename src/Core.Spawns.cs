@@ -187,8 +187,8 @@ public partial class Core : MelonMod
             bool go = true;
             // Replays, targeted relays and the host are not judged here. The host judges the
             // request in ServerSpawnPrefix instead.
-            bool shared = received.Route.Type == RelayType.ToTarget;
-            if (!Replaying && !shared && !NetworkInfo.IsHost)
+            bool targeted = received.Route.Type == RelayType.ToTarget;
+            if (!Replaying && !targeted && !NetworkInfo.IsHost)
                 go = Instance.CheckSpawn(__instance, handleMethod, received, data.OwnerID, barcode, data.EntityID,
                     Instance.clientFilter || Instance.ShieldActive,
                     data.SpawnData != null && data.SpawnData.SpawnSource == EntitySource.Mod,
@@ -621,12 +621,12 @@ public partial class Core : MelonMod
         if (player == null) return false;
         try
         {
-            PermissionLevel lp = FusionCompat.FetchPermission(FusionCompat.Plat(player));
+            PermissionLevel level = FusionCompat.FetchPermission(FusionCompat.Plat(player));
             PermissionLevel need = LobbyInfoManager.LobbyInfo.DevTools;
             // Operator is the floor even when the lobby sets dev tools lower. Any failure reading
             // permissions counts as no permission.
             if (need < PermissionLevel.OPERATOR) need = PermissionLevel.OPERATOR;
-            return lp >= need;
+            return level >= need;
         }
         catch
         {
@@ -646,7 +646,7 @@ public partial class Core : MelonMod
                 + " : " + GetCrateTitle(barcode));
             // Newest entries sit at index 0, so trimming drops the oldest from the end. This
             // shares the cap with AddLog.
-            if (spawnLog.Count > MaxApprovalQueue) spawnLog.RemoveAt(spawnLog.Count - 1);
+            if (spawnLog.Count > 30) spawnLog.RemoveAt(spawnLog.Count - 1);
             adminDirty = true;
         }
         List<ushort> ids;
@@ -697,7 +697,7 @@ public partial class Core : MelonMod
     private void AddLog(string line)
     {
         spawnLog.Insert(0, DateTime.Now.ToString("HH:mm") + "  " + line);
-        if (spawnLog.Count > MaxApprovalQueue) spawnLog.RemoveAt(spawnLog.Count - 1);
+        if (spawnLog.Count > 30) spawnLog.RemoveAt(spawnLog.Count - 1);
         LoggerInstance.Msg("[Log] " + line);
         adminDirty = true;
     }

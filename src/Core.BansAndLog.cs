@@ -199,8 +199,8 @@ namespace FusionGuard
                     firstSeen[s] = snap ? -1f : t;
                     if (!snap)
                     {
-                        string jp = FusionCompat.Plat(pid);
-                        SecLog("JOIN " + Who(pid, s) + " (" + PlatformDetect.Get(jp) + ")");
+                        string plat = FusionCompat.Plat(pid);
+                        SecLog("JOIN " + Who(pid, s) + " (" + PlatformDetect.Get(plat) + ")");
                     }
                 }
             }
@@ -211,15 +211,15 @@ namespace FusionGuard
             foreach (PlayerID pid in PlayerIDManager.PlayerIDs.ToList())
             {
                 if (pid == null || pid.IsMe) continue;
-                string now = FusionCompat.Plat(pid);
+                string plat = FusionCompat.Plat(pid);
                 string prev;
                 if (slotOwner.TryGetValue(pid.SmallID, out prev))
                 {
                     // A slot reused by another platform ID gets all counters cleared before the
                     // new owner is recorded.
-                    if (prev != now) ForgetPlayer(pid.SmallID);   // different platform = new player
+                    if (prev != plat) ForgetPlayer(pid.SmallID);   // different platform = new player
                 }
-                slotOwner[pid.SmallID] = now;
+                slotOwner[pid.SmallID] = plat;
             }
             foreach (byte s in slotOwner.Keys.ToList())
                 if (!presentIds.Contains(s)) { ForgetPlayer(s); slotOwner.Remove(s); }

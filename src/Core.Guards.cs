@@ -294,10 +294,10 @@ namespace FusionGuard
             {
                 // The sender's platform ID carried by the received message; zero or absent falls back to the backup ID
                 if (_recvPlatProp == null) _recvPlatProp = typeof(ReceivedMessage).GetProperty("PlatformID");
-                object pv = _recvPlatProp?.GetValue(received);
-                if (pv != null)
+                object platValue = _recvPlatProp?.GetValue(received);
+                if (platValue != null)
                 {
-                    string s = pv.ToString();
+                    string s = platValue.ToString();
                     if (!string.IsNullOrEmpty(s) && s != "0") return s;
                 }
             }
@@ -402,15 +402,15 @@ namespace FusionGuard
                     // Epic account with no Steam / Oculus behind it: one-shot check per player
                     if (epicAccountCheck && FusionCompat.StringIds && !epicKicked.Contains(plat) && !trusted.ContainsKey(plat))
                     {
-                        string t = PlatformDetect.Get(plat);
+                        string accountType = PlatformDetect.Get(plat);
                         // These players are not added to epicKicked, so they are checked again on
                         // every pass.
-                        if (t == "?" || t == "PC" || t == "QUEST") continue;   // platform not determined, or a PC / Quest account
+                        if (accountType == "?" || accountType == "PC" || accountType == "QUEST") continue;   // platform not determined, or a PC / Quest account
                         // The ID is recorded before the kick, so this check kicks each ID at most
                         // once.
                         epicKicked.Add(plat);
-                        AddLog(GetName(pid, pid.SmallID) + ": Epic account with no Steam / Oculus (" + t + ") → kick");
-                        SecLog("EPIC ACCOUNT " + Who(pid, pid.SmallID) + " type " + t + " → kick");
+                        AddLog(GetName(pid, pid.SmallID) + ": Epic account with no Steam / Oculus (" + accountType + ") → kick");
+                        SecLog("EPIC ACCOUNT " + Who(pid, pid.SmallID) + " type " + accountType + " → kick");
                         NetworkHelper.KickUser(pid);
                     }
                 }

@@ -156,10 +156,10 @@ namespace FusionGuard
 			if (local != null)
 			{
 				string cur = null;
-				try { local.Metadata.Metadata.TryGetMetadata("FusionGuard", out cur); } catch (Exception) { }
+				try { local.Metadata.Metadata.TryGetMetadata(GuardKey, out cur); } catch (Exception) { }
 				// Written only when the published value differs, so a confirmed value is not
 				// rewritten every 5 s.
-				if (cur != want) { guardTries++; try { LocalPlayer.Metadata.Metadata.TrySetMetadata("FusionGuard", want); } catch (Exception) { } }
+				if (cur != want) { guardTries++; try { LocalPlayer.Metadata.Metadata.TrySetMetadata(GuardKey, want); } catch (Exception) { } }
 				else guardTries = 0;
 				try     // the megaphone does not wait for the first toggle
 				{
@@ -178,17 +178,17 @@ namespace FusionGuard
 				if (pid == null || pid.IsMe) continue;
 				present.Add(pid.SmallID);
 				// Cheat tag detection, reported once per player.
-				string ct = GuardOn && !nyroSeen.Contains(pid.SmallID) ? CheatTagOf(pid) : null;
-				if (ct != null)
+				string cheat = GuardOn && !nyroSeen.Contains(pid.SmallID) ? CheatTagOf(pid) : null;
+				if (cheat != null)
 				{
 					nyroSeen.Add(pid.SmallID);
 					string nm = GetName(pid, pid.SmallID);
-					SecLog(ct.ToUpperInvariant() + "? " + nm + " : player metadata written by the " + ct + " cheat");
+					SecLog(cheat.ToUpperInvariant() + "? " + nm + " : player metadata written by the " + cheat + " cheat");
 					// trusted players are only logged; others get an info message, no action
 					if (!TrustedSmall(pid.SmallID))
 					{
-						AddLog(nm + " may be using " + ct + " (cheat menu trace in his player data, info only)");
-						Notify(nm + " may be using " + ct + " (info only)", 3f);
+						AddLog(nm + " may be using " + cheat + " (cheat menu trace in his player data, info only)");
+						Notify(nm + " may be using " + cheat + " (info only)", 3f);
 					}
 				}
 				string ver, plat;
@@ -289,7 +289,7 @@ namespace FusionGuard
 			try
 			{
 				// 255 is the no-sender id, as in NetWho.
-				if (small == 255 || small == PlayerIDManager.LocalSmallID || !NetworkInfo.HasServer) return;
+				if (small == NetNoSender || small == PlayerIDManager.LocalSmallID || !NetworkInfo.HasServer) return;
 				bool doIt = NetworkInfo.IsHost ? hostCrashDespawn : autoBanCrashSpam;
 				if (!doIt) return;
 				PlayerID pid = PlayerIDManager.GetPlayerID(small);
@@ -324,9 +324,9 @@ namespace FusionGuard
 				if (!CanModerate() || IsStaff(pid)) return;
 				// If the HOST runs FusionGuard he handles the offender himself: do not double-kick.
 				if (HostHasGuard()) return;
-				float ska;
+				float lastKick;
 				// At most one kick request per platform id every 15 s.
-				if (crashKickAt.TryGetValue(plat, out ska) && now - ska < 15f) return;
+				if (crashKickAt.TryGetValue(plat, out lastKick) && now - lastKick < 15f) return;
 				string v = Moderate(pid, false, "crash spam (" + kind + ")");
 				if (v == null) return;
 				crashKickAt[plat] = now;
@@ -363,10 +363,10 @@ namespace FusionGuard
 				l.Add(now);
 				l.RemoveAll(x => now - x > win);
 				if (l.Count < lim) return;
-				float ska;
+				float lastKick;
 				// During the 15 s cooldown the list keeps growing, so the first strike after it
 				// can act at once.
-				if (spawnKickAt.TryGetValue(plat, out ska) && now - ska < 15f) return;
+				if (spawnKickAt.TryGetValue(plat, out lastKick) && now - lastKick < 15f) return;
 				// Cleared and stamped before moderating, so the alert path also fires only once
 				// per threshold crossing.
 				l.Clear();
@@ -415,8 +415,8 @@ namespace FusionGuard
 					NetworkEntity ent = reg.GetEntity(rs.Id);
 					// Only props are hidden; player bodies and other entities stay.
 					if (ent == null || ent.GetExtender<NetworkProp>() == null) continue;
-					Poolee pee = ent.GetExtender<PooleeExtender>()?.Component;
-					GameObject go = pee != null ? pee.gameObject : null;
+					Poolee poolee = ent.GetExtender<PooleeExtender>()?.Component;
+					GameObject go = poolee != null ? poolee.gameObject : null;
 					if (go == null || !go.activeSelf) continue;     // already inactive
 					ClearParticles(go);
 					// Deactivated locally only; other players and the server still have the prop.
@@ -471,7 +471,7 @@ namespace FusionGuard
 		/// <summary>Who a byte SmallID belongs to, with the roster name.</summary>
 		private static string NetWho(byte small)
 		{
-			if (small == 255) return "(server / no sender)";
+			if (small == NetNoSender) return "(server / no sender)";
 			PlayerID pid = PlayerIDManager.GetPlayerID(small);
 			return GetName(pid, small) + " #" + small;
 		}
@@ -499,7 +499,7 @@ namespace FusionGuard
 			try
 			{
 				// A missing sender is stored as 255, which NetWho shows as the server.
-				byte sender = received.Sender.HasValue ? received.Sender.Value : (byte)255;
+				byte sender = received.Sender.HasValue ? received.Sender.Value : NetNoSender;
 				if (sender == PlayerIDManager.LocalSmallID) return;     // our own echo is local, not network
 				string tn = __instance.GetType().Name;
 				NetStat st;
@@ -599,8 +599,8 @@ namespace FusionGuard
 				if (ent.GetExtender<NetworkPlayer>() != null) bc = "a PLAYER body";
 				else
 				{
-					EntityComponentExtender<Poolee> pz = ent.GetExtender<PooleeExtender>();
-					Poolee poolee = pz != null ? pz.Component : null;
+					EntityComponentExtender<Poolee> extender = ent.GetExtender<PooleeExtender>();
+					Poolee poolee = extender != null ? extender.Component : null;
 					if (poolee != null && poolee.SpawnableCrate != null) bc = poolee.SpawnableCrate.Barcode.ID;
 				}
 			}
@@ -668,10 +668,10 @@ namespace FusionGuard
 					if (d == null) return;
 					// "?" when the reflected field is missing or null; PlayerByPlat then looks
 					// that text up.
-					string plat = _discPlatF2 != null ? (_discPlatF2.GetValue(d) != null ? _discPlatF2.GetValue(d).ToString() : "?") : "?";
+					string plat = _discPlatF != null ? (_discPlatF.GetValue(d) != null ? _discPlatF.GetValue(d).ToString() : "?") : "?";
 					PlayerID gone = PlayerByPlat(plat);
 					NetLog("DISCONNECT sent by " + NetWho(sender) + " for " + (gone != null ? NetWho(gone.SmallID) : "[" + plat + "]")
-						+ " : " + Cut(_discReasonF2 != null ? _discReasonF2.GetValue(d) as string : null, 60));
+						+ " : " + Cut(_discReasonF != null ? _discReasonF.GetValue(d) as string : null, 60));
 					return;
 				}
 				case "ConnectionRequestMessage":

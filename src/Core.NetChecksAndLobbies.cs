@@ -48,7 +48,7 @@ namespace FusionGuard
             badPoses++;
             // Sender 255 and the local player still raise the bad-pose counter but are never
             // quarantined, struck or reported.
-            if (who == 255 || who == PlayerIDManager.LocalSmallID) return;
+            if (who == NetNoSender || who == PlayerIDManager.LocalSmallID) return;
             CrashHit(who, "corrupted positions");
             // Deadline uses unscaled time, so forced slow motion cannot stretch or freeze the 10 s
             // quarantine.
@@ -66,17 +66,17 @@ namespace FusionGuard
             {
                 // Matched by name and by a single RigPose parameter. If neither name exists, that
                 // half stays unpatched and the log below shows "partial (False/True)".
-                MethodInfo mp = typeof(NetworkPlayer).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                MethodInfo playerPose = typeof(NetworkPlayer).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
                     .FirstOrDefault(m => (m.Name == "OnReceivePose" || m.Name == "ReceivePose")
                         && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(RigPose));
-                MethodInfo mq = typeof(NetworkProp).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                MethodInfo propPose = typeof(NetworkProp).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
                     .FirstOrDefault(m => (m.Name == "OnReceivePose" || m.Name == "ReceivePose")
                         && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == typeof(EntityPose));
-                if (mp != null)
-                    HarmonyInstance.Patch(mp, prefix: new HarmonyMethod(typeof(Core).GetMethod("PlayerPosePrefix", BindingFlags.Static | BindingFlags.NonPublic)));
-                if (mq != null)
-                    HarmonyInstance.Patch(mq, prefix: new HarmonyMethod(typeof(Core).GetMethod("PropPosePrefix", BindingFlags.Static | BindingFlags.NonPublic)));
-                LoggerInstance.Msg("[Security] corrupted position guard " + (mp != null && mq != null ? "OK" : "partial (" + (mp != null) + "/" + (mq != null) + ")"));
+                if (playerPose != null)
+                    HarmonyInstance.Patch(playerPose, prefix: new HarmonyMethod(typeof(Core).GetMethod("PlayerPosePrefix", BindingFlags.Static | BindingFlags.NonPublic)));
+                if (propPose != null)
+                    HarmonyInstance.Patch(propPose, prefix: new HarmonyMethod(typeof(Core).GetMethod("PropPosePrefix", BindingFlags.Static | BindingFlags.NonPublic)));
+                LoggerInstance.Msg("[Security] corrupted position guard " + (playerPose != null && propPose != null ? "OK" : "partial (" + (playerPose != null) + "/" + (propPose != null) + ")"));
             }
             catch (Exception e) { LoggerInstance.Warning("[Security] pose patch failed: " + e.Message); }
         }
@@ -91,13 +91,13 @@ namespace FusionGuard
             if (!antiFlood || sender == PlayerIDManager.LocalSmallID) return true;
             try
             {
-                byte[] bb = received.Bytes;
-                if (bb != null && bb.Length > MaxMessageBytes)
+                byte[] payload = received.Bytes;
+                if (payload != null && payload.Length > MaxMessageBytes)
                 {
                     // Oversized messages are dropped on every hit, whether or not Strike reports.
                     if (Strike(bigMsgStrikes, sender, 2, 10f))
-                        NetCheat(sender, "flood", "huge message (" + (bb.Length / 1024) + " KB, crash attempt): blocked",
-                            "sends huge messages (crash): blocked", "Huge network message (" + (bb.Length / 1024) + " KB)");
+                        NetCheat(sender, "flood", "huge message (" + (payload.Length / 1024) + " KB, crash attempt): blocked",
+                            "sends huge messages (crash): blocked", "Huge network message (" + (payload.Length / 1024) + " KB)");
                     floodDropped++; CrashHit(sender, "huge message");
                     return false;
                 }
@@ -228,8 +228,8 @@ namespace FusionGuard
                 if (_gunIdF != null) return Convert.ToInt32(_gunIdF.GetValue(data));
                 if (_gunF != null && _entF != null && _idF != null)
                 {
-                    object u = _gunF.GetValue(data);
-                    object e = u != null ? _entF.GetValue(u) : null;
+                    object gun = _gunF.GetValue(data);
+                    object e = gun != null ? _entF.GetValue(gun) : null;
                     return e != null ? Convert.ToInt32(_idF.GetValue(e)) : -1;
                 }
             }
@@ -271,7 +271,7 @@ namespace FusionGuard
             if (pid == null) return false;
             try
             {
-                if (!pid.Metadata.Metadata.TryGetMetadata("FusionGuard", out string v))
+                if (!pid.Metadata.Metadata.TryGetMetadata(GuardKey, out string v))
                     return false;
                 // "FG|8.4|PC" gives version "8.4" and platform "PC". A bare "FG|" gives an empty
                 // version and "?" platform.
@@ -383,7 +383,7 @@ namespace FusionGuard
                 if (lobby == null || c == null) return;
                 // Writes an empty value when not hosting or sharing is off, so an old player list
                 // does not stay in the lobby.
-                lobby.SetMetadata("FusionGuard", (GuardOn && c.shareLobbyFg && NetworkInfo.IsHost) ? c.LobbyGuardPayload() : "");
+                lobby.SetMetadata(LobbyGuardKey, (GuardOn && c.shareLobbyFg && NetworkInfo.IsHost) ? c.LobbyGuardPayload() : "");
             }
             catch { }
         }
@@ -523,7 +523,7 @@ namespace FusionGuard
             // with an empty id stay apart.
             row.Key = PropStr(info, "LobbyID") + "|" + row.Name + "|" + row.Host;
             string fg = null;
-            try { if (li.Lobby != null) li.Lobby.TryGetMetadata("FusionGuard", out fg); } catch { }
+            try { if (li.Lobby != null) li.Lobby.TryGetMetadata(LobbyGuardKey, out fg); } catch { }
             Dictionary<string, string> fgList = ParseLobbyFg(fg, out row.FgHostVer, out row.FgHostPlat);
             row.FgHost = fgList != null;
             var players = info.PlayerList?.Players;

@@ -127,7 +127,7 @@ namespace FusionGuard
             // These calls sit outside any try in this method, so an exception thrown out of one
             // ends PatchSecurity before the patches after it are applied.
             PatchEos();
-            PatchServer6();
+            PatchServer();
             PatchPoses();   // body/hand pose spoofing by a foreigner ID/freezings of the host and teleport-rep
 
             // === PEACEMAKING ===

@@ -70,7 +70,7 @@ namespace FusionGuard
             return FusionCompat.Has(plat) && voiceMute.TryGetValue(plat, out kind) && kind == 2;
         }
 
-        private void PatchServer6()
+        private void PatchServer()
         {
             // All patches share one try. If one target method is not found, the patches after it
             // are skipped.
@@ -310,13 +310,13 @@ namespace FusionGuard
                 if (_avStatFields == null) _avStatFields = stats.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).Where((f) => f.FieldType == typeof(float) || f.FieldType == typeof(Vector3)).ToArray();
                 foreach (var f in _avStatFields) { string b = BadNumber(f.GetValue(stats), f.Name); if (b != null) return b; }
                 // zero, negative or huge scale
-                FieldInfo ls = stats.GetType().GetField("localScale");
-                if (ls != null)
+                FieldInfo scaleField = stats.GetType().GetField("localScale");
+                if (scaleField != null)
                 {
-                    object ov = ls.GetValue(stats);
+                    object scaleValue = scaleField.GetValue(stats);
                     // Scale must lie in (0, 10000] on every axis. This is tighter than BadNumber's
                     // 1,000,000 limit.
-                    if (ov is Vector3) { Vector3 s = (Vector3)ov; if (s.x <= 0f || s.y <= 0f || s.z <= 0f || s.x > 10000f || s.y > 10000f || s.z > 10000f) return "localScale"; }
+                    if (scaleValue is Vector3) { Vector3 s = (Vector3)scaleValue; if (s.x <= 0f || s.y <= 0f || s.z <= 0f || s.x > 10000f || s.y > 10000f || s.z > 10000f) return "localScale"; }
                 }
             }
             catch { }
@@ -472,7 +472,7 @@ namespace FusionGuard
             float seen;
             // 3 s grace after reappearing. Culled until t=100, the player is still unreliable at
             // t=102.5 and no longer at t=103.
-            return cullSeen.TryGetValue(small, out seen) && Time.realtimeSinceStartup - seen < 3f;
+            return cullSeen.TryGetValue(small, out seen) && Time.realtimeSinceStartup - seen < CullGrace;
         }
         private bool RigUnreliable(RigManager rig)
         {

@@ -102,7 +102,6 @@ namespace FusionGuard
         string lastActiveScene = null;
 
         // Discovery logs
-        static FieldInfo _discPlatF, _discReasonF;
         /// <summary>
         /// These flags are per-thread, so a value set while handling a message on one thread is
         /// never seen on another.
@@ -352,7 +351,7 @@ namespace FusionGuard
                 // The check runs before any patch or menu is set up. That way a disabled copy
                 // leaves nothing hooked. Clearing Instance turns GuardOn off for any static patch
                 // that still fires.
-                if (MelonBase.RegisteredMelons.Any(m => m != null && m != (MelonBase)this && m.Info != null && m.Info.Name == "FusionGuard Admin"))
+                if (MelonBase.RegisteredMelons.Any(m => m != null && m != this && m.Info != null && m.Info.Name == "FusionGuard Admin"))
                 {
                     LoggerInstance.Error("FusionGuard Admin is also installed: this FusionGuard disables itself. Keep only one of the DLLs.");
                     Instance = null;

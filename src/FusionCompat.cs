@@ -38,8 +38,8 @@ namespace FusionGuard
             // that needs it becomes a no-op.
             if (_init) return;
             _init = true;
-            _playerIdPlat = typeof(PlayerID).GetProperty("PlatformID", BindingFlags.Public | BindingFlags.Instance);
-            _playerInfoPlat = typeof(PlayerInfo).GetProperty("PlatformID", BindingFlags.Public | BindingFlags.Instance);
+            _playerIdPlat = typeof(PlayerID).GetProperty("PlatformID", PubInst);
+            _playerInfoPlat = typeof(PlayerInfo).GetProperty("PlatformID", PubInst);
             // A string PlatformID marks the EOS build. A missing property or a ulong one leaves
             // StringIds false, so the Official Fusion path is the default.
             StringIds = _playerIdPlat != null && _playerIdPlat.PropertyType == typeof(string);
@@ -182,17 +182,17 @@ namespace FusionGuard
             _init = true;
             try
             {
-                var fl = typeof(PlayerID).Assembly;
-                Type runtimeFacade = fl.GetType("LabFusion.Network.EOSRuntime");
-                Type provider = fl.GetType("LabFusion.Network.EpicGamesNetworkLayer");
+                var fusionAsm = typeof(PlayerID).Assembly;
+                Type runtimeFacade = fusionAsm.GetType("LabFusion.Network.EOSRuntime");
+                Type provider = fusionAsm.GetType("LabFusion.Network.EpicGamesNetworkLayer");
                 if (provider != null) _runtimeField = provider.GetField("Runtime", All);
-                Type connectWrap = fl.GetType("LabFusion.Network.EOSConnect");
-                _puidT = fl.GetType("Epic.OnlineServices.ProductUserId");
-                Type utfT = fl.GetType("Epic.OnlineServices.Utf8String");
-                Type connIfaceT = fl.GetType("Epic.OnlineServices.Connect.ConnectInterface");
-                _copyOptT = fl.GetType("Epic.OnlineServices.Connect.CopyProductUserInfoOptions");
-                _queryOptT = fl.GetType("Epic.OnlineServices.Connect.QueryProductUserIdMappingsOptions");
-                Type cbIfaceT = fl.GetType("Epic.OnlineServices.Connect.OnQueryProductUserIdMappingsCallback");
+                Type connectWrap = fusionAsm.GetType("LabFusion.Network.EOSConnect");
+                _puidT = fusionAsm.GetType("Epic.OnlineServices.ProductUserId");
+                Type utfT = fusionAsm.GetType("Epic.OnlineServices.Utf8String");
+                Type connIfaceT = fusionAsm.GetType("Epic.OnlineServices.Connect.ConnectInterface");
+                _copyOptT = fusionAsm.GetType("Epic.OnlineServices.Connect.CopyProductUserInfoOptions");
+                _queryOptT = fusionAsm.GetType("Epic.OnlineServices.Connect.QueryProductUserIdMappingsOptions");
+                Type cbIfaceT = fusionAsm.GetType("Epic.OnlineServices.Connect.OnQueryProductUserIdMappingsCallback");
                 if (runtimeFacade == null || connectWrap == null || _puidT == null || utfT == null || connIfaceT == null
                     || _copyOptT == null || _queryOptT == null || cbIfaceT == null) return;
 
@@ -260,11 +260,11 @@ namespace FusionGuard
                 if (copyRes != null && copyRes.ToString() == "Success" && args[1] != null)
                 {
                     object info = args[1];
-                    string at = info.GetType().GetProperty("AccountIdType")?.GetValue(info)?.ToString() ?? "";
+                    string accountType = info.GetType().GetProperty("AccountIdType")?.GetValue(info)?.ToString() ?? "";
                     // Steam maps to PC, Oculus to QUEST and Epic to "PC (Epic)". Any other type
                     // appears upper-cased. An empty type is not cached, so the next call tries
                     // again.
-                    string mapped = at == "Steam" ? "PC" : at == "Oculus" ? "QUEST" : at == "Epic" ? "PC (Epic)" : at.ToUpperInvariant();
+                    string mapped = accountType == "Steam" ? "PC" : accountType == "Oculus" ? "QUEST" : accountType == "Epic" ? "PC (Epic)" : accountType.ToUpperInvariant();
                     if (!string.IsNullOrEmpty(mapped)) { cache[plat] = mapped; return mapped; }
                 }
 
@@ -278,9 +278,9 @@ namespace FusionGuard
                     asked[plat] = now;
                     object qOpt = Activator.CreateInstance(_queryOptT);
                     _queryOptT.GetProperty("LocalUserId").SetValue(qOpt, local);
-                    var arr = Array.CreateInstance(_puidT, 1);
-                    arr.SetValue(target, 0);
-                    _queryOptT.GetProperty("ProductUserIds").SetValue(qOpt, arr);
+                    var targetIds = Array.CreateInstance(_puidT, 1);
+                    targetIds.SetValue(target, 0);
+                    _queryOptT.GetProperty("ProductUserIds").SetValue(qOpt, targetIds);
                     _query.Invoke(iface, new object[] { qOpt, null, _callback });
                 }
             }

@@ -333,7 +333,7 @@ namespace FusionGuard {
 
         // mod detection: a self-check never names itself, and marker mods leave traces
         readonly Dictionary<byte, KeyValuePair<float, bool>> megaCache = new Dictionary<byte, KeyValuePair<float, bool>>();
-        readonly HashSet<int> megaApplied = new HashSet<int>();   // character rigs already scaled
+        readonly HashSet<int> megaApplied = new HashSet<int>();   // voices the megaphone made non-spatial
         /// <summary>
         /// Starts at -99, far below any time reading that counts up from zero.
         /// </summary>
